@@ -1,0 +1,5 @@
+using Evralix.Core;
+
+namespace Evralix.CloudClient;
+
+public enum GraduationPhase { None, Upcoming, Graduated, Expired }

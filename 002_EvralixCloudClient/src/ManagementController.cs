@@ -1,0 +1,28 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Evralix.Core;
+using Microsoft.Extensions.Logging;
+
+namespace Evralix.CloudClient;
+
+public enum BeatReason { None, Start, Interval, Event, UserActive, Retry }
+
+public enum PinOutcome
+{
+    /// <summary>The PIN matches.</summary>
+    Ok,
+
+    /// <summary>No PIN has ever been set — a guardian must set one in the portal.</summary>
+    NoPinSet,
+
+    /// <summary>Wrong PIN.</summary>
+    Wrong,
+
+    /// <summary>Too many attempts; locked for now.</summary>
+    LockedOut,
+
+    /// <summary>This wrong attempt pushed the device over the limit and started the lockout.</summary>
+    LockoutStarted
+}
+
+public enum ExitRequirement { Confirm, GuardianPin, SelfPin, Blocked }

@@ -1,0 +1,52 @@
+using System.Drawing;
+
+namespace Evralix.Capture.Grab;
+
+/// <summary>A captured rectangle of the screen as top-down BGRA pixels.</summary>
+public sealed class GrabbedRegion
+{
+    public byte[] Pixels { get; }
+    public int Width { get; }
+    public int Height { get; }
+    /// <summary>Screen rectangle the pixels came from.</summary>
+    public Rectangle Screen { get; }
+
+    public GrabbedRegion(byte[] pixels, int width, int height, Rectangle screen)
+    {
+        Pixels = pixels;
+        Width = width;
+        Height = height;
+        Screen = screen;
+    }
+
+    /// <summary>True when the capture is uniformly black.</summary>
+    public bool IsBlack() => FrameStats.IsBlack(Pixels, Width, Height);
+}
+
+public static class FrameStats
+{
+    /// <summary>Order-sensitive FNV-style hash of the pixels; alpha bytes are ignored.</summary>
+    public static ulong Hash(byte[] px, int w, int h)
+    {
+        if (w <= 0 || h <= 0) return 0;
+        var span = Math.Min(px.Length, w * h * 4);
+        // Fold whole qwords (two BGRA pixels each, alpha masked out), then the tail bytes.
+        var words = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, ulong>(px.AsSpan(0, span));
+        ulong hash = 1469598103934665603;
+        for (var i = 0; i < words.Length; i++)
+        {
+            hash = (hash ^ (words[i] & 0x00FFFFFF00FFFFFFUL)) * 1099511628211;
+            hash ^= hash >> 31;
+        }
+        for (var i = words.Length * 8; i < span; i++)
+        {
+            if ((i & 3) == 3) continue;   // skip alpha
+            hash = (hash ^ px[i]) * 1099511628211;
+        }
+        return hash;
+    }
+
+    /// <summary>True when the frame classifier reports the capture as black.</summary>
+    public static bool IsBlack(byte[] px, int w, int h)
+        => Screen.FrameClassifier.Classify(px, w, h).Kind == Screen.FrameKind.Black;
+}
