@@ -36,6 +36,18 @@ public sealed class PauseState : IPauseControl, IPauseState, IDisposable
         Changed?.Invoke();
     }
 
+    public void Resume(string source)
+    {
+        lock (_gate)
+        {
+            _until = null;
+            Source = source;
+            _timer?.Dispose();
+            _timer = null;
+        }
+        Changed?.Invoke();
+    }
+
     private void Arm(System.DateTimeOffset until)
     {
         var due = until - _clock();

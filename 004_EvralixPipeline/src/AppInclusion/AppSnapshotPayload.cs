@@ -56,7 +56,7 @@ public sealed class CompiledEntry
         Paths = e.Rules.PathGlobs.Select(Glob.ToRegex).ToArray();
         Publishers = new(e.Rules.Publishers.Select(p => p.Trim()), StringComparer.OrdinalIgnoreCase);
         Titles = e.Rules.TitleRegexes.Select(t => new Regex(t,
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking, Timeout)).ToArray();
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, Timeout)).ToArray();
         Sites = e.Rules.SiteDomains.Select(d => d.Trim().TrimStart('.').ToLowerInvariant()).Where(d => d.Length > 0).ToArray();
         if (e.MinAgentVersion is { Length: > 0 } mav && Version.TryParse(mav, out var v)) MinAgent = v;
     }

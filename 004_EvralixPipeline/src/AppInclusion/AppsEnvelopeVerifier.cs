@@ -1,5 +1,6 @@
-using System.Security.Cryptography;
 using System.Text.Json;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
 
 namespace Evralix.Pipeline.AppInclusion;
 
@@ -80,11 +81,9 @@ public sealed class AppsEnvelopeVerifier : ISnapshotVerifier
         {
             try
             {
-                using var ec = ECDsa.Create();
-                ec.ImportSubjectPublicKeyInfo(spki, out _);
-                // VerifyData hashes msg with SHA-256 and reads the signature in the fixed-size
-                // r||s form.
-                if (!ec.VerifyData(msg, sig, HashAlgorithmName.SHA256)) continue;
+                // The PLAIN-ECDSA signer hashes msg with SHA-256 and reads the signature in the
+                // fixed-size r||s form.
+                if (!Es256(false, PublicKeyFactory.CreateKey(spki), msg).VerifySignature(sig)) continue;
                 // Reached only with a valid signature. Bytes that are not strict UTF-8 still
                 // refuse the envelope, and no further key is tried.
                 try { payloadJson = new System.Text.UTF8Encoding(false, throwOnInvalidBytes: true).GetString(payload); }
@@ -93,24 +92,33 @@ public sealed class AppsEnvelopeVerifier : ISnapshotVerifier
             }
             // A candidate whose key cannot be imported or used is skipped, like a verification
             // failure, so a later good key is still tried.
-            catch (CryptographicException) { continue; }
+            catch (Exception) { continue; }
         }
 
         reason = "bad_signature";
         return false;
     }
 
+    /// <summary>ECDSA P-256 with SHA-256 over msg, signature as r||s (P1363).</summary>
+    static ISigner Es256(bool forSigning, ICipherParameters key, byte[] msg)
+    {
+        var s = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        s.Init(forSigning, key);
+        s.BlockUpdate(msg, 0, msg.Length);
+        return s;
+    }
+
     static string? Str(JsonElement r, string name) =>
         r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     /// <summary>Signs a payload into an envelope — the mirror of <see cref="Verify"/>.</summary>
-    public static string Sign(ECDsa key, string keyId, string payloadJson)
+    public static string Sign(AsymmetricKeyParameter key, string keyId, string payloadJson)
     {
         var payload = System.Text.Encoding.UTF8.GetBytes(payloadJson);
         var msg = new byte[Domain.Length + payload.Length];
         System.Text.Encoding.UTF8.GetBytes(Domain, msg);
         payload.CopyTo(msg, Domain.Length);
-        var sig = key.SignData(msg, HashAlgorithmName.SHA256);
+        var sig = Es256(true, key, msg).GenerateSignature();
         // Property names are serialised as declared, matching the lower-case names Verify reads.
         return JsonSerializer.Serialize(new
         {

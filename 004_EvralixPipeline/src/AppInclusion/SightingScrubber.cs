@@ -149,7 +149,7 @@ public static class SightingScrubber
 
         // Last segment is the executable. Containing folders are bounded: four keeps
         // "Riot Games\League of Legends\Game" and stops well short of anything personal.
-        var folders = parts[..^1];
+        var folders = parts.Take(parts.Length - 1);
         // One personal folder anywhere refuses the whole path, not just that segment.
         if (folders.Any(f => PersonalFolder.IsMatch(f))) return null; // defensive — roots exclude these
 

@@ -2,7 +2,7 @@ namespace Evralix.Pipeline.Typing;
 
 /// <summary>The classifier’s notion of “chat is open” keystroke presses, as
 /// Windows virtual keys.</summary>
-public sealed record TypingHints(IReadOnlySet<uint> OpenVks)
+public sealed record TypingHints(ISet<uint> OpenVks)
 {
     public const uint VkEnter = 0x0D;
     public const uint VkEscape = 0x1B;
