@@ -2,6 +2,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace Evralix.Update;
 
@@ -31,11 +34,24 @@ public static class Envelopes
     {
         try
         {
-            using var key = ECDsa.Create();
-            key.ImportSubjectPublicKeyInfo(spki, out _);
-            return key.VerifyData(Message(domain, payload), sig, HashAlgorithmName.SHA256);
+            var key = SignerUtilities.GetSigner(SignerAlg);
+            key.Init(false, PublicKeyFactory.CreateKey(spki));
+            var m = Message(domain, payload);
+            key.BlockUpdate(m, 0, m.Length);
+            return key.VerifySignature(sig);
         }
-        catch (CryptographicException) { return false; }
+        catch (Exception) { return false; }
+    }
+
+    // ECDSA over SHA-256 with the r||s (IEEE P1363) signature form.
+    const string SignerAlg = "SHA-256withPLAIN-ECDSA";
+
+    static byte[] SignData(AsymmetricCipherKeyPair key, byte[] m)
+    {
+        var s = SignerUtilities.GetSigner(SignerAlg);
+        s.Init(true, key.Private);
+        s.BlockUpdate(m, 0, m.Length);
+        return s.GenerateSignature();
     }
 
     static string? Str(JsonElement r, string name) =>
@@ -192,10 +208,10 @@ public static class Envelopes
     // ---- a signer, for the publish tool and tests --------------------------------
 
     /// <summary>Build a signed release envelope around a payload signed by `key`.</summary>
-    public static string SignRelease(ECDsa key, string keyId, string payloadJson)
+    public static string SignRelease(AsymmetricCipherKeyPair key, string keyId, string payloadJson)
     {
         var payload = Encoding.UTF8.GetBytes(payloadJson);
-        var sig = key.SignData(Message(ReleaseDomain, payload), HashAlgorithmName.SHA256);
+        var sig = SignData(key, Message(ReleaseDomain, payload));
         return J.O(
             ("schema", 1),
             ("keyId", keyId),
@@ -205,13 +221,13 @@ public static class Envelopes
     }
 
     /// <summary>Build a keyring envelope co-signed by `roots` (keyId → key).</summary>
-    public static string SignKeyring(IEnumerable<(string Id, ECDsa Key)> roots, string payloadJson)
+    public static string SignKeyring(IEnumerable<(string Id, AsymmetricCipherKeyPair Key)> roots, string payloadJson)
     {
         var payload = Encoding.UTF8.GetBytes(payloadJson);
         var msg = Message(KeyringDomain, payload);
         var sigs = roots.Select(r => J.Obj(
             ("keyId", r.Id),
-            ("signature", Convert.ToBase64String(r.Key.SignData(msg, HashAlgorithmName.SHA256))))).ToArray();
+            ("signature", Convert.ToBase64String(SignData(r.Key, msg))))).ToArray();
         return J.O(
             ("schema", 1),
             ("alg", Alg),
@@ -220,5 +236,6 @@ public static class Envelopes
     }
 
     /// <summary>SPKI ("public key") DER for an ECDSA key, base64, as json-canon keys it.</summary>
-    public static string SpkiBase64(ECDsa key) => Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+    public static string SpkiBase64(AsymmetricCipherKeyPair key) =>
+        Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(key.Public).GetDerEncoded());
 }

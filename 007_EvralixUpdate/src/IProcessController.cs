@@ -30,13 +30,9 @@ public interface IProcessController
     /// รหัสจบของโปรเซส pid หรือ null ถ้ายังไม่จบ/ไม่รู้ —
     /// ให้ watchdog แยกได้ว่าปิดปกติหรือ crash
     /// </summary>
-    int? ExitCodeOf(int pid) => null;
+    int? ExitCodeOf(int pid);
 
-    public bool StartAgentInSession(int sessionId, string launcherExe)
-    {
-        try { return StartAgents(launcherExe) > 0; }
-        catch { return false; }
-    }
+    bool StartAgentInSession(int sessionId, string launcherExe);
 }
 
 /// <summary>

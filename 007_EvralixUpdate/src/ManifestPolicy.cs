@@ -60,7 +60,7 @@ public static class ManifestPolicy
             if (!Rollout.Inside(Rollout.Bucket(c.BucketKey, m.ReleaseId), m.RolloutCeilingPercent))
             {
                 if (!updaterApply) return Decision.Skip("rollout_ceiling");
-                return new Decision(DecisionKind.Apply, "updater_only_ceiling", ApplyAgent: false, ApplyUpdater: true);
+                return new Decision(DecisionKind.Apply, "updater_only_ceiling", NeedAgent: false, NeedUpdater: true);
             }
             if (m.Requires.MinVersion is { } mv && installed < mv) return Decision.Skip("requires_min_version");
             if (m.Requires.MinOsBuild is { } mb && c.OsBuild < mb) return Decision.Skip("requires_os_build");
@@ -76,7 +76,7 @@ public static class ManifestPolicy
     /// updater still applies when it is newer than the installed one.</summary>
     static Decision AgentNotNeeded(Manifest m, PolicyContext c) =>
         m.Updater is { } u && u.Version > c.InstalledUpdater
-            ? new Decision(DecisionKind.Apply, "updater_only", ApplyAgent: false, ApplyUpdater: true)
+            ? new Decision(DecisionKind.Apply, "updater_only", NeedAgent: false, NeedUpdater: true)
             : Decision.Skip("rollback_not_applicable");
 
     /// <summary>Local backstop: the manifest lists are authoritative, this protects against a stale

@@ -3,12 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace Evralix.Update;
 
-/// <summary>Why a manifest was rejected. Stable codes, never shown to an end user raw — the panel maps them.</summary>
-public sealed class ManifestException(string code, string message) : Exception(message)
-{
-    public string Code { get; } = code;
-}
-
 /// <summary>
 /// Parses and validates the two documents a customer's agent will obey:
 /// the release manifest and the advisory. Strict, as the design demands:

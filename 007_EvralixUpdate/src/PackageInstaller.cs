@@ -53,7 +53,7 @@ public static class PackageInstaller
         Directory.CreateDirectory(parent);
         var reserve = pkg.InstallSize / 10 + 64L * 1024 * 1024;
         if (platform.FreeDiskBytes(parent) < pkg.InstallSize + reserve)
-            throw new UpdateException("disk_full", "not enough free space", retryable: true);
+            throw new UpdateException("disk_full", "not enough free space", transient: true);
         if (Directory.Exists(destDir)) SafeDeleteDirectory(destDir);
         Directory.CreateDirectory(destDir);
         var destRoot = Path.GetFullPath(destDir) + Path.DirectorySeparatorChar;

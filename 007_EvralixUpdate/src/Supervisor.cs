@@ -12,7 +12,7 @@ public static class Supervisor
     private static string BadFile(InstallLayout l) => Path.Combine(l.Data, "updater-bad.json");
 
     /// <summary>Updater versions the supervisor has marked bad; a missing/corrupt file is empty.</summary>
-    public static IReadOnlySet<string> ReadBadUpdaterVersions(InstallLayout l)
+    public static ISet<string> ReadBadUpdaterVersions(InstallLayout l)
     {
         var set = new HashSet<string>(StringComparer.Ordinal);
         var text = AtomicFile.ReadWithBackup(BadFile(l), t =>

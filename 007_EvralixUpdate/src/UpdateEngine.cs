@@ -219,8 +219,8 @@ public sealed partial class UpdateEngine
         // Partial directories left by an interrupted extraction are discarded.
         foreach (var dir in new[] { _l.VersionsDir, _l.UpdaterRoot })
             if (Directory.Exists(dir))
-                foreach (var p in Directory.GetDirectories(dir, "*.partial"))
-                    PackageInstaller.SafeDeleteDirectory(p);
+                foreach (var pd in Directory.GetDirectories(dir, "*.partial"))
+                    PackageInstaller.SafeDeleteDirectory(pd);
 
         ReconcileInstall();
 

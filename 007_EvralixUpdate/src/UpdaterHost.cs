@@ -144,9 +144,8 @@ public sealed class HttpTransport : IUpdateTransport, IPackageSource, IDisposabl
             throw new InvalidOperationException("the update base URL must use https (plain http is only allowed for localhost)");
         _base = new Uri(baseUri.ToString().TrimEnd('/') + "/");
         _version = updaterVersion;
-        handler ??= new SocketsHttpHandler
+        handler ??= new HttpClientHandler
         {
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             AllowAutoRedirect = true,
             MaxAutomaticRedirections = 3,
@@ -242,8 +241,8 @@ public sealed class HttpTransport : IUpdateTransport, IPackageSource, IDisposabl
         public override long Length => throw new NotSupportedException();
         public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public override int Read(byte[] b, int o, int c) => _inner.Read(b, o, c);
-        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
-            => _inner.ReadAsync(buffer, ct);
+        public override Task<int> ReadAsync(byte[] b, int o, int c, CancellationToken ct)
+            => _inner.ReadAsync(b, o, c, ct);
         public override void Flush() { }
         public override long Seek(long o, SeekOrigin so) => throw new NotSupportedException();
         public override void SetLength(long v) => throw new NotSupportedException();

@@ -132,7 +132,7 @@ public sealed class UpdaterSupervisor
             try
             {
                 if (await Task.WhenAny(run, stable).ConfigureAwait(false) == stable
-                    && stable.IsCompletedSuccessfully && !run.IsCompleted)
+                    && stable.Status == TaskStatus.RanToCompletion && !run.IsCompleted)
                 {
                     MarkProven(version);
                     _crashes.Remove(version);
