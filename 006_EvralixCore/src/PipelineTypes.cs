@@ -4,6 +4,7 @@ namespace Evralix.Core;
 public interface IHealthMonitor
 {
     HealthSnapshot Snapshot();
+    void SetAudio(ComponentState state, string? model);
 }
 
 public interface IPauseState
