@@ -51,6 +51,6 @@ public sealed record ChildNotice(
     string Sha256,
     string AgeBand,
     NoticeText Text,
-    NoticePurpose[] Purposes,
+    NoticePurpose[]? Purposes,
     bool TeenAckRequired,
     string? GuardianContact = null);

@@ -2,8 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace Evralix.CloudClient;
 
-public enum TicketKind { Code, Token }
-public enum TicketSource { FileName, ZoneIdentifierHostUrl, ZoneIdentifierReferrerUrl }
 
 /// <summary>A bearer secret. <see cref="ToString"/> shows only the <see cref="Masked"/> form.</summary>
 public sealed record TicketRef(TicketKind Kind, string Value, TicketSource Source)

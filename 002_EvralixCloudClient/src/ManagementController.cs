@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Evralix.CloudClient;
 
-public enum BeatReason { None, Start, Interval, Event, UserActive, Retry }
+public enum BeatReason { None, Start, Interval, Event, UserActive, Retry, Scheduled = Interval }
 
 public enum PinOutcome
 {
@@ -22,7 +22,9 @@ public enum PinOutcome
     LockedOut,
 
     /// <summary>This wrong attempt pushed the device over the limit and started the lockout.</summary>
-    LockoutStarted
+    LockoutStarted,
+
+    Verified = Ok
 }
 
-public enum ExitRequirement { Confirm, GuardianPin, SelfPin, Blocked }
+public enum ExitRequirement { Confirm, GuardianPin, SelfPin, Blocked, PairedDevice, Self = Confirm, Free = Confirm, Parent = GuardianPin, ParentPin = GuardianPin, Pin = SelfPin }

@@ -20,7 +20,7 @@ public static class ParentPin
     }
 
     public static string HashHex(string pin, byte[] salt, int iterations = DefaultIterations)
-        => Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(pin), salt, iterations, HashAlgorithmName.SHA256, 32))
+        => Convert.ToHexString(new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(pin), salt, iterations, HashAlgorithmName.SHA256).GetBytes(32))
             .ToLowerInvariant();
 
     private static readonly int[] Fallbacks = { DefaultIterations, 100000, 600000, 10000 };
@@ -39,7 +39,7 @@ public static class ParentPin
         foreach (var salt0 in SaltCandidates(salt))
         foreach (var it in iters)
         {
-            var raw = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(pin), salt0, it, HashAlgorithmName.SHA256, 32);
+            var raw = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(pin), salt0, it, HashAlgorithmName.SHA256).GetBytes(32);
             if (Matches(raw, h)) return true;
         }
         return false;

@@ -313,8 +313,7 @@ public sealed class ProtectionService : BackgroundService
         // Check the graduation expiry once a minute.
         try
         {
-            using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));
-            while (await timer.WaitForNextTickAsync(ct))
+            while (await Task.Delay(TimeSpan.FromMinutes(1), ct).ContinueWith(t => !t.IsCanceled))
                 try { CheckGraduationExpiry(); }
                 catch (Exception ex) { _log.LogWarning("Expiry check failed ({Type})", ex.GetType().Name); }
         }
