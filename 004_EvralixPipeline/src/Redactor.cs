@@ -172,7 +172,7 @@ public sealed class Redactor
     private static readonly Regex SpacedRun = Rx(@"(?<![\w])(?:[\w.@] ){5,}[\w.@](?![\w])");
 
     internal static readonly Regex UrlRegex = Rx(@"\b(?:https?|hxxps?|ftp)://[^\s<>""'`]+|\bwww\.[^\s<>""'`]+");
-    internal static readonly Regex BareDomainRegex = Rx(@"(?<![\w@.-])(?:[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\.)+(?:com|net|org|edu|gov|gg|io|tv|me|co|us|uk|de|es|fr|ru|ca|au|nl|it|br|mx|in|xyz|ly|app|gl|link|info|biz|site|online|live|fun|club|shop|store|cc|to|ws|tk|ml|ga|cf|gq|top|dev|page|world|chat|social|ninja|party|zone|vip|pw|sh|im|fm|be|se|no|pl|ch|at)(?![\w-])(?:[/:?#][^\s<>""'`]*)?");
+    internal static readonly Regex BareDomainRegex = Rx(@"(?<![\w@.-]|\[LINK )(?:[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\.)+(?:com|net|org|edu|gov|gg|io|tv|me|co|us|uk|de|es|fr|ru|ca|au|nl|it|br|mx|in|xyz|ly|app|gl|link|info|biz|site|online|live|fun|club|shop|store|cc|to|ws|tk|ml|ga|cf|gq|top|dev|page|world|chat|social|ninja|party|zone|vip|pw|sh|im|fm|be|se|no|pl|ch|at)(?![\w-])(?:[/:?#][^\s<>""'`]*)?");
 
     private static readonly Regex DotBracket = Rx(@"\s*[\(\[\{]\s*dot\s*[\)\]\}]\s*");
 
