@@ -105,6 +105,26 @@ public sealed class DxgiGrabber : IFrameGrabber, IDisposable
 
     public bool HdrActive { get; private set; }
 
+    /// <summary>D3D11 device on the adapter and duplication of the output that shows the monitor.</summary>
+    private void Init(int adapterIndex, DxgiOutputInfo output)
+    {
+        using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        factory.EnumAdapters1((uint)adapterIndex, out var adapter).CheckError();
+        using (adapter)
+        {
+            D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport, null,
+                out _dev, out _, out _ctx).CheckError();
+            for (uint i = 0; _dup is null && adapter.EnumOutputs(i, out var o).Success; i++)
+                using (o)
+                    if (o.Description.Monitor == output.Monitor)
+                        using (var o1 = o.QueryInterface<IDXGIOutput1>())
+                            _dup = o1.DuplicateOutput(_dev);
+        }
+        if (_dup is null) throw new InvalidOperationException("output not found on adapter " + adapterIndex);
+        _rotation = output.Rotation;
+        HdrActive = output.HdrActive;
+    }
+
     public GrabbedRegion? Grab(Rectangle screenRect, IntPtr hwnd, int timeoutMs)
     {
         lock (_gate)

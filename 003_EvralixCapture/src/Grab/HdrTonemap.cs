@@ -8,6 +8,15 @@ namespace Evralix.Capture.Grab;
 /// </summary>
 public static class HdrTonemap
 {
+    // IEEE half at byte offset o as float (net48 has no System.Half).
+    private static unsafe float H(ReadOnlySpan<byte> s, int o)
+    {
+        int h = s[o] | s[o + 1] << 8, e = h >> 10 & 31, m = h & 1023;
+        if (e == 0) return ((h & 0x8000) != 0 ? -m : m) / 16777216f;
+        int bits = (h & 0x8000) << 16 | (e == 31 ? 255 : e + 112) << 23 | m << 13;
+        return *(float*)&bits;
+    }
+
     // Floor/ceiling of the auto-exposure window (linear, FP16 scene-referred;
     // 1.0 = SDR white).
     public const double MinWhite = 1.0;
@@ -29,9 +38,9 @@ public static class HdrTonemap
             {
                 var o = y * rowPitchBytes + x * 8;
                 if (o + 8 > fp16.Length) continue;
-                var r = (float)BitConverter.ToHalf(fp16.Slice(o, 2));
-                var g = (float)BitConverter.ToHalf(fp16.Slice(o + 2, 2));
-                var b = (float)BitConverter.ToHalf(fp16.Slice(o + 4, 2));
+                var r = H(fp16, o);
+                var g = H(fp16, o + 2);
+                var b = H(fp16, o + 4);
                 var m = Math.Max(r, Math.Max(g, b));
                 if (!float.IsNaN(m) && !float.IsInfinity(m)) vals.Add(m);
             }
@@ -55,9 +64,9 @@ public static class HdrTonemap
             var d = y * width * 4;
             for (var x = 0; x < width; x++)
             {
-                var r = (float)BitConverter.ToHalf(fp16.Slice(src, 2)) * invWhite;
-                var g = (float)BitConverter.ToHalf(fp16.Slice(src + 2, 2)) * invWhite;
-                var b = (float)BitConverter.ToHalf(fp16.Slice(src + 4, 2)) * invWhite;
+                var r = H(fp16, src) * invWhite;
+                var g = H(fp16, src + 2) * invWhite;
+                var b = H(fp16, src + 4) * invWhite;
                 // BGRA channel order for our pipeline.
                 dst[d + 0] = lut[Idx(b)];
                 dst[d + 1] = lut[Idx(g)];

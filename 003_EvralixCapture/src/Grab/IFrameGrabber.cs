@@ -2,6 +2,22 @@ using System.Drawing;
 
 namespace Evralix.Capture.Grab;
 
+/// <summary>One capture backend for a screen rectangle or a window.</summary>
+public interface IFrameGrabber : IDisposable
+{
+    string Name { get; }
+    /// <summary>The session is dead: the caller recreates it or falls back.</summary>
+    bool Lost { get; }
+    long Sequence { get; }
+    /// <summary>null = no frame now.</summary>
+    GrabbedRegion? Grab(Rectangle screenRect, nint hwnd, int timeoutMs);
+    /// <summary>Changed pixels inside screenRect since cursor; -1 = unknown.</summary>
+    long DirtyArea(Rectangle screenRect, ref long cursor);
+}
+
+/// <summary>The capture backends, in the order they are tried.</summary>
+public enum GrabBackend { Dxgi, Wgc, WgcMonitor, PrintWindow, Gdi }
+
 /// <summary>A captured rectangle of the screen as top-down BGRA pixels.</summary>
 public sealed class GrabbedRegion
 {

@@ -186,7 +186,7 @@ public sealed class WgcGrabber : IFrameGrabber
             try
             {
                 var iid = IID_GraphicsCaptureSession3;
-                int qi = Marshal.QueryInterface(rw, in iid, out var s3);
+                int qi = Marshal.QueryInterface(rw, ref iid, out var s3);
                 if (qi != 0) return "required: IGraphicsCaptureSession3 not available (Windows < 11 / build < 22000)";
                 try
                 {
@@ -305,8 +305,8 @@ public sealed class WgcGrabber : IFrameGrabber
             _origin = new Point(geom.Value.Left, geom.Value.Top);
         }
 
-        var deadline = Environment.TickCount64 + Math.Max(50, timeoutMs);
-        while (!_have && Environment.TickCount64 < deadline) Thread.Sleep(5);
+        var deadline = Environment.TickCount + Math.Max(50, timeoutMs);
+        while (!_have && Environment.TickCount < deadline) Thread.Sleep(5);
         lock (_gate)
         {
             if (!_have || _shadow is null || _ctx is null || _dev is null) return null;

@@ -220,7 +220,7 @@ public sealed class AutoOcrEngine : IProfileAwareOcr, IOcrEngine, IOcrPolicyInfo
 
         // Rate-limit: collapse consecutive pictures into one escalation per interval.
         var t0 = Stopwatch.GetTimestamp();
-        var need = MinEscalationInterval * _backoff;
+        var need = TimeSpan.FromTicks(MinEscalationInterval.Ticks * _backoff);
         if (Stopwatch.GetElapsedTime(Interlocked.Read(ref _lastEscalationTicks), t0) < need) return lines;
         Interlocked.Exchange(ref _lastEscalationTicks, t0);
         EscalationCount++;
@@ -250,7 +250,7 @@ public sealed class AutoOcrEngine : IProfileAwareOcr, IOcrEngine, IOcrPolicyInfo
         if (!needMl) return lines;
 
         var t0 = Stopwatch.GetTimestamp();
-        var need = MinEscalationInterval * _backoff;
+        var need = TimeSpan.FromTicks(MinEscalationInterval.Ticks * _backoff);
         if (Stopwatch.GetElapsedTime(Interlocked.Read(ref _lastEscalationTicks), t0) < need) return lines;
         Interlocked.Exchange(ref _lastEscalationTicks, t0);
         EscalationCount++;

@@ -128,7 +128,7 @@ public static class ImagePreprocessor
         var sR = new float[n];
         // weights start at 1: every pixel counts as a background sample
         var ones = new float[n];
-        Array.Fill(ones, 1f);
+        for (int i = 0; i < n; i++) ones[i] = 1f;
 
         for (int pass = 0; pass < 2; pass++)
         {
@@ -136,7 +136,7 @@ public static class ImagePreprocessor
             for (int t = 0; t < n; t++)
             {
                 float db = bgra[t * 4] - sB[t], dg = bgra[t * 4 + 1] - sG[t], dr = bgra[t * 4 + 2] - sR[t];
-                float d = MathF.Sqrt(db * db + dg * dg + dr * dr);
+                float d = (float)Math.Sqrt(db * db + dg * dg + dr * dr);
                 chST[t] = d;
                 ones[t] = d > 28f ? 0.02f : 1f; // hard pixels → diluted background sample
             }

@@ -25,8 +25,8 @@ public static class OcrModelDownloader
             .ConfigureAwait(false))
         {
             resp.EnsureSuccessStatusCode();
-            await using var src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var dst = File.Create(part);
+            using var src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var dst = File.Create(part);
             await src.CopyToAsync(dst, ct).ConfigureAwait(false);
         }
         if (!Verify(part, m.Sha256))

@@ -300,6 +300,14 @@ public sealed class PpOcrEngine : IOcrEngine, IPpRowReader, IDisposable
         return new InkSig { W = bw, H = bh, Count = cnt, Bits = bits, Weak = weak };
     }
 
+    // Bit count of a word (net48 has no BitOperations.PopCount).
+    private static int Pop(ulong v)
+    {
+        v -= v >> 1 & 0x5555555555555555UL;
+        v = (v & 0x3333333333333333UL) + (v >> 2 & 0x3333333333333333UL);
+        return (int)(((v + (v >> 4)) & 0x0F0F0F0F0F0F0F0FUL) * 0x0101010101010101UL >> 56);
+    }
+
     internal static bool InkMatch(InkSig a, InkSig b)
     {
         if (a.W != b.W || a.H != b.H || a.Snap != b.Snap) return false;
@@ -315,13 +323,13 @@ public sealed class PpOcrEngine : IOcrEngine, IPpRowReader, IDisposable
         {
             int lo = s * n / segs, hi = (s + 1) * n / segs;
             int sym = 0, uni = 0;
-            for (int i = lo; i < hi; i++) { sym += System.Numerics.BitOperations.PopCount(a.Bits[i] ^ b.Bits[i]); uni += System.Numerics.BitOperations.PopCount(a.Bits[i] | b.Bits[i]); }
+            for (int i = lo; i < hi; i++) { sym += Pop(a.Bits[i] ^ b.Bits[i]); uni += Pop(a.Bits[i] | b.Bits[i]); }
             if (sym > Math.Max(2, (int)(0.04 * uni))) return false;
             total += sym;
             if (total > cnt) return false;
             // weak-ink core: at most 12% of the band's union core
             var ssym = 0; var suni = 0;
-            for (int i = lo; i < hi; i++) { ssym += System.Numerics.BitOperations.PopCount(a.Weak[i] ^ b.Weak[i]); suni += System.Numerics.BitOperations.PopCount(a.Weak[i] | b.Weak[i]); }
+            for (int i = lo; i < hi; i++) { ssym += Pop(a.Weak[i] ^ b.Weak[i]); suni += Pop(a.Weak[i] | b.Weak[i]); }
             if (ssym > Math.Max(3, (int)(0.12 * suni)))
                 return false;
         }

@@ -32,7 +32,7 @@ public static class FrameClassifier
         var hist = new int[256];
         var rowMax = new byte[BlockRows * BlockCols];
         var rowMin = new byte[BlockRows * BlockCols];
-        Array.Fill(rowMin, (byte)255);
+        for (int i = 0; i < rowMin.Length; i++) rowMin[i] = 255;
         double sum = 0, sum2 = 0; long n = 0, diffPairs = 0, diffN = 0;
         for (int y = 0; y < h; y += step)
         {
@@ -64,7 +64,7 @@ public static class FrameClassifier
         {
             if (hist[i] == 0) continue;
             double p = (double)hist[i] / n;
-            entropy -= p * Math.Log2(p);
+            entropy -= p * Math.Log(p, 2);
         }
 
         // Structure fraction: how many blocks hold real contrast at all.
