@@ -61,7 +61,7 @@ public static class OcrLayout
     public static IReadOnlyList<OcrLine> MergeSameBaseline(IReadOnlyList<OcrLine> lines)
     {
         var outList = new List<OcrLine>(lines.Count);
-        foreach (var l in lines.OrderBy(l => l.Y + l.H / 2).ThenBy(l => l.X))
+        foreach (var l in lines.OrderBy(l => l.X))
         {
             var k = outList.FindIndex(m =>
                 Math.Min(m.Y + m.H, l.Y + l.H) - Math.Max(m.Y, l.Y) >= 0.5 * Math.Min(m.H, l.H)
