@@ -57,8 +57,9 @@ public static class Native
     /// <summary>Under Mono the process image is the runtime; the program is the first .exe on its command line.</summary>
     static string? MonoImage(int pid)
     {
-        var exe = File.ReadAllText($"/proc/{pid}/cmdline").Split('\0').Skip(1)
-            .FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
+        var args = File.ReadAllText($"/proc/{pid}/cmdline").Split('\0');
+        if (!Path.GetFileName(args[0]).StartsWith("mono", StringComparison.Ordinal)) return null;
+        var exe = args.Skip(1).FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
         if (exe is null || Path.IsPathRooted(exe)) return exe;
         var buf = new byte[4096];
         var n = readlink($"/proc/{pid}/cwd", buf, buf.Length);

@@ -1,0 +1,97 @@
+using System.Text.Json.Nodes;
+using Evralix.Update;
+using Xunit;
+
+namespace Evralix.Tests.Update;
+
+public class UpdateEngineTests
+{
+    sealed class Transport(string body, byte[] zip) : IUpdateTransport
+    {
+        public int Checks;
+        public Task<CheckResponse> CheckAsync(CheckRequest request, DeviceCredential? credential, CancellationToken ct)
+        {
+            Checks++;
+            return Task.FromResult(new CheckResponse(200, body, null, null, null, null, false));
+        }
+
+        public Task<PackageStream> OpenAsync(string path, long offset, CancellationToken ct) =>
+            Task.FromResult(new PackageStream(new MemoryStream(zip, (int)offset, zip.Length - (int)offset),
+                offset > 0 ? 206 : 200, zip.Length, offset));
+    }
+
+    sealed class Procs : IProcessController
+    {
+        public readonly List<AgentProcess> Running = [];
+        public int Started;
+        public IReadOnlyList<AgentProcess> ListAgents() => Running.ToList();
+        public bool Kill(int pid) => Running.RemoveAll(p => p.Pid == pid) > 0;
+        public int StartAgents(string launcherExe) { Started++; return 1; }
+        public int? ExitCodeOf(int pid) => null;
+        public bool StartAgentInSession(int sessionId, string launcherExe) => false;
+    }
+
+    sealed class Link(Procs procs) : IAgentLink
+    {
+        public event Action<AgentEvent>? Event;
+        public List<AgentSnapshot> Snaps = [];
+        public UpdateStatusInfo? Last;
+        public IReadOnlyList<AgentSnapshot> Connected => Snaps;
+        public void PublishStatus(UpdateStatusInfo status) => Last = status;
+        public Task<bool> RequestQuitAsync(string reason, TimeSpan timeout, CancellationToken ct)
+        {
+            Snaps.Clear();
+            procs.Running.Clear();
+            return Task.FromResult(true);
+        }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task Ticks_take_a_signed_release_from_check_to_ready_then_switch_when_idle()
+    {
+        var key = Fx.NewKey();
+        var files = Fx.Files("Evralix.exe", "Evralix.Core.dll");
+        var zip = Fx.Zip(files);
+        var release = Envelopes.SignRelease(key, Fx.Id(key), Fx.Manifest("1.1.0", zip, files));
+        var tx = new Transport(J.O(("release", JsonNode.Parse(release))), zip);
+
+        var dir = Fx.TempDir();
+        var layout = new InstallLayout(Path.Combine(dir, "root"), Path.Combine(dir, "data"));
+        Directory.CreateDirectory(layout.VersionDir("1.0.0"));
+        File.WriteAllText(layout.AgentExe("1.0.0"), "agent");
+        File.WriteAllText(Path.Combine(layout.VersionDir("1.0.0"), PathRules.VerifiedMarker), "{}");
+        new VersionPointer("1.0.0", null, 1).Write(layout.CurrentPointer);
+
+        var procs = new Procs();
+        procs.Running.Add(new AgentProcess(100, "1.0.0", layout.AgentExe("1.0.0"), DateTimeOffset.UtcNow, 1));
+        var link = new Link(procs);
+        link.Snaps.Add(new AgentSnapshot(100, "1.0.0", true, true, "typing", false, true, true, null!, DateTimeOffset.UtcNow));
+        var options = new EngineOptions { FirstCheckMin = TimeSpan.Zero, FirstCheckMax = TimeSpan.Zero, Delay = (_, _) => Task.CompletedTask };
+        var engine = new UpdateEngine(options, layout, RootConfig.Empty, new SystemClock(), tx, procs, link,
+            new PackageTests.RoomyDisk(), bootstrapKeyring: Fx.Ring([key]));
+
+        await engine.TickAsync();
+        Assert.Equal(1, tx.Checks);
+        Assert.Equal("update", engine.State.LastResult);
+        Assert.Equal(Phase.Download, engine.State.Pending!.Phase);
+
+        await engine.TickAsync();   // downloaded and extracted; the busy agent holds the switch
+        Assert.Equal(Phase.Ready, engine.State.Pending!.Phase);
+        Assert.Equal("staged", link.Last!.State);
+        Assert.True(layout.HasMarker(layout.VersionDir("1.1.0")));
+        Assert.Contains("\"phase\":\"ready\"", File.ReadAllText(layout.StateFile));
+        Assert.Equal("1.0.0", VersionPointer.Read(layout.CurrentPointer)!.Version);
+
+        link.Snaps[0] = link.Snaps[0] with { Busy = false, At = DateTimeOffset.UtcNow };
+        await engine.TickAsync();
+
+        var ptr = VersionPointer.Read(layout.CurrentPointer)!;
+        Assert.Equal(("1.1.0", "1.0.0"), (ptr.Version, ptr.Previous));
+        Assert.Equal(1, procs.Started);
+        Assert.Null(engine.State.Pending);
+        Assert.Equal("probation", link.Last!.State);
+        var saved = new StateStore(layout.StateFile).Load();
+        Assert.Equal(("1.1.0", "1.1.0"), (saved.InstalledAgent, saved.Probation!.Version));
+    }
+}
