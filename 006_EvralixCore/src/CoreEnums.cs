@@ -6,8 +6,6 @@ public enum ComponentState { Unknown, Starting, Running, Degraded, PermissionDen
 
 public enum AppKind { Game, Chat, Social, Browser, Voice, Other }
 
-public enum HealthKind { Unknown, NoFrames, Healthy, Black, Garbage, Frozen, DarkOrLoading }
-
 /// <summary>Why the screen can't be read. Capture's classifier names some causes differently;
 /// those names stand as aliases of the same values.</summary>
 public enum ScreenCause
