@@ -140,8 +140,8 @@ public sealed class EvidenceWorker
         lock (_pending) todo = [.. _pending];
         foreach (var req in todo)
         {
-            var p = _cfg.Current.Policy;
-            var r = await _api.PostEvidenceAsync(req.Id, new { status = p.EvidenceUpload && p.Capture.Screenshots ? "no_frames" : "not_permitted", frames = Array.Empty<object>() }, ct);
+            bool allowed = ProtectionPolicy.EvidenceUploadAllowed(_cfg.Raw) && _cfg.Current.Policy.Capture.Screenshots;
+            var r = await _api.PostEvidenceAsync(req.Id, new { status = allowed ? "no_frames" : "not_permitted", frames = Array.Empty<object>() }, ct);
             if (!r.Ok && r.Status is not (400 or 404 or 410)) break;
             lock (_pending) _pending.Remove(req);
         }

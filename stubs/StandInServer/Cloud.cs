@@ -276,8 +276,12 @@ public sealed class Cloud
                 break;
             case "POST revoke": d!.Revoked = true; break;
             case "POST apps": _apps = (string?)b["envelope"]; break;
-            case "GET received":       // what a device sent (or, without a device, the public uploads)
-                reply = d is null ? _public.DeepClone() : new JsonObject { ["deviceId"] = d.Id, ["version"] = d.Version, ["config"] = d.Config.DeepClone(), ["received"] = d.Received.DeepClone() };
+            case "GET received":       // what a device sent, with its config, and the install reports
+                reply = new JsonObject
+                {
+                    ["deviceId"] = d?.Id, ["version"] = d?.Version, ["config"] = d?.Config.DeepClone(), ["received"] = d?.Received.DeepClone(),
+                    ["installReports"] = _public["installReports"]?.DeepClone(),
+                };
                 break;
             default: return false;
         }
