@@ -142,7 +142,7 @@ namespace Evralix.Audio
                 }
             }
             catch (Exception ex) { fault = ex; _log?.LogWarning("Process loopback pid {Pid} stopped: {Error}", _pid, ex.Message); }
-            finally { Array.Clear(outBuf); Stopped?.Invoke(fault); }
+            finally { Array.Clear(outBuf, 0, outBuf.Length); Stopped?.Invoke(fault); }
         }
 
         public void Dispose()

@@ -164,7 +164,7 @@ namespace Evralix.Audio
             Array.Clear(_data, 0, _n); _n = 0; _dbs.Clear();
             _segStart += TimeSpan.FromSeconds(cut * EnergyVad.FrameSeconds);     // exact - we discard what we emitted
             tailFr.CopyTo(_data, 0); _n = tailFr.Length; _dbs.AddRange(tailDb);
-            Array.Clear(tailFr);
+            Array.Clear(tailFr, 0, tailFr.Length);
             _speechFrames = Math.Max(1, rem / 2);
             _trailing = 0;
         }
@@ -185,11 +185,11 @@ namespace Evralix.Audio
         }
 
         private void Clean(bool clearPre = true)
-        { Array.Clear(_data, 0, _n); _n = 0; _dbs.Clear(); _speechFrames = 0; if (clearPre) { Array.Clear(_pre); _preCount = 0; } }
+        { Array.Clear(_data, 0, _n); _n = 0; _dbs.Clear(); _speechFrames = 0; if (clearPre) { Array.Clear(_pre, 0, _pre.Length); _preCount = 0; } }
 
         public void Dispose()
         {
-            Array.Clear(_data); Array.Clear(_pre); Array.Clear(_carry);
+            Array.Clear(_data, 0, _data.Length); Array.Clear(_pre, 0, _pre.Length); Array.Clear(_carry, 0, _carry.Length);
         }
     }
 }

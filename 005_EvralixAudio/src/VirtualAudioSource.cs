@@ -117,7 +117,7 @@ internal sealed class WavReplaySource : IAudioCaptureSource
     {
         _cts?.Cancel();
         try { _task?.Wait(2000); } catch { }
-        foreach (var s in _segs) Array.Clear(s.Samples); // hold raw audio only while running
+        foreach (var s in _segs) Array.Clear(s.Samples, 0, s.Samples.Length); // hold raw audio only while running
     }
 }
 
