@@ -91,7 +91,7 @@ public sealed class Win32WindowSource : IWindowSource
                 var topMost = (ex & NativeMethods.WS_EX_TOPMOST) != 0;
 
                 var alpha = 255;
-                if (layered && NativeMethods.GetLayeredWindowAttributes(h, out _, out var a, out var flags) && (flags & 2) != 0)
+                if (layered && NativeMethods.GetLayeredWindowAttributes(h, out uint _, out var a, out var flags) && (flags & 2) != 0)
                     alpha = a;
 
                 var client = Rectangle.Empty;

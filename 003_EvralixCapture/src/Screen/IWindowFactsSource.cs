@@ -6,5 +6,5 @@ public interface IWindowFactsSource
 {
     WindowFacts Read(WindowInfo window);
     IReadOnlyList<string> RunningProcessNames();
-    uint Affinity(nint hwnd) => 0;
+    uint Affinity(nint hwnd);
 }

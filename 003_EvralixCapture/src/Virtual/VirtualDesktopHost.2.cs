@@ -5,6 +5,7 @@ using Evralix.Capture.Grab;
 using Evralix.Capture.Web;
 using Evralix.Core;
 using Microsoft.Extensions.Logging;
+using VdrClock = Evralix.Core.VirtualClock;
 
 namespace Evralix.Capture.Virtual;
 
@@ -13,7 +14,7 @@ namespace Evralix.Capture.Virtual;
 /// and the app runs headless. The scenario runner and the capture service both read from this one instance, so
 /// the log, the events and the capture backends all describe the same moment.
 /// </summary>
-public sealed class VirtualDesktopHost : IDisposable
+public sealed partial class VirtualDesktopHost : IDisposable
 {
     private VirtualProcessMetadata? _meta;
     public VirtualProcessMetadata ProcessMetadata => _meta ??= new(Desktop);
@@ -84,7 +85,7 @@ public sealed class VirtualDesktopHost : IDisposable
             var rect = w.Minimized ? Rectangle.Empty : w.Rect;
             list.Add(new WindowInfo(HwndOf(w.Id), w.Pid, w.Process, w.Title, browser ? "Chrome_WidgetWin_1" : (w.WindowClass.Length > 0 ? w.WindowClass : "VdrWindow"),
                 rect, rect, z++, w.Minimized, false, w.Tool, false, w.Topmost,
-                false, false, 255, mon?.Id ?? 1, mon?.Dpi ?? 96,
+                false, false, 255, (nint)(mon?.Id ?? 1), mon?.Dpi ?? 96,
                 w.Fullscreen || (mon != null && !w.Minimized && w.Rect.Contains(mon.Bounds))));
         }
         return list;
@@ -132,23 +133,6 @@ public sealed class VirtualDesktopHost : IDisposable
             _ => new VirtualMonitorGrabber(this, (int)geo.Monitor, "dxgi-dd"),
         };
     }
-
-    /// <summary>points the capture service's clock, window and monitor sources and backends at the virtual desktop</summary>
-    internal void Configure(DesktopCaptureService svc)
-    {
-        svc.Clock = () => Clock.Now;
-        svc.ClockSpeed = Clock.Speed;
-        svc.ClockSpeedFn = () => Clock.Speed;
-        svc.ClockManual = Clock.Manual;
-        svc.Windows = Windows;
-        svc.MonitorSource = Monitors;
-        svc.Geometry = GeometryOf;
-        svc.BackendFactory = CreateBackend;
-        svc.FactsSource = new VirtualWindowFactsSource(this);
-    }
-
-    /// <summary>the harness owns the clock; the service just stamps capture timestamps from it</summary>
-    public void ConfigureForHarness(DesktopCaptureService svc) => Configure(svc);
 
     /// <summary>ProfileStore's browser-host lookups, answered from the timeline</summary>
     public void ConfigureProfiles(Evralix.Capture.Profiles.ProfileStore profiles) => profiles.HostLookup = (process, myHost) => SiteResolver.Peek(process, myHost);
