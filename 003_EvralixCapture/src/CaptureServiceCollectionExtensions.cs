@@ -1,0 +1,45 @@
+using Evralix.Capture.Profiles;
+using Evralix.Capture.Screen;
+using Evralix.Capture.Virtual;
+using Evralix.Core;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Evralix.Capture;
+
+/// <summary>The capture module's services; the app's OptionalModules finds <see cref="AddEvralixCapture"/> by name.</summary>
+public static class CaptureServiceCollectionExtensions
+{
+    /// <summary>
+    /// Profiles, the app classifier, screen availability and the foreground tracker. In test mode with a recorded
+    /// desktop (<see cref="VirtualDesktopHost.TryActivate"/>) the recording stands in for the foreground window,
+    /// engagement, typing, process metadata and the game log, and its clock is the one virtual clock.
+    /// </summary>
+    public static IServiceCollection AddEvralixCapture(this IServiceCollection services)
+    {
+        var host = VirtualDesktopHost.TryActivate();
+        services.AddSingleton(sp =>
+        {
+            var store = new ProfileStore { Inclusion = sp.GetService<IAppInclusion>() };
+            host?.ConfigureProfiles(store);
+            return store;
+        });
+        services.AddSingleton<IProfileStore>(sp => sp.GetRequiredService<ProfileStore>());
+        services.AddSingleton<IAppClassifier>(sp => new AppClassifier(sp.GetRequiredService<ProfileStore>()));
+        services.AddSingleton<ScreenAvailabilityTracker>();
+        services.AddSingleton<IScreenAvailability>(sp => sp.GetRequiredService<ScreenAvailabilityTracker>());
+        services.AddSingleton(sp => new MinecraftLogTailer(sp.GetService<ITranscriptSink>()));
+        if (host is null)
+        {
+            services.AddSingleton<IForegroundTracker>(_ => new ForegroundTracker());
+            return services;
+        }
+        services.AddSingleton(host);
+        services.AddSingleton(host.Clock);
+        services.AddSingleton<IForegroundTracker>(host.Tracker);
+        services.AddSingleton<IEngagementState>(host.Engagement);
+        services.AddSingleton<IProcessMetadata>(host.ProcessMetadata);
+        services.AddSingleton<ITypingSessionSource>(_ => new VdrTypingSessionSource(host));
+        services.AddHostedService<VirtualMinecraftLogService>();
+        return services;
+    }
+}
