@@ -18,9 +18,8 @@ public enum ScreenCause
 
 public enum PresentationMode
 {
-    Unknown, Windowed, FullscreenWindowed, ExclusiveFullscreen, IndependentFlip, FullscreenFlip, WindowedFlip, Composed,
-    AntiCheatOpaque,
-    FullscreenExclusive = ExclusiveFullscreen,
+    Unknown, Windowed, FullscreenWindowed, ExclusiveFullscreen, IndependentFlip, WindowedFlip, AntiCheatOpaque,
+    FullscreenExclusive = ExclusiveFullscreen, FullscreenFlip = IndependentFlip, Composed = Windowed,
 }
 
 /// <summary>How an app is treated. The profile store's names are aliases: Include reads through a profile,

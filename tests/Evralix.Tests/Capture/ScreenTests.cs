@@ -44,6 +44,9 @@ public class ScreenTests
         Assert.Equal(ScreenCause.DeviceRemoved,
             CauseClassifier.Classify(In(o: new BackendOutcome(GrabBackend.Dxgi, 5, 0, 0, 5, DeviceError: true))).Cause);
         Assert.Equal(ScreenCause.Unknown, CauseClassifier.Classify(In(o: Black)).Cause);
+        // the detector's spellings reach the classifier's flip and composed branches
+        Assert.Equal(ScreenCause.HdrOrProtected, CauseClassifier.Classify(In(PresentationMode.IndependentFlip, o: Black)).Cause);
+        Assert.Equal(ScreenCause.HdrOrProtected, CauseClassifier.Classify(In(o: Black with { AccessDenied = true })).Cause);
     }
 
     [Fact]
