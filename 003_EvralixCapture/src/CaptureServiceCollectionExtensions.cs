@@ -1,8 +1,11 @@
 using Evralix.Capture.Profiles;
+using Evralix.Capture.Rolling;
 using Evralix.Capture.Screen;
 using Evralix.Capture.Virtual;
 using Evralix.Core;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Evralix.Capture;
 
@@ -10,7 +13,8 @@ namespace Evralix.Capture;
 public static class CaptureServiceCollectionExtensions
 {
     /// <summary>
-    /// Profiles, the app classifier, screen availability and the foreground tracker. In test mode with a recorded
+    /// Profiles, the app classifier, screen availability, the foreground tracker, the rolling frame buffer and the
+    /// capture loop (a hosted service; its options bind from the "Capture" configuration section). In test mode with a recorded
     /// desktop (<see cref="VirtualDesktopHost.TryActivate"/>) the recording stands in for the foreground window,
     /// engagement, typing, process metadata and the game log, and its clock is the one virtual clock.
     /// </summary>
@@ -28,6 +32,16 @@ public static class CaptureServiceCollectionExtensions
         services.AddSingleton<ScreenAvailabilityTracker>();
         services.AddSingleton<IScreenAvailability>(sp => sp.GetRequiredService<ScreenAvailabilityTracker>());
         services.AddSingleton(sp => new MinecraftLogTailer(sp.GetService<ITranscriptSink>()));
+        services.TryAddSingleton(sp =>
+        {
+            var o = new CaptureOptions();
+            sp.GetService<IConfiguration>()?.GetSection("Capture").Bind(o);
+            return o;
+        });
+        services.AddSingleton(_ => new FrameBuffer());
+        services.AddSingleton<IFrameStore>(sp => sp.GetRequiredService<FrameBuffer>());
+        services.AddSingleton<DesktopCaptureService>();
+        services.AddHostedService(sp => sp.GetRequiredService<DesktopCaptureService>());
         if (host is null)
         {
             services.AddSingleton<IForegroundTracker>(_ => new ForegroundTracker());

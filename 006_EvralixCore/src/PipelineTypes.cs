@@ -5,6 +5,13 @@ public interface IHealthMonitor
 {
     HealthSnapshot Snapshot();
     void SetAudio(ComponentState state, string? model);
+    void SetCapture(ComponentState state, double blackFrameRatio, DateTimeOffset? lastFrameAt);
+    void SetActive(string? process, string? app, AppKind? kind);
+    void NoteScan(DateTimeOffset at);
+    void SetReading(string? notReadingReason);
+    void SetReadingApps(IReadOnlyList<string> apps);
+    void NoteLine(DateTimeOffset at);
+    void RecordOcrError();
 }
 
 public interface IPauseState

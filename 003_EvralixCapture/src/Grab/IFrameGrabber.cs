@@ -15,7 +15,7 @@ public interface IFrameGrabber : IDisposable
     long DirtyArea(Rectangle screenRect, ref long cursor);
 }
 
-/// <summary>The capture backends, in the order they are tried.</summary>
+/// <summary>The capture backends (DesktopCaptureService tries them window-first: Wgc, PrintWindow, WgcMonitor, Dxgi, Gdi).</summary>
 public enum GrabBackend { Dxgi, Wgc, WgcMonitor, PrintWindow, Gdi }
 
 /// <summary>A captured rectangle of the screen as top-down BGRA pixels.</summary>
