@@ -15,7 +15,7 @@ public sealed class ActivityWindow : NativeWindow, IDisposable
     /// A parent of HWND_MESSAGE makes this a message-only window: never visible, never enumerated,
     /// and still able to receive posted notifications.
     /// </summary>
-    private static readonly nint HWND_MESSAGE = new(-3);
+    private static readonly nint HWND_MESSAGE = -3;
 
     private const int WM_WTSSESSION_CHANGE = 0x02B1;
     private const int WM_POWERBROADCAST = 0x0218;
@@ -104,7 +104,7 @@ public sealed class ActivityWindow : NativeWindow, IDisposable
                         break;
                     case PBT_POWERSETTINGCHANGE:
                         // A zero LParam carries no setting block to read.
-                        if (m.LParam != 0)
+                        if (m.LParam != IntPtr.Zero)
                         {
                             var ps = Marshal.PtrToStructure<POWERBROADCAST_SETTING>(m.LParam);
                             if (ps.PowerSetting == GuidConsoleDisplayState)
@@ -127,10 +127,10 @@ public sealed class ActivityWindow : NativeWindow, IDisposable
         try
         {
             // DestroyHandle zeroes Handle, so a second Dispose does nothing.
-            if (Handle != nint.Zero)
+            if (Handle != IntPtr.Zero)
             {
                 WTSUnRegisterSessionNotification(Handle);
-                if (_powerHandle != nint.Zero) UnregisterPowerSettingNotification(_powerHandle);
+                if (_powerHandle != 0) UnregisterPowerSettingNotification(_powerHandle);
                 DestroyHandle();
             }
         }

@@ -68,7 +68,7 @@ public sealed class AgentExitMonitor
 
         _lastRecordId = i.RecordId;
 
-        var restart = restartAllowed && cls != ExitClass.Clean && cls != ExitClass.GracefulQuit && cls != ExitClass.UpdateHandoff;
+        var restart = restartAllowed && cls != ExitClass.Clean && cls != ExitClass.AuthorizedQuit && cls != ExitClass.UpdateRestart;
         var delay = restart ? _policy.Next(now) : TimeSpan.Zero;
         // CountIn10m is read after Next has counted this restart.
         ProcessSnapshot? diag = null;

@@ -17,10 +17,10 @@ public static class AgentInstanceFile
     private static string PathFor(string? dir)
         => System.IO.Path.Combine(dir ?? EvralixPaths.DataDir, "agent-instance.json");
 
-    // Coarse boot time: now minus Environment.TickCount64, truncated to
+    // Coarse boot time: now minus the milliseconds since boot (Environment.TickCount, read unsigned: right for 49 days), truncated to
     // whole minutes so small clock jitter does not split one boot.
     public static long BootAtNow(DateTimeOffset? now = null)
-        => (((now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds() - Environment.TickCount64) / 60_000) * 60_000;
+        => (((now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds() - (uint)Environment.TickCount) / 60_000) * 60_000;
 
     public static AgentInstance Current(DateTimeOffset? now = null)
     {

@@ -109,7 +109,7 @@ public sealed class AlertsViewModel
     private static AlertVm ToVm(StoredAlert s, Evralix.Core.AgentConfig cfg)
     {
         var a = s.Alert;
-        var resources = (a.Resources is { Length: > 0 } chosen ? chosen : cfg.HelpResources)
+        var resources = (a.Resources is { Length: > 0 } chosen ? chosen : cfg.HelpResources ?? [])
             .Select(r => new AlertResourceVm(r.Title, r.Text, r.Url, r.Kind))
             .ToList();
         var lines = a.FlaggedLines.OrderBy(l => l.T)

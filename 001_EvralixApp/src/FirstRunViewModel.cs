@@ -446,4 +446,4 @@ public sealed partial class FirstRunViewModel
 
 /// <summary>状態表示の 1 行。</summary>
 public sealed record StatusRow(string Id, string Label, string Value,
-    string Tone, long? At, string? Action = null, string? ActionText = null);
+    string Tone, long? At = null, string? Action = null, string? ActionText = null);

@@ -296,8 +296,8 @@ public sealed class HomeViewModel
         var updWords = UpdateWords();
         rows.Add(new("version", "Version", Strings.StatusVersionLine(Version, updWords),
             updWords == "installing update, Evralix restarts in a moment" ? "warn" : "neutral",
-            LabelCheck: updWords == "checking for updates..." ? null : "checkUpdates",
-            LabelCheckText: updWords == "checking for updates..." ? null : "Check for updates"));
+            Action: updWords == "checking for updates..." ? null : "checkUpdates",
+            ActionText: updWords == "checking for updates..." ? null : "Check for updates"));
 
         if (Paired)
         {

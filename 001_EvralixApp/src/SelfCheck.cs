@@ -93,8 +93,8 @@ public sealed class SessionGate(IUserActivitySource src, IPauseControl pause, Mi
 
     protected override async Task ExecuteAsync(CancellationToken ct) {
         try {
-            using var timer = new PeriodicTimer(TimeSpan.FromSeconds(5));
-            while (await timer.WaitForNextTickAsync(ct)) {
+            while (true) {
+                await Task.Delay(TimeSpan.FromSeconds(5), ct);
                 try { Tick(); } catch (Exception ex) { _log?.LogDebug("Session check failed ({Type})", ex.GetType().Name); }
             }
         } catch (OperationCanceledException) { }

@@ -343,7 +343,7 @@ public sealed class TelemetryService : BackgroundService
             var h = _health.Snapshot();
             var gauges = new Dictionary<string, double>
             {
-                ["uptimeSec"] = Environment.TickCount64 / 1000.0,
+                ["uptimeSec"] = (uint)Environment.TickCount / 1000.0,
                 ["memMb"] = h.MemMb,
                 ["cpuPct"] = h.CpuPct,
                 ["captureState"] = (double)h.Capture,

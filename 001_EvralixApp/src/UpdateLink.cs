@@ -5,6 +5,7 @@ using Evralix.Update.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using TestHooks = Evralix.Core.TestHooks;
 
 namespace Evralix.App;
 

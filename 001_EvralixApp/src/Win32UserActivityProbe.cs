@@ -51,7 +51,7 @@ public sealed class Win32UserActivityProbe : IUserActivityProbe
         // Only DESKTOP_SWITCHDESKTOP is requested, which is enough to open the handle and read its
         // name.
         var h = OpenInputDesktop(0, false, DESKTOP_SWITCHDESKTOP);
-        if (h == nint.Zero) return false;   // locked, or somebody else's desktop
+        if (h == 0) return false;   // locked, or somebody else's desktop
         try
         {
             var sb = new System.Text.StringBuilder(64);

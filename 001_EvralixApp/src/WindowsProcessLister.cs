@@ -35,7 +35,7 @@ public sealed class WindowsProcessLister : IProcessLister
     {
         var list = new List<ProcInfo>();
         var snap = CreateToolhelp32Snapshot(2u, 0);
-        if (snap == nint.Zero || snap == (nint)(-1)) return list;
+        if (snap == 0 || snap == (nint)(-1)) return list;
         try
         {
             var entry = new PROCESSENTRY32W { dwSize = (uint)Marshal.SizeOf<PROCESSENTRY32W>() };

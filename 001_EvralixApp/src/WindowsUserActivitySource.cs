@@ -32,6 +32,26 @@ public sealed class WindowsUserActivitySource : Evralix.Core.IUserActivitySource
     }
 
     /// <summary>
+    /// The session's state now, from the notifications seen so far and the probe's reads. A probe that cannot be read (no
+    /// Win32 session) leaves the idle time unknown, which reads as Idle.
+    /// </summary>
+    public ActivityState Current(DateTimeOffset now)
+    {
+        bool reachable = true;
+        TimeSpan? idle = null;
+        uint stamp = 0;
+        try { reachable = _probe.InputDesktopReachable(); idle = _probe.IdleFor(); stamp = _probe.LastInputStamp(); }
+        catch (Exception) { }
+        lock (_gate)
+        {
+            // Input after a resume ends the wait for it.
+            if (_stampAtSleep is { } s && stamp != s) _stampAtSleep = null;
+            return UserActivityPolicy.Decide(new ActivityFacts(_locked, _switchedAway, !reachable, _displayOff,
+                _stampAtSleep is not null, idle));
+        }
+    }
+
+    /// <summary>
     /// Raised when somebody arrives in the session. Fired after the session's state is updated, on
     /// whatever thread delivers messages — the subscriber must not block.
     /// </summary>

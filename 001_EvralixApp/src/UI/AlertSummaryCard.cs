@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Evralix.App.UI.Widgets;
+using static Evralix.App.UI.Widgets;
 using Evralix.CloudClient;
 
 namespace Evralix.App.UI;
@@ -61,12 +61,12 @@ public sealed class AlertSummaryCard : Panel
         if (a.Review != null)
         {
             // The parent's review of it, in place of the "New" chip.
-            top.Controls.Add(Widgets.Widgets.Chip(a.ReviewLabel,
+            top.Controls.Add(Widgets.Chip(a.ReviewLabel,
                 a.Review == "reviewed" ? Theme.Muted : stripe, tint));
         }
         else if (a.IsNew)
         {
-            top.Controls.Add(Widgets.Widgets.Chip("New", stripe, tint));
+            top.Controls.Add(Widgets.Chip("New", stripe, tint));
         }
         body.Controls.Add(top);
 

@@ -31,7 +31,7 @@ public sealed class FirstRunForm : Form
         {
             Font = Theme.Mono(28f), TextAlign = HorizontalAlignment.Center,
             Width = Theme.Px(400), MaxLength = 9,
-            CharacterCasing = CharacterCasing.Upper, PlaceholderText = "XXXX-XXXX",
+            CharacterCasing = CharacterCasing.Upper, AccessibleDescription = "XXXX-XXXX",
             AccessibleName = "The 8-character code from your parent"
         };
         _primary = Theme.Primary("", 200);

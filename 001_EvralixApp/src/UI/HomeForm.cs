@@ -214,12 +214,12 @@ public sealed class HomeForm : Form
         else
         {
             var card = new AlertSummaryCard(newest, _alerts.OpenCount,
-                onReview: () =>
+                open: () =>
                 {
                     OpenedAlertId = newest.Id;
                     _act.OpenAlerts(newest.Id);
                 },
-                onSeeAll: () => _act.OpenAlerts(null), wrap: _wrap);
+                seeAll: () => _act.OpenAlerts(null), wrap: _wrap);
             Row(card);
         }
         return box;

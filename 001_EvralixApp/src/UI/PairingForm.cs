@@ -36,7 +36,7 @@ public sealed class PairingForm : Form
         _code.Width = 420;
         _code.Margin = new Padding(0, 10, 0, 6);
         _code.BorderStyle = BorderStyle.FixedSingle;
-        _code.PlaceholderText = "XXXX-XXXX";
+        _code.AccessibleDescription = "XXXX-XXXX";
         _code.TextChanged += OnCodeChanged;
         _code.KeyDown += (_, e) =>
         {

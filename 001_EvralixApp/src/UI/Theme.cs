@@ -352,13 +352,13 @@ public static class Theme
     /// <summary>Test seam: when set, replaces the screen's working area used by KeepOnScreen.</summary>
     public static Rectangle? WorkAreaOverride { get; set; }
 
-    /// <summary>Keeps a window within the working area of its screen: when shown and on DPI
-    /// changes, MinimumSize and the size itself are shrunk to at most 96% of the working area.
+    /// <summary>Keeps a window within the working area of its screen: when shown and when moved (to
+    /// another screen, where the DPI may differ; Mono has no Form.DpiChanged), MinimumSize and the size itself are shrunk to at most 96% of the working area.
     /// Maximized windows are left alone.</summary>
     public static void KeepOnScreen(Form f)
     {
         f.Shown += (_, _) => ClampToWorkArea(f);
-        f.DpiChanged += (_, _) => ClampToWorkArea(f);
+        f.Move += (_, _) => ClampToWorkArea(f);
         if (WorkAreaOverride.HasValue)
             ClampToWorkArea(f);
     }

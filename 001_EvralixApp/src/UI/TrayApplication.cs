@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using TestHooks = Evralix.Core.TestHooks;
 
 namespace Evralix.App.UI;
 
@@ -446,7 +447,7 @@ public sealed class TrayApplication : ApplicationContext
     void AfterMenu(Action a) { try { _sync.BeginInvoke(() => { if (!_quitting) a(); }); } catch (InvalidOperationException) { } }
     void ShowHomeFromTray()
     {
-        var now = Environment.TickCount64;
+        var now = Environment.TickCount;
         if (now - _lastTrayOpenMs < 600) return;
         _lastTrayOpenMs = now;
         ShowHome();

@@ -202,7 +202,7 @@ public sealed class SnapshotBuilder
             stage, Cap(vm.Title, 200), Cap(vm.Body, 900), CapN(vm.Note, 500), CapN(vm.UserCode, 32),
             vm.PrimaryVisible ? CapN(vm.PrimaryText, 80) : null,
             vm.SecondaryVisible ? CapN(vm.SecondaryText, 80) : null,
-            Focus: vm.Stage == FirstRunStage.Connect, BusyVisual: busyVisual);
+            CanTypeCode: vm.Stage == FirstRunStage.Connect, Working: busyVisual);
     }
 
     /// <summary>
@@ -246,14 +246,14 @@ public sealed class SnapshotBuilder
         return new(
             Adult: adult,
             Title: Cap(text.Title, 200),
-            Lead: Cap(adult ? "Please read this. You decide whether Evralix goes on this computer." : "A note for you", 200),
-            WhatWeDo: Take((text.Body ?? Array.Empty<string>()).Select(x => Cap(x, 1500)), 40),
-            WhenFindingSomething: Take((text.Categories ?? Array.Empty<string>()).Select(x => Cap(x, 200)), 40),
-            WhatWeDoNot: Take((text.WhatWeDoNot ?? Array.Empty<string>()).Select(x => Cap(x, 300)), 40),
+            Subtitle: Cap(adult ? "Please read this. You decide whether Evralix goes on this computer." : "A note for you", 200),
+            Paragraphs: Take((text.Body ?? Array.Empty<string>()).Select(x => Cap(x, 1500)), 40),
+            LooksFor: Take((text.Categories ?? Array.Empty<string>()).Select(x => Cap(x, 200)), 40),
+            DoesNot: Take((text.WhatWeDoNot ?? Array.Empty<string>()).Select(x => Cap(x, 300)), 40),
             WhoSees: CapN(text.WhoSeesWhat, 900),
-            SwitchedOn: Take(on.Select(p => Cap(Strings.PurposeWords(p.Id), 300)), 20),
-            SwitchedOff: Take(off.Select(p => Cap(Strings.PurposeWords(p.Id), 300)), 20),
-            TalkToSomeone: adult ? null : CapN(Strings.NoticeTalkToParent(notice.GuardianContact), 400));
+            On: Take(on.Select(p => Cap(Strings.PurposeWords(p.Id), 300)), 20),
+            Off: Take(off.Select(p => Cap(Strings.PurposeWords(p.Id), 300)), 20),
+            Talk: adult ? null : CapN(Strings.NoticeTalkToParent(notice.GuardianContact), 400));
     }
 
     // ────────────────────────────────────────────────── the whole snapshot
