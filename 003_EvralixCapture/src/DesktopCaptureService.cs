@@ -60,6 +60,7 @@ public sealed class DesktopCaptureService : BackgroundService
     private RoiCache? _roi;
     private string? _lastNote;
     private double _black;
+    private ComponentState? _state;
     private int _seq;
 
     public DesktopCaptureService(ILogger<DesktopCaptureService> log, ProfileStore profiles, ScreenAvailabilityTracker screen,
@@ -77,7 +78,7 @@ public sealed class DesktopCaptureService : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
         await Task.Yield();
-        _health?.SetCapture(ComponentState.Starting, 0, null);
+        SetCapture(ComponentState.Starting, null);
         while (!ct.IsCancellationRequested)
         {
             var next = Idle;
@@ -86,7 +87,7 @@ public sealed class DesktopCaptureService : BackgroundService
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Capture pass failed");
-                _health?.SetCapture(ComponentState.Error, _black, null);
+                SetCapture(ComponentState.Error, null);
             }
             // Delays are in the clock's time: a faster virtual clock waits less; a manual one waits in real time.
             var speed = ClockSpeedFn?.Invoke() ?? ClockSpeed;
@@ -97,6 +98,8 @@ public sealed class DesktopCaptureService : BackgroundService
         _targets.Clear();
         _roi?.Flush();
         _ocr?.Dispose();
+        _ocr = null;
+        _layout = null;
     }
 
     /// <summary>One pass at <see cref="Clock"/>'s time; returns the wait before the next.</summary>
@@ -189,11 +192,12 @@ public sealed class DesktopCaptureService : BackgroundService
         _screen.Report(fg.ProcessName, cause, mode, t.Grabbers.Values.Where(g => g != null).Select(g => g!.Name).ToList(), now, fact: affinity != 0);
 
         var hash = frame is null ? 0 : FrameStats.Hash(frame.Pixels, frame.Width, frame.Height);
-        if (frame is null) t.Health.AddNoFrame(); else t.Health.AddFrame(verdict!, hash, now);
+        if (frame != null) t.Health.AddFrame(verdict!, hash, now);
+        else if (affinity == 0) t.Health.AddNoFrame();   // no frame was asked for
         _black = t.Health.BlackRatio;
         var hk = t.Health.Evaluate(now, true);
-        _health?.SetCapture(hk is HealthKind.Black or HealthKind.Garbage or HealthKind.NoFrames ? ComponentState.Degraded : ComponentState.Running,
-            _black, frame is null ? null : now);
+        SetCapture(hk is HealthKind.Black or HealthKind.Garbage or HealthKind.NoFrames ? ComponentState.Degraded : ComponentState.Running,
+            frame is null ? null : now);
         if (frame is null)
         {
             if (!CannotSeeAdvice.IsProblem(cause.Cause)) { Skip(fg, "window-not-visible", ComponentState.Running); return Idle; }
@@ -330,9 +334,15 @@ public sealed class DesktopCaptureService : BackgroundService
 
     private void Skip(ForegroundInfo? fg, string reason, ComponentState state)
     {
-        _health?.SetCapture(state, _black, null);
+        SetCapture(state, null);
         _health?.SetReading(NotReading.FromCaptureReason(reason));
         Note(fg, "not reading (" + reason + ")");
+    }
+
+    private void SetCapture(ComponentState state, DateTimeOffset? frameAt)
+    {
+        _health?.SetCapture(state, _black, frameAt);
+        if (state != _state) _log.LogInformation("Capture {State}", _state = state);
     }
 
     /// <summary>Logs what the loop does with a window when that changes.</summary>

@@ -81,6 +81,7 @@ public sealed class DesktopCaptureServiceTests : IDisposable
         Assert.Equal(Enumerable.Range(1, 4), _sink.Lines.Select(l => l.Seq));
         Assert.Equal(3, _buffer.Count);   // one frame per change of the picture
         Assert.All(_sink.Lines, l => Assert.NotNull(l.FrameId));
+        Assert.Equal(1, new RoiCache(Path.Combine(_dir, "roi.json")).Count);   // the chat region found, remembered for the window size
 
         var h = _health.Snapshot();
         Assert.Equal((ComponentState.Running, 0.0, "Chatter.exe", null), (h.Capture, h.BlackFrameRatio, h.ActiveProcess, h.NotReadingReason));
@@ -102,7 +103,7 @@ public sealed class DesktopCaptureServiceTests : IDisposable
 
         await RunUntil(17000);
         h = _health.Snapshot();
-        Assert.Equal(("Vault.exe", NotReading.CannotSee), (h.ActiveProcess, h.NotReadingReason));
+        Assert.Equal(("Vault.exe", NotReading.CannotSee, ComponentState.Running), (h.ActiveProcess, h.NotReadingReason, h.Capture));
         var seen = _screen.For("Vault.exe")!;
         Assert.Equal(ScreenCause.WdaExcluded, seen.Cause);
         Assert.Contains("display affinity 0x11", seen.Evidence[0]);
