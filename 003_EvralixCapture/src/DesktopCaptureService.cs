@@ -193,7 +193,7 @@ public sealed class DesktopCaptureService : BackgroundService
 
         var hash = frame is null ? 0 : FrameStats.Hash(frame.Pixels, frame.Width, frame.Height);
         if (frame != null) t.Health.AddFrame(verdict!, hash, now);
-        else if (affinity == 0) t.Health.AddNoFrame();   // no frame was asked for
+        else if (affinity == 0) t.Health.AddNoFrame();   // a window not grabbed is missing no frames
         _black = t.Health.BlackRatio;
         var hk = t.Health.Evaluate(now, true);
         SetCapture(hk is HealthKind.Black or HealthKind.Garbage or HealthKind.NoFrames ? ComponentState.Degraded : ComponentState.Running,
