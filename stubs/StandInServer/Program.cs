@@ -20,7 +20,7 @@ public sealed class StandInServer : IDisposable
         Cloud = new Cloud(this);
         _routes.Add(Throttle);
         _routes.Add(Cloud.Handle);
-        // The update service hooks in here with one line: _routes.Add(new Update(this).Handle);
+        _routes.Add(new Update(this).Handle);
     }
 
     public int Port { get; }
@@ -101,6 +101,7 @@ public sealed class Call
     public string Text { get; }
     public JsonNode? Body { get; }
     public HttpListenerRequest Request => _ctx.Request;
+    public HttpListenerResponse Response => _ctx.Response;
     public string? Query(string name) => _ctx.Request.QueryString[name];
     public string? Header(string name) => _ctx.Request.Headers[name];
     public string? Bearer => Header("Authorization") is { } a && a.StartsWith("Bearer ") ? a.Substring(7) : null;
