@@ -138,7 +138,8 @@ public static class UninstallFlow
     private static bool SameInstallDir(Process p)
     {
         var other = p.MainModule?.FileName;
-        var self = Environment.ProcessPath;
+        // The entry assembly, not the process image: under Mono every managed program's image is the runtime itself.
+        var self = System.Reflection.Assembly.GetEntryAssembly()?.Location;
         return other != null && self != null
                && string.Equals(InstallPaths.RootOf(other), InstallPaths.RootOf(self), StringComparison.OrdinalIgnoreCase);
     }

@@ -295,7 +295,7 @@ public sealed class TrayApplication : ApplicationContext
     async Task CheckNoticeAsync()
     {
         _lastNoticeCheck = DateTime.UtcNow;
-        if (_noticeBusy || _quitting || !_c.Identity.IsPaired || _c.Authority.Stopped) return;
+        if (_noticeBusy || _quitting || _args.ShowWindow is not null || !_c.Identity.IsPaired || _c.Authority.Stopped) return;
         try
         {
             var n = await _c.Notice.RefreshAsync();
