@@ -88,12 +88,12 @@ public static class AgentHost
                 s.AddHostedService<AnalyzeUploader>();
                 s.AddHostedService<TelemetryService>();
                 s.AddHostedService<SessionGate>();
+                s.AddEvralixMonitoring().AddSingleton<IActivityStats, ActivityStats>();
 
                 // Capture before audio: capture registers the virtual desktop's clock that audio replays on.
                 found.AddRange(OptionalModules.Register(s));
                 _ = VirtualDesktopHost.Current ?? VirtualDesktopHost.TryActivate(args);
                 s.TryAddSingleton<IEngagementState>(sp => sp.GetRequiredService<EngagementTracker>());
-                s.TryAddSingleton<IFrameStore>(new FrameFolder(EvralixPaths.FramesDir));
             })
             .Build();
         modules = found;

@@ -112,16 +112,3 @@ public sealed class AlertNudger(DeviceAlertStore store, Func<AgentConfig> cfg, F
         return new AlertNudge("You have an alert you haven't read", "Open Evralix to read it. It is shown only to you.", a.Alert.Id);
     }
 }
-
-/// <summary>The captured frames kept on disk (<see cref="EvralixPaths.FramesDir"/>), when no capture module keeps its own.</summary>
-public sealed class FrameFolder(string dir) : IFrameStore
-{
-    public int Count => Directory.Exists(dir) ? Directory.GetFiles(dir).Length : 0;
-
-    public void PurgeOlderThan(DateTimeOffset cutoff)
-    {
-        if (!Directory.Exists(dir)) return;
-        foreach (var f in Directory.GetFiles(dir))
-            try { if (File.GetLastWriteTimeUtc(f) < cutoff.UtcDateTime) File.Delete(f); } catch (IOException) { }
-    }
-}

@@ -1,0 +1,225 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Evralix.App;
+using Evralix.App.UI;
+using Evralix.App.Web;
+using Evralix.CloudClient;
+using Evralix.Core;
+using Evralix.StandIn;
+using Evralix.Storage;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Evralix.Tests.App;
+
+/// <summary>The agent as a whole: its host and controller over a fresh data folder and the stand-in cloud (these set
+/// EVRALIX_DATA_DIR and EVRALIX_API_BASE, so they run alone).</summary>
+[Collection("EnvironmentCollection")]
+public sealed class AppTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "evralix-app-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _dataDir = Environment.GetEnvironmentVariable("EVRALIX_DATA_DIR");
+    private readonly string? _apiBase = Environment.GetEnvironmentVariable("EVRALIX_API_BASE");
+    private readonly StandInServer _server;
+
+    public AppTests()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        _server = new StandInServer(port).Start();
+        Directory.CreateDirectory(_dir);
+        Environment.SetEnvironmentVariable("EVRALIX_DATA_DIR", _dir);
+        Environment.SetEnvironmentVariable("EVRALIX_API_BASE", _server.BaseUrl);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("EVRALIX_DATA_DIR", _dataDir);
+        Environment.SetEnvironmentVariable("EVRALIX_API_BASE", _apiBase);
+        _server.Dispose();
+        try { Directory.Delete(_dir, true); } catch (Exception) { }
+    }
+
+    private JsonNode Admin(string path, object body)
+    {
+        using var web = new WebClient { Encoding = Encoding.UTF8 };
+        return JsonNode.Parse(web.UploadString(_server.BaseUrl + path, JsonSerializer.Serialize(body)))!;
+    }
+
+    /// <summary>Evralix.exe as a user starts it (under Mono here), with this test's data folder and cloud.</summary>
+    private int Headless(params string[] args)
+    {
+        var exe = Path.Combine(Path.GetDirectoryName(typeof(AgentHost).Assembly.Location)!, "Evralix.exe");
+        var psi = new ProcessStartInfo(Type.GetType("Mono.Runtime") is null ? exe : "mono",
+            (Type.GetType("Mono.Runtime") is null ? "" : "\"" + exe + "\" ") + string.Join(" ", args)) { UseShellExecute = false };
+        psi.EnvironmentVariables["EVRALIX_DATA_DIR"] = _dir;
+        psi.EnvironmentVariables["EVRALIX_API_BASE"] = _server.BaseUrl;
+        using var p = Process.Start(psi)!;
+        Assert.True(p.WaitForExit(120_000));
+        return p.ExitCode;
+    }
+
+    [Fact]
+    public void GenIcon_writes_an_ico_with_four_frames()
+    {
+        var path = Path.Combine(_dir, "x.ico");
+        LanternIcon.WriteIco(path);
+        var b = File.ReadAllBytes(path);
+        Assert.Equal(new byte[] { 0, 0, 1, 0, 4, 0 }, b.Take(6).ToArray());
+        Assert.Equal(new byte[] { 16, 32, 48, 0 }, Enumerable.Range(0, 4).Select(i => b[6 + 16 * i]).ToArray());
+        var last = BitConverter.ToInt32(b, 6 + 48 + 12);
+        Assert.Equal(0x89, b[last]);                                   // the 256 px frame is PNG
+        Assert.Equal(40, BitConverter.ToInt32(b, BitConverter.ToInt32(b, 6 + 12)));   // the others are DIBs
+    }
+
+    [Fact]
+    public void Headless_run_pairs_with_a_code_and_says_why_it_cannot()
+    {
+        Assert.Equal(3, Headless("--headless", "--run-seconds", "1"));
+        Assert.Equal(4, Headless("--headless", "--pair", "NOSUCH12", "--run-seconds", "1"));
+        var code = (string)Admin("admin/code", new { mode = "guardian" })["code"]!;
+        Assert.Equal(0, Headless("--headless", "--pair", code, "--run-seconds", "1"));
+        Assert.Equal(0, Headless("--headless", "--run-seconds", "1"));   // paired now: no code needed
+    }
+
+    [Fact]
+    public void Controller_closes_the_books_of_the_last_run_and_starts_this_one()
+    {
+        var last = AgentInstanceFile.Current() with { Pid = 999_999 };
+        AgentInstanceFile.Write(last, _dir);
+        File.WriteAllText(Path.Combine(_dir, "quit.token"), "stale");
+        using var host = AgentHost.Build(["--headless"], out var modules);
+        var c = new AgentController(host, true);
+
+        Assert.Contains("Evralix.Capture: active", modules);
+        Assert.Equal("unknown", Assert.Single(new ExitRecordStore(_dir).All(), r => r.Id == last.RecordId).Class);
+        Assert.Equal(Environment.ProcessId, AgentInstanceFile.Read(_dir)!.Pid);
+        Assert.False(File.Exists(Path.Combine(_dir, "quit.token")));
+        Assert.Equal(TrayState.Unpaired, c.ComputeState());
+        Assert.Equal("checkUpdates", new HomeViewModel(c).StatusRows().Single(r => r.Id == "version").Action);
+        // No web UI here: the native windows are used.
+        Assert.False(new WebShell(c, NullLogger.Instance, _ => new UiCallbacks()).ShowMain(UiIntent.Home, _ => { }));
+    }
+
+    [Fact]
+    public void Install_ticket_is_confirmed_then_redeemed()
+    {
+        var ticket = (string)Admin("admin/ticket", new { kind = "ticket", mode = "guardian", profile = "Sam" })["code"]!;
+        var o = new CloudOptions { BaseUrl = _server.BaseUrl, DataDirectory = _dir };
+        var id = new DeviceIdentity(o);
+        var cfg = new ConfigProvider(o);
+        var api = new CloudApi(o, id, new CloudStatus(o), cfg);
+        var vm = new FirstRunViewModel(api, id, new NoticeService(api, cfg, o), new PendingPairStore(_dir), new ShellBrowserLauncher(), o,
+            new TicketRef(TicketKind.Token, ticket, TicketSource.FileName));
+
+        vm.StartAsync().GetAwaiter().GetResult();
+        Assert.Equal(FirstRunStage.ConfirmTicket, vm.Stage);
+        vm.ContinueAsync().GetAwaiter().GetResult();
+        Assert.Equal(FirstRunStage.Paired, vm.Stage);
+        Assert.True(id.IsPaired);
+        Assert.Equal(1, vm.RedeemAttempts);
+    }
+}
+
+/// <summary>The pieces the agent decides with, on their own.</summary>
+public sealed class AppPartsTests
+{
+    private sealed class Source(AgentInstance i, int? code) : IAgentSource
+    {
+        public AgentInstance? Instance() => i;
+        public bool IsAlive(AgentInstance _) => false;
+        public int? ExitCode(AgentInstance _) => code;
+        public (long BootAt, int Session) Machine() => (i.BootAt, i.SessionId);
+    }
+
+    private sealed class NoProcesses : IProcessLister
+    {
+        public IReadOnlyList<ProcInfo> List() => [];
+    }
+
+    private sealed class Probe : IUserActivityProbe
+    {
+        public uint Stamp = 5;
+        public bool Throw;
+        public uint LastInputStamp() => Stamp;
+        public TimeSpan? IdleFor() => TimeSpan.FromMinutes(1);
+        public bool InputDesktopReachable() => Throw ? throw new DllNotFoundException() : true;
+    }
+
+    [Fact]
+    public void Watchdog_restarts_after_a_kill_but_not_after_an_authorised_quit()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "evralix-exit-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var now = DateTimeOffset.UtcNow;
+        Func<DateTimeOffset> clock = () => now;
+        AgentExitMonitor.Outcome? Gone(AgentInstance i, int? code) =>
+            new AgentExitMonitor(new Source(i, code), new NoProcesses(), new ExitRecordStore(dir), dir, clock).OnAgentGone(true);
+
+        ExitMarker.Write("authorized_quit", dir);
+        var quit = Gone(new AgentInstance(Environment.ProcessId, now.AddMinutes(-30).ToUnixTimeMilliseconds(), 0, 0), 0)!;
+        Assert.Equal(ExitClass.AuthorizedQuit, quit.Class);
+        Assert.False(quit.Restart);
+        var killed = Gone(new AgentInstance(Environment.ProcessId, now.AddMinutes(-20).ToUnixTimeMilliseconds(), 0, 0), 1)!;
+        Assert.Equal(ExitClass.Terminated, killed.Class);
+        Assert.True(killed.Restart);
+    }
+
+    [Fact]
+    public void Activity_follows_lock_sleep_and_input()
+    {
+        var probe = new Probe();
+        var s = new WindowsUserActivitySource(probe);
+        var now = DateTimeOffset.UtcNow;
+        Assert.Equal(ActivityState.Active, s.Current(now));
+        s.OnSession(SessionEvent.Lock);
+        Assert.Equal(ActivityState.Locked, s.Current(now));
+        s.OnSession(SessionEvent.Unlock);
+        s.OnPower(PowerEvent.Suspend);
+        s.OnPower(PowerEvent.Resume);
+        Assert.Equal(ActivityState.Asleep, s.Current(now));   // no input since waking
+        probe.Stamp = 6;
+        Assert.Equal(ActivityState.Active, s.Current(now));
+        probe.Throw = true;
+        Assert.Equal(ActivityState.Idle, s.Current(now));     // nothing to ask: idle time unknown
+    }
+
+    [Fact]
+    public void Unread_alert_is_recalled_later_and_at_sign_in_three_times_at_most()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var store = new DeviceAlertStore(Path.Combine(Path.GetTempPath(), "evralix-nudge-" + Guid.NewGuid().ToString("N")), () => now);
+        store.Upsert(new DeviceAlert { Id = "a1", Title = "Check this", CreatedAt = now.ToUnixTimeMilliseconds() });
+        var cfg = new AgentConfig { Protection = new() { Mode = "self" } };
+        var active = true;
+        var n = new AlertNudger(store, () => cfg, () => now, () => active);
+
+        Assert.Null(n.Tick());                                 // not an hour yet
+        now = now.AddHours(1);
+        active = false;
+        Assert.Null(n.Tick());                                 // nobody at the PC
+        active = true;
+        Assert.Equal("a1", n.Tick()!.AlertId);
+        Assert.Equal("a1", n.SignedIn()!.AlertId);
+        Assert.NotNull(n.SignedIn());
+        Assert.Null(n.SignedIn());                             // three reminders, then quiet
+        Assert.Single(new AlertsViewModel(store, () => cfg).Items());   // no help resources configured: still listed
+    }
+
+    [Fact]
+    public void Headless_uninstall_passes_only_rules_that_need_nobody()
+    {
+        bool Decide(ExitRequirement r, bool pinSet) =>
+            UninstallFlow.Authorize(new ExitDecision(r, "test"), true, pinSet, _ => throw new InvalidOperationException());
+        Assert.True(Decide(ExitRequirement.Confirm, true));
+        Assert.True(Decide(ExitRequirement.GuardianPin, false));
+        Assert.False(Decide(ExitRequirement.GuardianPin, true));
+        Assert.False(Decide(ExitRequirement.Blocked, false));
+    }
+}
