@@ -4,6 +4,7 @@ using Evralix.Core;
 using Evralix.Pipeline;
 using Evralix.Pipeline.AppInclusion;
 using Evralix.Storage;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
@@ -27,6 +28,8 @@ public static class AgentHost
         var found = new List<string>();
         var headless = args.Contains("--headless", StringComparer.OrdinalIgnoreCase);
         var host = new HostBuilder()
+            // EVRALIX_Section__Key variables set options (e.g. the "Capture" section the capture module binds).
+            .ConfigureAppConfiguration(c => c.AddEnvironmentVariables("EVRALIX_"))
             .ConfigureLogging(l =>
             {
                 l.SetMinimumLevel(string.Equals(Environment.GetEnvironmentVariable("EVRALIX_LOG"), "debug", StringComparison.OrdinalIgnoreCase)
