@@ -91,6 +91,7 @@ public static class AgentHost
                 s.AddHostedService<AnalyzeUploader>();
                 s.AddHostedService<TelemetryService>();
                 s.AddHostedService<SessionGate>();
+                s.AddEvralixMonitoring().AddSingleton<IActivityStats, ActivityStats>();
 
                 // Capture before audio: capture registers the virtual desktop's clock that audio replays on.
                 found.AddRange(OptionalModules.Register(s));

@@ -114,16 +114,18 @@ public sealed class AlertSync
 public sealed record EvidenceRequest(string Id, long From, long To);
 
 /// <summary>
-/// Answers the cloud's evidence requests. Frames leave the PC only where the config allows evidence upload;
-/// the answer tells the cloud when none can be sent.
+/// Answers the cloud's evidence requests with the rolling buffer's frames of the span (<see cref="EvidencePlanner"/> picks
+/// them). Frames leave the PC only where the config allows evidence upload; the answer tells the cloud when none can be sent.
 /// </summary>
 public sealed class EvidenceWorker
 {
+    public const int MaxFrames = 8, MaxFrameBytes = 1 << 20, BudgetBytes = 4 << 20;
     private readonly CloudApi _api;
     private readonly ConfigProvider _cfg;
+    private readonly IFrameStore? _frames;
     private readonly List<EvidenceRequest> _pending = new();
 
-    public EvidenceWorker(CloudApi api, ConfigProvider cfg) { _api = api; _cfg = cfg; }
+    public EvidenceWorker(CloudApi api, ConfigProvider cfg, IFrameStore? frames = null) { _api = api; _cfg = cfg; _frames = frames; }
 
     public int PendingCount { get { lock (_pending) return _pending.Count; } }
 
@@ -141,7 +143,12 @@ public sealed class EvidenceWorker
         foreach (var req in todo)
         {
             bool allowed = ProtectionPolicy.EvidenceUploadAllowed(_cfg.Raw) && _cfg.Current.Policy.Capture.Screenshots;
-            var r = await _api.PostEvidenceAsync(req.Id, new { status = allowed ? "no_frames" : "not_permitted", frames = Array.Empty<object>() }, ct);
+            var frames = !allowed || _frames is null ? [] : EvidencePlanner.Select(_frames.Frames(DateTimeOffset.FromUnixTimeMilliseconds(req.From),
+                    DateTimeOffset.FromUnixTimeMilliseconds(req.To)), MaxFrames, MaxFrameBytes, BudgetBytes)
+                .Select(f => (f, jpeg: _frames.Read(f.Id))).Where(x => x.jpeg is not null)
+                .Select(x => new { id = x.f.Id, t = x.f.Time.ToUnixTimeMilliseconds(), width = x.f.Width, height = x.f.Height, process = x.f.Process, jpeg = Convert.ToBase64String(x.jpeg!) })
+                .ToArray();
+            var r = await _api.PostEvidenceAsync(req.Id, new { status = !allowed ? "not_permitted" : frames.Length == 0 ? "no_frames" : "ok", frames }, ct);
             if (!r.Ok && r.Status is not (400 or 404 or 410)) break;
             lock (_pending) _pending.Remove(req);
         }

@@ -48,7 +48,7 @@ public sealed record TypingSessionInfo(
     string SessionId, string Process, string? ProfileId, string Title,
     DateTimeOffset OpenedAt, DateTimeOffset At, TypingCloseReason? Reason, DateTimeOffset? LastChatTypingAt);
 
-public sealed record TypingBurstInfo(string SessionId, string Process, string? ProfileId, DateTimeOffset From, DateTimeOffset To);
+public sealed record TypingBurstInfo(string SessionId, string Process, string? ProfileId, DateTimeOffset From, DateTimeOffset To, int Keys = 0);
 
 public interface ITypingSessionSource
 {
@@ -73,6 +73,10 @@ public interface IFrameStore
 {
     int Count { get; }
     void PurgeOlderThan(DateTimeOffset cutoff);
+    /// <summary>The frames kept from <paramref name="from"/> to <paramref name="to"/>, oldest first.</summary>
+    IReadOnlyList<FrameInfo> Frames(DateTimeOffset from, DateTimeOffset to);
+    /// <summary>A kept frame's JPEG bytes; null once it is gone.</summary>
+    byte[]? Read(long id);
 }
 
 public interface IProcessMetadata

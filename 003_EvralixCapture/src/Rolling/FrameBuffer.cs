@@ -14,6 +14,7 @@ public sealed class FrameBuffer : IFrameStore
     private readonly object _gate = new();
     private readonly List<BufferedFrame> _frames = new();
     private readonly Dictionary<string, ulong> _last = new();
+    private readonly Dictionary<string, string> _process = new();
     private long _id;
 
     public BufferStats Stats { get; } = new();
@@ -37,6 +38,7 @@ public sealed class FrameBuffer : IFrameStore
             Stats.Offered++;
             if (_last.TryGetValue(scope.Key, out var prev) && prev == hash) { Stats.DroppedStatic++; return null; }
             _last[scope.Key] = hash;
+            _process[scope.Key] = scope.Process;
             var jpg = JpegEncoder.Encode(bgra, w, h, w, 80, out _, out _);
             var f = new BufferedFrame(++_id, scope.Key, now, w, h, hash, jpg.Length, conv, epoch, moved);
             SecretProtector.WriteProtected(PathOf(f.Id), jpg);
@@ -65,6 +67,15 @@ public sealed class FrameBuffer : IFrameStore
             Stats.Frames = _frames.Count;
         }
     }
+
+    public IReadOnlyList<FrameInfo> Frames(DateTimeOffset from, DateTimeOffset to)
+    {
+        lock (_gate)
+            return _frames.Where(f => f.Time >= from && f.Time <= to)
+                .Select(f => new FrameInfo(f.Id, f.Time, f.Width, f.Height, _process[f.ScopeKey], f.Bytes)).ToList();
+    }
+
+    public byte[]? Read(long id) => SecretProtector.ReadProtected(PathOf(id));
 
     private string PathOf(long id) => Path.Combine(_dir, id + ".jpg");
 }

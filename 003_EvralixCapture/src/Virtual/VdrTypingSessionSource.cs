@@ -23,7 +23,7 @@ public sealed class VdrTypingSessionSource : ITypingSessionSource {
     private readonly VirtualDesktopHost _host;
     private readonly List<(long TMs, string Proc, string Kind, string Title)> _events = [];
     private int _next;
-    private readonly Dictionary<string, (TypingSessionInfo Info, DateTimeOffset Last, DateTimeOffset Chat)> _open = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (TypingSessionInfo Info, DateTimeOffset Last, DateTimeOffset Chat, int Keys)> _open = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _gate = new();
     private int _ids;
 
@@ -83,15 +83,15 @@ public sealed class VdrTypingSessionSource : ITypingSessionSource {
                     var brk = t - existing.Last > BurstGap;
                     if (brk) {
                         bursts ??= [];
-                        bursts.Add(new TypingBurstInfo(existing.Info.SessionId, proc, kind, existing.Chat, existing.Last));
+                        bursts.Add(new TypingBurstInfo(existing.Info.SessionId, proc, kind, existing.Chat, existing.Last, existing.Keys));
                     }
-                    _open[proc] = (existing.Info, t, brk ? t : existing.Chat);
+                    _open[proc] = (existing.Info, t, brk ? t : existing.Chat, brk ? 1 : existing.Keys + 1);
                 } else {
                     var info = new TypingSessionInfo(
                         $"vdr-{Interlocked.Increment(ref _ids)}",
                         proc, kind, title,
                         t, t, null, null);
-                    _open[proc] = (info, t, t);
+                    _open[proc] = (info, t, t, 1);
                     (opened ??= []).Add(info);
                 }
             }
@@ -100,7 +100,7 @@ public sealed class VdrTypingSessionSource : ITypingSessionSource {
                 if (now - kv.Value.Last >= PadAfter) {
                     _open.Remove(kv.Key);
                     var at = kv.Value.Last;                                             // anchor: last keystroke
-                    (bursts ??= []).Add(new TypingBurstInfo(kv.Value.Info.SessionId, kv.Key, kv.Value.Info.ProfileId, kv.Value.Chat, at));
+                    (bursts ??= []).Add(new TypingBurstInfo(kv.Value.Info.SessionId, kv.Key, kv.Value.Info.ProfileId, kv.Value.Chat, at, kv.Value.Keys));
                     (closed ??= []).Add(kv.Value.Info with {
                         At = at + PadAfter, Reason = TypingCloseReason.IdleWithoutSubmit,
                         LastChatTypingAt = at,
