@@ -73,7 +73,9 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
             typing.ChatTyping += OnBurst;
             typing.Closed += OnClosed;
         }
-        if (foreground != null) foreground.Changed += OnForeground;
+        if (foreground == null) return;
+        _fg = foreground.Current;
+        foreground.Changed += OnForeground;
     }
 
     /// <summary>Today's windows opened (chats looked at), typing bursts scanned and segments sent.</summary>

@@ -78,6 +78,8 @@ public class StateTests
     {
         public int Count => 7;
         public void PurgeOlderThan(DateTimeOffset cutoff) { }
+        IReadOnlyList<FrameInfo> IFrameStore.Frames(DateTimeOffset from, DateTimeOffset to) => [];
+        public byte[]? Read(long id) => null;
     }
 
     [Fact]
