@@ -24,11 +24,7 @@ public sealed partial class FirstRunViewModel
             _redeemRetryOk = false;
             _pending.Clear();
             _ticket = null;
-            Set(FirstRunStage.Paired, "Evralix is on",
-                "The lantern icon stays in the taskbar while Evralix is running. " +
-                "Recommended: right-click it and choose Run a test to check that everything works " +
-                "(about a minute). You can skip this and close this window.",
-                null, primary: "Close");
+            Set(FirstRunStage.Paired, Strings.FirstRunDoneTitle, Strings.FirstRunDoneBody, null, primary: Strings.FirstRunClose);
             return;
         }
         // An adult's own ticket: the self-notice is read and accepted first, then the same ticket is redeemed again.

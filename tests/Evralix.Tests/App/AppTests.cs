@@ -28,11 +28,7 @@ public sealed class AppTests : IDisposable
 
     public AppTests()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        _server = new StandInServer(port).Start();
+        _server = new StandInServer(Cloud.CloudEnv.FreePort()).Start();
         Directory.CreateDirectory(_dir);
         Environment.SetEnvironmentVariable("EVRALIX_DATA_DIR", _dir);
         Environment.SetEnvironmentVariable("EVRALIX_API_BASE", _server.BaseUrl);

@@ -98,10 +98,7 @@ public class OcrTests
     public async Task Downloader_refuses_a_hash_mismatch()
     {
         var body = new byte[] { 10, 20, 30, 40 };
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
+        var port = Cloud.CloudEnv.FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();

@@ -21,13 +21,19 @@ internal sealed class CloudEnv : IDisposable
     public readonly ConfigProvider Cfg;
     public readonly CloudApi Api;
 
-    public CloudEnv()
+    /// <summary>A free loopback port for a test listener.</summary>
+    public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        Server = new StandInServer(port).Start();
+        return port;
+    }
+
+    public CloudEnv()
+    {
+        Server = new StandInServer(FreePort()).Start();
         Directory.CreateDirectory(Dir);
         O = new CloudOptions { BaseUrl = Server.BaseUrl, DataDirectory = Dir, Clock = () => Now };
         Id = new DeviceIdentity(O);

@@ -18,10 +18,7 @@ public class DownloaderTests
         layout.EnsureDataDirs();
         File.WriteAllBytes(layout.DownloadPart(pkg.Sha256), body.Take(100_000).ToArray());
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Cloud.CloudEnv.FreePort();
         var ranges = new List<string?>();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");

@@ -28,11 +28,7 @@ public sealed class UpdaterEndToEndTests : IDisposable
 
     public UpdaterEndToEndTests()
     {
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        _server = new StandInServer(((IPEndPoint)port.LocalEndpoint).Port);
-        port.Stop();
-        _server.Start();
+        _server = new StandInServer(Cloud.CloudEnv.FreePort()).Start();
         _l = new InstallLayout(Path.Combine(_dir, "root"), Path.Combine(_dir, "data"));
         CopyDir(Bin("Launcher"), _l.Root);
         CopyDir(Path.GetDirectoryName(AgentExe.Value)!, _l.VersionDir("1.0.0"));
