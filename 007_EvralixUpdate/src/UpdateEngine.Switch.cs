@@ -23,11 +23,12 @@ public sealed partial class UpdateEngine
     /// <summary>
     /// Agree with the disk: an intact version named by <c>current.json</c> is adopted (its record keeps
     /// sequence 0, it came through no signed frame here); a missing, torn or broken pointer is rewritten
-    /// to the installed version, or else to the best intact build.
+    /// to the installed version, or else to the best intact build. A missing <c>current.json</c> is not read
+    /// from its backup (the pointer before the last switch).
     /// </summary>
     private void ReconcileInstall()
     {
-        var ptr = VersionPointer.Read(_l.CurrentPointer);
+        var ptr = File.Exists(_l.CurrentPointer) ? VersionPointer.Read(_l.CurrentPointer) : null;
         if (ptr is not null && DirOk(ptr.Version))
         {
             if (_s.InstalledAgent != ptr.Version)

@@ -1073,7 +1073,7 @@ public sealed partial class UpdateEngine
         if (deep) _s.LastIntegrityFullMs = now;
 
         var ptr = VersionPointer.Read(_l.CurrentPointer);
-        if (ptr is null || !DirOk(ptr.Version)) ReconcileInstall();
+        if (ptr is null || !DirOk(ptr.Version) || !File.Exists(_l.CurrentPointer)) ReconcileInstall();
 
         var cur = _s.InstalledAgent;
         if (cur is null) { await TryReinstallFromAnywhereAsync(ct); return; }

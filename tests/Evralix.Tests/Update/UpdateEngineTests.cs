@@ -47,8 +47,8 @@ public class UpdateEngineTests
         public void Dispose() { }
     }
 
-    [Fact]
-    public async Task Ticks_take_a_signed_release_from_check_to_ready_then_switch_when_idle()
+    /// <summary>1.0.0 installed by hand and current; the check offers the signed release 1.1.0.</summary>
+    private static (UpdateEngine Engine, InstallLayout Layout, Transport Tx, Procs Procs, Link Link) Setup()
     {
         var key = Fx.NewKey();
         var files = Fx.Files("Evralix.exe", "Evralix.Core.dll");
@@ -64,12 +64,27 @@ public class UpdateEngineTests
         new VersionPointer("1.0.0", null, 1).Write(layout.CurrentPointer);
 
         var procs = new Procs();
-        procs.Running.Add(new AgentProcess(100, "1.0.0", layout.AgentExe("1.0.0"), DateTimeOffset.UtcNow, 1));
         var link = new Link(procs);
-        link.Snaps.Add(new AgentSnapshot(100, "1.0.0", true, true, "typing", false, true, true, null!, DateTimeOffset.UtcNow));
         var options = new EngineOptions { FirstCheckMin = TimeSpan.Zero, FirstCheckMax = TimeSpan.Zero, Delay = (_, _) => Task.CompletedTask };
-        var engine = new UpdateEngine(options, layout, RootConfig.Empty, new SystemClock(), tx, procs, link,
-            new PackageTests.RoomyDisk(), bootstrapKeyring: Fx.Ring([key]));
+        return (new UpdateEngine(options, layout, RootConfig.Empty, new SystemClock(), tx, procs, link,
+            new PackageTests.RoomyDisk(), bootstrapKeyring: Fx.Ring([key])), layout, tx, procs, link);
+    }
+
+    /// <summary>The rig of <see cref="Setup"/> after the switch to 1.1.0 (current.json.bak holds the 1.0.0 pointer).</summary>
+    private static async Task<(UpdateEngine Engine, InstallLayout Layout)> Installed()
+    {
+        var (engine, layout, _, _, _) = Setup();
+        for (var i = 0; i < 5 && engine.State.InstalledAgent != "1.1.0"; i++) await engine.TickAsync();
+        Assert.Equal("1.1.0", VersionPointer.Read(layout.CurrentPointer)!.Version);
+        return (engine, layout);
+    }
+
+    [Fact]
+    public async Task Ticks_take_a_signed_release_from_check_to_ready_then_switch_when_idle()
+    {
+        var (engine, layout, tx, procs, link) = Setup();
+        procs.Running.Add(new AgentProcess(100, "1.0.0", layout.AgentExe("1.0.0"), DateTimeOffset.UtcNow, 1));
+        link.Snaps.Add(new AgentSnapshot(100, "1.0.0", true, true, "typing", false, true, true, null!, DateTimeOffset.UtcNow));
 
         await engine.TickAsync();
         Assert.Equal(1, tx.Checks);
@@ -93,5 +108,15 @@ public class UpdateEngineTests
         Assert.Equal("probation", link.Last!.State);
         var saved = new StateStore(layout.StateFile).Load();
         Assert.Equal(("1.1.0", "1.1.0"), (saved.InstalledAgent, saved.Probation!.Version));
+    }
+
+    [Fact]
+    public async Task A_deleted_pointer_is_rewritten_for_the_installed_version_within_a_tick()
+    {
+        var (engine, layout) = await Installed();
+        File.Delete(layout.CurrentPointer);
+        await engine.TickAsync();
+        Assert.True(File.Exists(layout.CurrentPointer));
+        Assert.Equal("1.1.0", VersionPointer.Read(layout.CurrentPointer)!.Version);
     }
 }
