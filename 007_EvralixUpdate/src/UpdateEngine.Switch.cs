@@ -40,8 +40,10 @@ public sealed partial class UpdateEngine
             return;
         }
         var ia = _s.InstalledAgent;
-        var target = ia is not null && DirOk(ia) && !_s.IsBlacklisted(ia) && !VersionRevoked(ia) ? ia : ChooseRecoveryTarget(null);
-        if (target is null) return;
+        // A lost folder of the installed version is repaired from its manifest by the integrity check.
+        var target = ia is not null && (DirOk(ia) || LoadInstalledManifest("agent", ia) is not null)
+            && !_s.IsBlacklisted(ia) && !VersionRevoked(ia) ? ia : ChooseRecoveryTarget(null);
+        if (target is null || target == ptr?.Version) return;
         _log.Warn($"pointer {(ptr is null ? "missing or unreadable" : "names a broken version " + ptr.Version)}; repointed to {target}");
         new VersionPointer(target, ptr?.Version != target ? ptr?.Version : ptr?.Previous, Now, _s.LastKnownGood)
             .Write(_l.CurrentPointer, _faults);

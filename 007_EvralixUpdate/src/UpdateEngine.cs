@@ -822,7 +822,8 @@ public sealed partial class UpdateEngine
             _s.InstalledAgent, _s.InstalledUpdater, _o.Arch, Keyring.Sequence,
             _s.AdvisoryIds.Count == 0 ? null : AdvisoryFingerprint(_s.AdvisoryIds),
             _s.InstallId, StateName, _s.LastError?.Code, _s.LastError?.Version,
-            _s.HighestSequence != 0 ? _s.HighestSequence : null, _s.Channel, _s.ETag);
+            _s.HighestSequence != 0 ? _s.HighestSequence : null, _s.Channel,
+            _s.PendingRepairReason is null ? _s.ETag : null);   // a version awaiting repair needs the release again
         CheckResponse resp;
         try { resp = await _tx.CheckAsync(req, _secrets?.Load(), ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { throw; }

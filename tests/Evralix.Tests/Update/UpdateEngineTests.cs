@@ -9,15 +9,18 @@ public class UpdateEngineTests
     sealed class Transport(string body, byte[] zip) : IUpdateTransport
     {
         public int Checks;
+        public string? SentETag;
+        public bool Gone;   // the package is no longer served
         public Task<CheckResponse> CheckAsync(CheckRequest request, DeviceCredential? credential, CancellationToken ct)
         {
             Checks++;
-            return Task.FromResult(new CheckResponse(200, body, null, null, null, null, false));
+            SentETag = request.ETag;
+            return Task.FromResult(new CheckResponse(200, body, "\"r1\"", null, null, null, false));
         }
 
         public Task<PackageStream> OpenAsync(string path, long offset, CancellationToken ct) =>
-            Task.FromResult(new PackageStream(new MemoryStream(zip, (int)offset, zip.Length - (int)offset),
-                offset > 0 ? 206 : 200, zip.Length, offset));
+            Task.FromResult(Gone ? new PackageStream(Stream.Null, 404, null, null)
+                : new PackageStream(new MemoryStream(zip, (int)offset, zip.Length - (int)offset), offset > 0 ? 206 : 200, zip.Length, offset));
     }
 
     sealed class Procs : IProcessController
@@ -71,12 +74,12 @@ public class UpdateEngineTests
     }
 
     /// <summary>The rig of <see cref="Setup"/> after the switch to 1.1.0 (current.json.bak holds the 1.0.0 pointer).</summary>
-    private static async Task<(UpdateEngine Engine, InstallLayout Layout)> Installed()
+    private static async Task<(UpdateEngine Engine, InstallLayout Layout, Transport Tx)> Installed()
     {
-        var (engine, layout, _, _, _) = Setup();
+        var (engine, layout, tx, _, _) = Setup();
         for (var i = 0; i < 5 && engine.State.InstalledAgent != "1.1.0"; i++) await engine.TickAsync();
         Assert.Equal("1.1.0", VersionPointer.Read(layout.CurrentPointer)!.Version);
-        return (engine, layout);
+        return (engine, layout, tx);
     }
 
     [Fact]
@@ -113,10 +116,29 @@ public class UpdateEngineTests
     [Fact]
     public async Task A_deleted_pointer_is_rewritten_for_the_installed_version_within_a_tick()
     {
-        var (engine, layout) = await Installed();
+        var (engine, layout, _) = await Installed();
         File.Delete(layout.CurrentPointer);
         await engine.TickAsync();
         Assert.True(File.Exists(layout.CurrentPointer));
         Assert.Equal("1.1.0", VersionPointer.Read(layout.CurrentPointer)!.Version);
+    }
+
+    [Fact]
+    public async Task A_deleted_version_folder_comes_back_from_its_package_and_when_that_is_lost_the_check_asks_afresh()
+    {
+        var (engine, layout, tx) = await Installed();
+        Directory.Delete(layout.VersionDir("1.1.0"), true);
+        await engine.TickAsync();
+        Assert.True(File.Exists(layout.AgentExe("1.1.0")) && layout.HasMarker(layout.VersionDir("1.1.0")));
+        Assert.Equal(("1.1.0", "1.1.0"), (VersionPointer.Read(layout.CurrentPointer)!.Version, engine.State.InstalledAgent));
+
+        // Folder, cached package and download all gone: 1.0.0 runs meanwhile and the check fetches the release again.
+        Directory.Delete(layout.VersionDir("1.1.0"), true);
+        foreach (var zip in Directory.GetFiles(layout.CacheDir)) File.Delete(zip);
+        tx.Gone = true;
+        var checks = tx.Checks;
+        await engine.TickAsync();
+        Assert.Equal("1.0.0", VersionPointer.Read(layout.CurrentPointer)!.Version);
+        Assert.Equal((checks + 1, null), (tx.Checks, tx.SentETag));
     }
 }
