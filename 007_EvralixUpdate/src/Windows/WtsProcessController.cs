@@ -12,6 +12,8 @@ public sealed class WtsProcessController : IProcessController
 {
     readonly string _versionsDir;
     readonly WtsSessionProbe _sessions = new();
+    // When a launcher was last started into each session, until an agent started since then shows there.
+    readonly Dictionary<int, DateTime> _startedAt = new();
 
     public WtsProcessController(string versionsDir) => _versionsDir = versionsDir;
 
@@ -25,7 +27,10 @@ public sealed class WtsProcessController : IProcessController
                 {
                     var image = Native.ImagePath(p.Id);
                     if (PipeCallers.AgentVersion(image, _versionsDir) is { } v)
+                    {
                         list.Add(new AgentProcess(p.Id, v, image!, new DateTimeOffset(p.StartTime), p.SessionId));
+                        if (_startedAt.TryGetValue(p.SessionId, out var at) && p.StartTime.ToUniversalTime() >= at) _startedAt.Remove(p.SessionId);
+                    }
                 }
                 catch (Exception e) when (e is InvalidOperationException or Win32Exception or NotSupportedException) { } // gone meanwhile
             }
@@ -56,6 +61,9 @@ public sealed class WtsProcessController : IProcessController
     /// <summary>Starts the launcher as the user signed in to the session (the service holds SE_TCB).</summary>
     public bool StartAgentInSession(int sessionId, string launcherExe)
     {
+        // One agent per session: a launcher started there in the last 10 s whose agent does not show yet is still bringing it up.
+        if (_startedAt.TryGetValue(sessionId, out var at) && DateTime.UtcNow - at < TimeSpan.FromSeconds(10)) return false;
+        _startedAt[sessionId] = DateTime.UtcNow;
         if (!Native.IsWindows)
         {
             using var p = Process.Start(HiddenStart.Info(launcherExe));

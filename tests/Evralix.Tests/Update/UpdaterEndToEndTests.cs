@@ -107,6 +107,16 @@ public sealed class UpdaterEndToEndTests : IDisposable
         Assert.Equal(("1.0.0", "exit:2"), (exit.Snapshot.Version, exit.Snapshot.ByeReason));
     }
 
+    [Fact]
+    public void A_session_whose_agent_is_still_coming_up_gets_no_second_launcher()
+    {
+        var agents = new WtsProcessController(_l.VersionsDir);
+        Assert.Equal((1, 0), (agents.StartAgents(_l.LauncherExe), agents.StartAgents(_l.LauncherExe)));
+        Until(() => agents.ListAgents().Count > 0);
+        Thread.Sleep(1000);
+        Assert.Single(agents.ListAgents());
+    }
+
     /// <summary>The agent these tests install: with arguments it writes them to the file named first and exits with
     /// their count; without, it runs for a minute.</summary>
     private static string BuildAgent()
