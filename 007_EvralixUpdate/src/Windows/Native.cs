@@ -73,7 +73,7 @@ public static class Native
     static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint serverProcessId);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    static extern IntPtr OpenProcess(int access, bool inherit, int pid);
+    internal static extern IntPtr OpenProcess(int access, bool inherit, int pid);
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
     static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder exeName, ref int size);

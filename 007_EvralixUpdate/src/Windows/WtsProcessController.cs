@@ -14,6 +14,8 @@ public sealed class WtsProcessController : IProcessController
     readonly WtsSessionProbe _sessions = new();
     // When a launcher was last started into each session, until an agent started since then shows there.
     readonly Dictionary<int, DateTime> _startedAt = new();
+    // On Windows a handle to each listed agent, for its exit code once it is gone.
+    readonly Dictionary<int, IntPtr> _handles = new();
 
     public WtsProcessController(string versionsDir) => _versionsDir = versionsDir;
 
@@ -30,6 +32,9 @@ public sealed class WtsProcessController : IProcessController
                     {
                         list.Add(new AgentProcess(p.Id, v, image!, new DateTimeOffset(p.StartTime), p.SessionId));
                         if (_startedAt.TryGetValue(p.SessionId, out var at) && p.StartTime.ToUniversalTime() >= at) _startedAt.Remove(p.SessionId);
+                        if (Native.IsWindows && !_handles.ContainsKey(p.Id)
+                            && Native.OpenProcess(0x1000 | 0x100000 /* QUERY_LIMITED_INFORMATION | SYNCHRONIZE */, false, p.Id) is var h && h != IntPtr.Zero)
+                            _handles[p.Id] = h;
                     }
                 }
                 catch (Exception e) when (e is InvalidOperationException or Win32Exception or NotSupportedException) { } // gone meanwhile
@@ -56,7 +61,14 @@ public sealed class WtsProcessController : IProcessController
             && StartAgentInSession(s.SessionId, launcherExe));
     }
 
-    public int? ExitCodeOf(int pid) => null;
+    /// <summary>The exit code of a listed agent that is gone; null while it runs, or off Windows.</summary>
+    public int? ExitCodeOf(int pid)
+    {
+        if (!_handles.TryGetValue(pid, out var h) || !GetExitCodeProcess(h, out var code) || code == 259 /* STILL_ACTIVE */) return null;
+        _handles.Remove(pid);
+        Native.CloseHandle(h);
+        return code;
+    }
 
     /// <summary>Starts the launcher as the user signed in to the session (the service holds SE_TCB).</summary>
     public bool StartAgentInSession(int sessionId, string launcherExe)
@@ -106,6 +118,9 @@ public sealed class WtsProcessController : IProcessController
         public IntPtr hProcess, hThread;
         public int dwProcessId, dwThreadId;
     }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern bool GetExitCodeProcess(IntPtr process, out int exitCode);
 
     [DllImport("wtsapi32.dll", SetLastError = true)]
     static extern bool WTSQueryUserToken(int sessionId, out IntPtr token);
