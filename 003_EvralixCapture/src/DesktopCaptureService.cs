@@ -9,6 +9,7 @@ using Evralix.Capture.Profiles;
 using Evralix.Capture.Rolling;
 using Evralix.Capture.Screen;
 using Evralix.Capture.Virtual;
+using Evralix.Capture.Web;
 using Evralix.Core;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -55,6 +56,9 @@ public sealed class DesktopCaptureService : BackgroundService
     private readonly ITranscriptSink? _sink;
     private readonly Dictionary<nint, Target> _targets = new();
     private readonly Dictionary<string, DateTimeOffset> _reading = new(StringComparer.OrdinalIgnoreCase);
+    private readonly BrowserSiteResolver _sites;
+    private Dictionary<nint, WindowInfo> _seen = new(), _gone = new();
+    private int _profilesChanged;
     private LayoutWatcher? _layout;
     private AutoOcrEngine? _ocr;
     private RoiCache? _roi;
@@ -67,11 +71,12 @@ public sealed class DesktopCaptureService : BackgroundService
         FrameBuffer? buffer = null, CaptureOptions? options = null, Func<AgentConfig>? config = null,
         IForegroundTracker? foreground = null, IPauseState? pause = null, IEngagementState? engagement = null,
         ITypingSessionSource? typing = null, IHealthMonitor? health = null, ITranscriptSink? sink = null,
-        VirtualDesktopHost? host = null, ILogger<AutoOcrEngine>? ocrLog = null, RoiCache? roi = null)
+        VirtualDesktopHost? host = null, ILogger<AutoOcrEngine>? ocrLog = null, RoiCache? roi = null, BrowserSiteResolver? sites = null)
     {
         _log = log; _profiles = profiles; _screen = screen; _buffer = buffer; _options = options ?? new CaptureOptions();
         _config = config; _foreground = foreground; _pause = pause; _engagement = engagement; _typing = typing;
-        _health = health; _sink = sink; _ocrLog = ocrLog; _roi = roi;
+        _health = health; _sink = sink; _ocrLog = ocrLog; _roi = roi; _sites = sites ?? new BrowserSiteResolver();
+        profiles.Changed += () => Interlocked.Exchange(ref _profilesChanged, 1);
         host?.Configure(this);
     }
 
@@ -109,12 +114,15 @@ public sealed class DesktopCaptureService : BackgroundService
         (_typing as VdrTypingSessionSource)?.Poll();
         var cfg = _config is null ? null : ConsentPolicy.Effective(_config());
         _layout ??= new LayoutWatcher(MonitorSource);
-        if (_layout.Refresh()) Drop(_ => true);   // monitor sessions belong to the old layout
+        // Monitor sessions belong to the old layout; targets hold what the old profiles chose.
+        if (_layout.Refresh() | Interlocked.Exchange(ref _profilesChanged, 0) == 1) Drop(_ => true);
         var windows = Windows.Enumerate();
         Drop(h => windows.All(w => w.Hwnd != h));
+        Lifecycle(windows, now);
         var fg = _foreground?.Current;
         var win = fg is null ? null : windows.FirstOrDefault(w => w.Hwnd == fg.Hwnd);
-        var profile = fg is null ? null : _profiles.Match(fg.ProcessName, fg.WindowTitle);
+        var site = fg != null && BrowserSiteResolver.IsBrowser(fg.ProcessName) ? _sites.Resolve(fg.Hwnd, fg.ProcessName, fg.WindowTitle) : null;
+        var profile = fg is null ? null : site is null ? _profiles.Match(fg.ProcessName, fg.WindowTitle) : _profiles.Match(fg.ProcessName, fg.WindowTitle, site);
         _health?.SetActive(fg?.ProcessName, profile?.Profile.App, profile?.Info.Kind);
         var reason = Gate(cfg, fg, win, profile);
         if (reason != null)
@@ -157,6 +165,7 @@ public sealed class DesktopCaptureService : BackgroundService
         if (Geometry(win.Hwnd) is not { } geo) { Skip(fg, "window-not-visible", ComponentState.Running); return Idle; }
         if (!_targets.TryGetValue(win.Hwnd, out var t))
             _targets[win.Hwnd] = t = new Target(new BurstController(profile?.Profile.Capture.Fps ?? 2));
+        _seen[win.Hwnd] = win;
         var client = new Rectangle(geo.ClientLeft, geo.ClientTop, geo.ClientWidth, geo.ClientHeight);
         var vis = Occlusion.Compute(win, windows, client, _layout!.Layout);
         var facts = FactsSource.Read(win);
@@ -244,7 +253,7 @@ public sealed class DesktopCaptureService : BackgroundService
             if (profile?.Profile.LineStyle.Bubbles == true)
                 bubbles = await (t.Bubbles ??= new BubblePipeline(_ocr)).ProcessFrameAsync(crop, rect.Width, rect.Height, now, ct).ConfigureAwait(false);
             else
-                lines = await OcrPipeline.RunAsync(_ocr, crop, rect.Width, rect.Height, profile?.Profile.Ocr ?? new OcrOptions(), ct).ConfigureAwait(false);
+                lines = await ReadLinesAsync(t, profile, crop, rect.Width, rect.Height, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -269,21 +278,21 @@ public sealed class DesktopCaptureService : BackgroundService
         var scope = new ChatScope($"ocr:{proc}#{(long)win.Hwnd:x}", fg.ProcessName, fg.WindowTitle, profile?.Profile.Id ?? "",
             t.Burst.BaseFps, t.Burst.MaxFps);
         BufferedFrame? stored = null;
-        if (_buffer != null && ConsentPolicy.RollingBufferAllowed(cfg))
+        if (_buffer != null && cfg.Policy.Capture.Screenshots)
         {
             stored = _buffer.Offer(scope, crop, rect.Width, rect.Height, now, convKey, t.Detector.RegionVersion, est?.Shift ?? 0);
-            _buffer.PurgeOlderThan(now - TimeSpan.FromMinutes(cfg.Typing.BufferMinutes > 0 ? cfg.Typing.BufferMinutes : 8));
+            _buffer.PurgeOlderThan(now - TimeSpan.FromMinutes(cfg.Screenshots.BufferMinutes > 0 ? cfg.Screenshots.BufferMinutes : 8));
         }
 
-        var reads = bubbles?.Select(b => ((string?)b.Speaker, b.Text, b.Confidence, true))
-                    ?? Extract(t, profile, frameLines, hint != null || t.Detector.State == DetectionState.Promoted);
+        var reads = bubbles?.Select(b => ((string?)b.Speaker, b.Text, b.Confidence, true, (DateTimeOffset?)null))
+                    ?? Extract(t, profile, frameLines, hint != null || t.Detector.State == DetectionState.Promoted, now);
         var names = cfg.Child.Aliases.Append(cfg.Child.Name ?? "");
         var n = 0;
-        foreach (var (speaker, text, conf, positional) in reads)
+        foreach (var (speaker, text, conf, positional, at) in reads)
         {
             if (text.Length == 0 || !t.IsNew(speaker + "\n" + TextSim.Canon(text))) continue;
             var child = speaker != null && names.Any(a => string.Equals(a, speaker, StringComparison.OrdinalIgnoreCase));
-            _sink?.Publish(new TranscriptLine(Guid.NewGuid().ToString("N"), now, scope.Key, convKey, fg.ProcessName, fg.WindowTitle,
+            _sink?.Publish(new TranscriptLine(Guid.NewGuid().ToString("N"), at ?? now, scope.Key, convKey, fg.ProcessName, fg.WindowTitle,
                 speaker, text, child, "ocr", conf, stored?.Id, Interlocked.Increment(ref _seq), positional));
             _log.LogDebug("Read {Process} [{Conversation}] {Speaker}: {Text}", fg.ProcessName, convKey, speaker ?? "-", text);
             n++;
@@ -302,12 +311,39 @@ public sealed class DesktopCaptureService : BackgroundService
         return t.Burst.Period;
     }
 
-    /// <summary>Speaker lines, lines under a header, and inside a known chat region every line; chrome and noise dropped.</summary>
-    private static IEnumerable<(string? Speaker, string Text, float Confidence, bool Positional)> Extract(
-        Target t, CompiledProfile? profile, IReadOnlyList<OcrLine> lines, bool inRegion)
+    /// <summary>
+    /// The region read with the profile's options, then the first commit's passes: low-confidence lines re-read
+    /// (<see cref="SecondPass"/>), rows that did not parse as a speaker line re-read for the name (<see cref="NameRescue"/>),
+    /// gaps of two to four line pitches re-read (<see cref="HoleFiller"/>); for a profile that reads normalized pixels, the
+    /// plain reading is merged in (<see cref="DualPass"/>).
+    /// </summary>
+    private async Task<IReadOnlyList<OcrLine>> ReadLinesAsync(Target t, CompiledProfile? profile, byte[] crop, int w, int h, CancellationToken ct)
+    {
+        var o = profile?.Profile.Ocr ?? new OcrOptions();
+        var style = t.Detector.Region?.Style ?? SpeakerStyle.Auto;
+        var lines = await OcrPipeline.RunAsync(_ocr!, crop, w, h, o, ct).ConfigureAwait(false);
+        if (o.Normalize)
+        {
+            var plain = new OcrOptions { Scale = o.Scale, Engine = o.Engine, Resample = o.Resample, Contrast = o.Contrast, Binarize = o.Binarize, Invert = o.Invert, PixelSnap = o.PixelSnap };
+            lines = DualPass.Merge(await OcrPipeline.RunAsync(_ocr!, crop, w, h, plain, ct).ConfigureAwait(false), lines, profile, style);
+        }
+        lines = (await SecondPass.RefineAsync(_ocr!, crop, w, h, lines, o, ct).ConfigureAwait(false)).Lines;
+        if (profile != null)
+            lines = (await NameRescue.RunAsync(_ocr!, crop, w, h, lines, profile, style, o, s => !t.IsNew("rescue\n" + s), ct).ConfigureAwait(false)).lines;
+        return (await HoleFiller.FillAsync(_ocr!, crop, w, h, lines, 0, ct).ConfigureAwait(false)).Lines;
+    }
+
+    /// <summary>
+    /// Speaker lines, lines under a header, and inside a known chat region every line; chrome and noise dropped. A name
+    /// without speaker marks that the window's speakers have not shown is text once speakers are established. Lines
+    /// below a date chip carry the time it names.
+    /// </summary>
+    private static IEnumerable<(string? Speaker, string Text, float Confidence, bool Positional, DateTimeOffset? At)> Extract(
+        Target t, CompiledProfile? profile, IReadOnlyList<OcrLine> lines, bool inRegion, DateTimeOffset now)
     {
         var style = t.Detector.Region?.Style ?? SpeakerStyle.Auto;
         string? header = null;
+        DateTimeOffset? at = null;
         foreach (var l in lines)
         {
             var s = l.Text.Trim();
@@ -316,19 +352,26 @@ public sealed class DesktopCaptureService : BackgroundService
                 if (profile.Ignore.Any(r => r.IsMatch(s))) continue;
                 foreach (var r in profile.Strip) s = r.Replace(s, "").Trim();
             }
-            if (s.Length == 0 || WebNoise.IsNoise(s) || WebNoise.IsDateChip(s) || SpeakerParser.Timestamp.IsMatch(s)) continue;
+            if (s.Length == 0 || WebNoise.IsNoise(s) || SpeakerParser.Timestamp.IsMatch(s)) continue;
+            if (WebNoise.IsDateChip(s))
+            {
+                at = WebNoise.ParseAnchor(s, now) ?? at;
+                continue;
+            }
             if (SpeakerParser.IsHeader(profile?.Header ?? (style == SpeakerStyle.Header ? SpeakerParser.HeaderLine : null), s, out var head))
             {
                 header = head;
                 continue;
             }
-            if (SpeakerParser.TryParse(profile, style, s, out var name, out var text))
+            if (SpeakerParser.TryParse(profile, style, s, out var name, out var text)
+                && (SpeakerParser.HasSpeakerMarks(name) || t.Speakers.Support(name) > 0 || t.Speakers.Established(2) == 0))
             {
                 t.Speakers.Observe(name);
-                yield return (t.Speakers.Best(name), ShortWordRepair.Repair(text), l.Confidence, false);
+                yield return (t.Speakers.Best(name), ShortWordRepair.Repair(text), l.Confidence, false, at);
             }
-            else if (header != null || inRegion)
-                yield return (header, ShortWordRepair.Repair(s), l.Confidence, false);
+            else if ((header != null || inRegion) && !WebNoise.IsStatus(s) && !WebNoise.IsReplyLabel(s) && !WebNoise.IsReplyPreview(s)
+                     && !WebNoise.IsPopup(s) && !WebNoise.IsBubbleTime(s) && !WebNoise.IsCounter(s))
+                yield return (header, ShortWordRepair.Repair(s), l.Confidence, false, at);
         }
     }
 
@@ -352,6 +395,40 @@ public sealed class DesktopCaptureService : BackgroundService
         if (note == _lastNote) return;
         _lastNote = note;
         _log.LogInformation("Capture {Process}: {What}", fg?.ProcessName ?? "-", what);
+    }
+
+    /// <summary>
+    /// Drops what the loop keeps about windows read before that changed since the last pass: a closed app's "cannot see";
+    /// the chat region and frame health of a window resized, restored, made fullscreen or moved to another monitor or DPI;
+    /// the remembered regions and "cannot see" of an app relaunched under new windows.
+    /// </summary>
+    private void Lifecycle(IReadOnlyList<WindowInfo> windows, DateTimeOffset now)
+    {
+        var cur = windows.ToDictionary(w => w.Hwnd);
+        foreach (var prev in _seen.Values)
+        {
+            var change = WindowLifecycle.Diff(prev, cur.TryGetValue(prev.Hwnd, out var w) ? w : null!);
+            if (change == LifecycleChange.Destroyed)
+            {
+                _gone[prev.Hwnd] = prev;
+                if (windows.All(x => !string.Equals(x.ProcessName, prev.ProcessName, StringComparison.OrdinalIgnoreCase)))
+                    _screen.Forget(prev.ProcessName, now);
+            }
+            else if (WindowLifecycle.InvalidatesLayout(change) && _targets.TryGetValue(prev.Hwnd, out var t))
+            {
+                t.Detector.Reset();
+                t.Health.Reset();
+            }
+        }
+        _seen = _seen.Keys.Where(cur.ContainsKey).ToDictionary(h => h, h => cur[h]);
+        foreach (var app in _gone.Values.GroupBy(g => g.ProcessName, StringComparer.OrdinalIgnoreCase).ToList())
+            if (WindowLifecycle.IsRelaunch(app.Select(g => g.Hwnd).ToList(), windows, app.Key))
+                foreach (var g in app)
+                {
+                    _roi?.Remove(RoiCache.Key(g.ProcessName, g.Client.Width, g.Client.Height, g.Dpi));
+                    _screen.Forget(g.ProcessName, now);
+                    _gone.Remove(g.Hwnd);
+                }
     }
 
     private void Drop(Func<nint, bool> which)
