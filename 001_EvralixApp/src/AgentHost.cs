@@ -79,8 +79,13 @@ public static class AgentHost
                 s.AddSingleton<UpdateLink>();
                 s.AddSingleton<IUpdateStatusSource>(sp => sp.GetRequiredService<UpdateLink>());
                 s.AddSingleton<AutostartManager>();
-                s.AddSingleton(sp => new AppInclusionService(dataDir, new AppsEnvelopeVerifier(AppKeyring.Load()),
-                    sp.GetService<IProcessMetadata>(), sp.GetService<ILogger<AppInclusionService>>()));
+                s.AddSingleton(sp =>
+                {
+                    var inclusion = new AppInclusionService(dataDir, new AppsEnvelopeVerifier(AppKeyring.Load()),
+                        sp.GetService<IProcessMetadata>(), sp.GetService<ILogger<AppInclusionService>>());
+                    inclusion.SetSiteLookup(sp.GetService<Func<string, string, string?>>());   // the capture module's browser sites
+                    return inclusion;
+                });
                 s.AddSingleton<IAppInclusion>(sp => sp.GetRequiredService<AppInclusionService>());
                 s.AddSingleton<IAppSnapshotSink>(sp => sp.GetRequiredService<AppInclusionService>());
 

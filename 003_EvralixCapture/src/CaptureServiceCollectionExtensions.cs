@@ -2,6 +2,7 @@ using Evralix.Capture.Profiles;
 using Evralix.Capture.Rolling;
 using Evralix.Capture.Screen;
 using Evralix.Capture.Virtual;
+using Evralix.Capture.Web;
 using Evralix.Core;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,8 +14,8 @@ namespace Evralix.Capture;
 public static class CaptureServiceCollectionExtensions
 {
     /// <summary>
-    /// Profiles, the app classifier, screen availability, the foreground tracker, the rolling frame buffer and the
-    /// capture loop (a hosted service; its options bind from the "Capture" configuration section). In test mode with a recorded
+    /// Profiles, the app classifier, screen availability, the foreground tracker, the browser site lookup (process, title →
+    /// host), the rolling frame buffer and the capture loop (a hosted service; its options bind from the "Capture" configuration section). In test mode with a recorded
     /// desktop (<see cref="VirtualDesktopHost.TryActivate"/>) the recording stands in for the foreground window,
     /// engagement, typing, process metadata and the game log, and its clock is the one virtual clock.
     /// </summary>
@@ -38,6 +39,8 @@ public static class CaptureServiceCollectionExtensions
             sp.GetService<IConfiguration>()?.GetSection("Capture").Bind(o);
             return o;
         });
+        services.AddSingleton(_ => host?.SiteResolver ?? new BrowserSiteResolver());
+        services.AddSingleton<Func<string, string, string?>>(sp => sp.GetRequiredService<BrowserSiteResolver>().Peek);
         services.AddSingleton(_ => new FrameBuffer());
         services.AddSingleton<IFrameStore>(sp => sp.GetRequiredService<FrameBuffer>());
         services.AddSingleton<DesktopCaptureService>();

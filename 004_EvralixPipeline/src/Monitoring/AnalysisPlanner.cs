@@ -47,6 +47,7 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
     private readonly IScreenAvailability? _screen;
     private readonly HealthMonitor? _health;
     private readonly ILogger<AnalysisPlanner>? _log;
+    private readonly Func<string, string, string?>? _site;
     private readonly Redactor _redactor = new();
     private readonly object _gate = new();
     private readonly Dictionary<string, Window> _windows = new();
@@ -61,8 +62,10 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
         IEngagementState? engagement = null, IChildActivity? child = null, ITypingSessionSource? typing = null,
         IForegroundTracker? foreground = null, IAppClassifier? classifier = null, IAppInclusion? inclusion = null,
         IProcessMetadata? metadata = null, IScreenAvailability? screen = null, HealthMonitor? health = null,
-        VirtualClock? virtualClock = null, ILogger<AnalysisPlanner>? log = null, Func<DateTimeOffset>? clock = null)
+        VirtualClock? virtualClock = null, ILogger<AnalysisPlanner>? log = null, Func<DateTimeOffset>? clock = null,
+        Func<string, string, string?>? site = null)
     {
+        _site = site;
         _config = config; _queue = queue; _state = state; _pause = pause; _engagement = engagement; _child = child;
         _typing = typing; _foreground = foreground; _classifier = classifier; _inclusion = inclusion; _metadata = metadata;
         _screen = screen; _health = health; _log = log;
@@ -221,7 +224,7 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
         var blind = _screen?.During(w.Process, DateTimeOffset.FromUnixTimeMilliseconds(p.From), DateTimeOffset.FromUnixTimeMilliseconds(p.To));
         var app = _classifier?.Classify(w.Process, w.Title) ?? AppInfo.Unknown;
         var source = new AnalyzeSource(w.Process, app.Id.Length > 0 ? app.App : w.Process, app.Kind.ToString().ToLowerInvariant(),
-            SightingScrubber.TitleTemplate(w.Title), null, blind is null ? null : true, blind is null ? null : CannotSeeAdvice.Code(blind.Cause));
+            SightingScrubber.TitleTemplate(w.Title), _site?.Invoke(w.Process, w.Title), blind is null ? null : true, blind is null ? null : CannotSeeAdvice.Code(blind.Cause));
         var switches = w.Switches.ToArray();
         w.Switches.Clear();
         string Json(int skip) => JsonSerializer.Serialize(new
