@@ -31,7 +31,7 @@ public sealed class CloudApi
 
     public async Task<ApiResult<PairResponse>> PairAsync(string code, string? deviceName = null, CancellationToken ct = default, string? noticeSha256 = null)
         => Paired(await SendAsync<PairResponse>(HttpMethod.Post, "api/public/pair",
-            new { code, name = deviceName ?? Environment.MachineName, noticeSha256 }, false, null, ct));
+            new { code = code.Replace("-", ""), name = deviceName ?? Environment.MachineName, noticeSha256 }, false, null, ct));
 
     public Task<ApiResult<InstallPeek>> InstallPeekAsync(TicketRef ticket, CancellationToken ct = default)
         => SendAsync<InstallPeek>(HttpMethod.Post, "api/public/install/peek", Ticket(ticket, null), false, null, ct);
@@ -120,7 +120,7 @@ public sealed class CloudApi
     /// <summary>The guardian PIN checked by the cloud, for <see cref="ParentPinGate"/>.</summary>
     public async Task<PinCheck?> CheckPinAsync(string pin, CancellationToken ct)
     {
-        var r = await Post("api/agent/pin/verify", new { pin }, ct);
+        var r = await Post("api/agent/pin/verify", new { pin }, ct).ConfigureAwait(false);
         return r.Ok ? new PinCheck(PinCheckOutcome.Ok)
             : r.ErrorCode == "pin_wrong" ? new PinCheck(PinCheckOutcome.Wrong)
             : r.Status == 429 ? new PinCheck(PinCheckOutcome.Locked, r.RetryAfter)
@@ -177,6 +177,7 @@ public sealed class CloudApi
                 }
             }
             catch (JsonException) { }
+            if (status == 401 && device && code == "device_revoked") Status.SetAuthorityRevoked(true);
             return new ApiResult<T>(status, default, retry, code, message, tag) { ErrorDetails = details };
         }
     }

@@ -92,10 +92,17 @@ public sealed class ConfigSync
 
     public ConfigSync(CloudApi api, ConfigProvider cfg) { _api = api; _cfg = cfg; }
 
-    public async Task RefreshAsync(CancellationToken ct)
+    /// <summary>True when the config was had: a new one (200) or the cached one still current (304).</summary>
+    public async Task<bool> RefreshAsync(CancellationToken ct)
     {
         var r = await _api.GetConfigAsync(_cfg.ETag, ct);
-        if (r is { Ok: true, Value: { } c }) _cfg.Apply(c, r.ETag);
+        if (r is { Ok: true, Value: { } c })
+        {
+            _cfg.Apply(c, r.ETag);
+            // A config whose authority is active again lifts a revocation (by a 401 device_revoked or the stop command).
+            if (c.Consent.Authority == "active") _api.Status.SetAuthorityRevoked(false);
+        }
+        return r.Ok || r.NotModified;
     }
 }
 
