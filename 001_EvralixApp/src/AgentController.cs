@@ -173,7 +173,7 @@ public sealed class AgentController
         {
             try
             {
-                if ((await Api.PostEventResultAsync("agent_exit", JsonSerializer.Serialize(r), default, r.EndedAt).ConfigureAwait(false)).Ok)
+                if ((await Api.PostEventResultAsync("agent_exit", JsonSerializer.Serialize(r, EvralixJson.Options), default, r.EndedAt).ConfigureAwait(false)).Ok)
                     store.MarkSent(r.Id, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             }
             catch (Exception ex) { _log.LogDebug("Exit record not sent ({Type})", ex.GetType().Name); }

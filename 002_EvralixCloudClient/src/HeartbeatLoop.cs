@@ -6,9 +6,9 @@ using Microsoft.Extensions.Logging;
 namespace Evralix.CloudClient;
 
 /// <summary>
-/// The heartbeat: on the <see cref="HeartbeatSchedule"/> cadence it reports to the cloud, re-fetches the config when its
-/// version moved, hands the commands to <see cref="CommandProcessor"/>, the evidence requests to <see cref="EvidenceWorker"/>,
-/// and pulls the alerts when some are pending.
+/// The heartbeat: on the <see cref="HeartbeatSchedule"/> cadence it reports to the cloud, re-fetches the config (with the
+/// capture profiles and the app snapshot) when its version moved, hands the commands to <see cref="CommandProcessor"/>, the
+/// evidence requests to <see cref="EvidenceWorker"/>, pulls the alerts when some are pending and sends the notice receipts.
 /// </summary>
 public sealed class HeartbeatLoop : BackgroundService
 {
@@ -25,16 +25,20 @@ public sealed class HeartbeatLoop : BackgroundService
     private readonly EvidenceWorker? _evidence;
     private readonly IUserActivitySource? _activity;
     private readonly IPauseState? _pause;
+    private readonly ProfileSync? _profiles;
+    private readonly AppsSnapshotSync? _apps;
+    private readonly NoticeService? _notice;
     private readonly HeartbeatSchedule _schedule = new();
     private readonly SemaphoreSlim _wake = new(0, int.MaxValue);
     private int _configVersion = -1;
 
     public HeartbeatLoop(CloudApi api, DeviceIdentity id, ConfigProvider cfg, ConfigSync sync, CommandProcessor commands,
         CloudOptions o, ILogger<HeartbeatLoop> log, AlertSync? alerts = null, EvidenceWorker? evidence = null,
-        IUserActivitySource? activity = null, IPauseState? pause = null)
+        IUserActivitySource? activity = null, IPauseState? pause = null, ProfileSync? profiles = null, AppsSnapshotSync? apps = null,
+        NoticeService? notice = null)
     {
         _api = api; _id = id; _cfg = cfg; _sync = sync; _commands = commands; _o = o; _log = log;
-        _alerts = alerts; _evidence = evidence; _activity = activity; _pause = pause;
+        _alerts = alerts; _evidence = evidence; _activity = activity; _pause = pause; _profiles = profiles; _apps = apps; _notice = notice;
     }
 
     /// <summary>Something happened that the cloud should hear of soon.</summary>
@@ -49,7 +53,13 @@ public sealed class HeartbeatLoop : BackgroundService
         }, ct);
         if (r is not { Ok: true, Value: { } hb }) return false;
         _api.Status.NoteHeartbeat();
-        if (hb.ConfigVersion != _configVersion) { await _sync.RefreshAsync(ct); _configVersion = hb.ConfigVersion; }
+        if (hb.ConfigVersion != _configVersion)
+        {
+            // The version is taken only once the config was had; a failed fetch is tried again at the next beat.
+            if (await _sync.RefreshAsync(ct)) _configVersion = hb.ConfigVersion;
+            if (_profiles is not null) await _profiles.SyncAsync(false, ct);
+            if (_apps is not null) await _apps.SyncOnceAsync(false, ct);
+        }
         await _commands.ApplyAsync(hb.Commands ?? [], ct);
         if (_evidence is not null)
         {
@@ -59,6 +69,7 @@ public sealed class HeartbeatLoop : BackgroundService
             await _evidence.RunOnceAsync(ct);
         }
         if (hb.PendingAlerts > 0 && _alerts is not null) await _alerts.SyncAsync(ct);
+        if (_notice is not null) await _notice.FlushReceiptsAsync(ct);
         return true;
     }
 

@@ -76,7 +76,7 @@ public sealed class EventReporter
     {
         if (!_id.IsPaired) return;
         using var cts = new CancellationTokenSource(timeout);
-        try { await _api.PostEventResultAsync(type, detail, cts.Token); }
+        try { await _api.PostEventResultAsync(type, detail, cts.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
     }
 }
