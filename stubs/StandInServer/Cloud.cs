@@ -14,7 +14,9 @@ public sealed class Cloud
         public string Id = "", Token = "";
         public bool Revoked;
         public int Version = 1, Delivered, PinFailures;
+        public DateTimeOffset PinLockedUntil;
         public JsonObject Config = new();
+        public JsonArray? Profiles;
         public List<JsonNode> Commands = new(), Alerts = new(), Evidence = new();
         public List<string> Retract = new();
         public HashSet<string> Sighted = new();
@@ -144,11 +146,17 @@ public sealed class Cloud
             var tag = "\"" + Sha(d.Config.ToJsonString()).Substring(0, 16) + "\"";
             if (c.Header("If-None-Match") == tag) c.Reply(304, null, tag); else c.Reply(200, d.Config.DeepClone(), tag);
         },
-        "notice" => (c, d) => c.Reply(200, _childNotice.DeepClone()),
+        "notice" => (c, d) => c.Reply(200, ((string?)d.Config["protection"]?["mode"] == "self" ? _selfNotice : _childNotice).DeepClone()),
         "event-results" => Store("events"),
         "telemetry" => Store("telemetry"),
         "analyze" => Store("analyze"),
-        "profiles" => (c, d) => c.Reply(200, new JsonObject { ["version"] = d.Version, ["profiles"] = d.Config["profiles"]?.DeepClone() ?? new JsonArray() }, "\"p" + d.Version + "\""),
+        "profiles" => (c, d) =>
+        {
+            var tag = "\"p" + d.Version + "\"";
+            if (d.Profiles is null) c.Error(404, "no_profiles");     // none set: the agent keeps its built-in ones
+            else if (c.Header("If-None-Match") == tag) c.Reply(304, null, tag);
+            else c.Reply(200, new JsonObject { ["version"] = d.Version, ["profiles"] = d.Profiles.DeepClone() }, tag);
+        },
         "apps" => (c, d) => { if (_apps is null) c.Error(404, "no_snapshot"); else c.Send(200, Encoding.UTF8.GetBytes(_apps), "application/json", "\"" + Sha(_apps).Substring(0, 16) + "\""); },
         "graduation/claim-code" => (c, d) => c.Reply(200, new JsonObject { ["code"] = Code(8), ["expiresAt"] = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds() }),
         "heartbeat" => (c, d) =>
@@ -203,14 +211,20 @@ public sealed class Cloud
         {
             var cfg = d.Config;
             if ((string?)cfg["parentPinHash"] is not { Length: > 0 } hash || (string?)cfg["parentPinSalt"] is not { } salt) { c.Error(404, "no_pin"); return; }
-            if (d.PinFailures >= 5) { c.Error(429, "pin_locked", retryAfter: 300); return; }
+            var now = DateTimeOffset.UtcNow;
+            if (d.PinLockedUntil > now) { c.Error(429, "pin_locked", retryAfter: (int)Math.Ceiling((d.PinLockedUntil - now).TotalSeconds)); return; }
             var parts = hash.Split('$');
             int iterations = parts.Length == 3 ? int.Parse(parts[1]) : (int?)cfg["parentPinIterations"] ?? 210000;
             var saltBytes = salt.Length % 2 == 0 && salt.All(Uri.IsHexDigit) ? Enumerable.Range(0, salt.Length / 2).Select(i => Convert.ToByte(salt.Substring(i * 2, 2), 16)).ToArray() : Encoding.UTF8.GetBytes(salt);
             using var kdf = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes((string?)c.Body?["pin"] ?? ""), saltBytes, iterations, HashAlgorithmName.SHA256);
             if (string.Concat(kdf.GetBytes(32).Select(x => x.ToString("x2"))) == parts[parts.Length - 1].ToLowerInvariant())
             { d.PinFailures = 0; c.Reply(200, new JsonObject { ["ok"] = true }); }
-            else { d.PinFailures++; c.Error(403, "pin_wrong"); }
+            else
+            {
+                // The fifth wrong PIN in a row locks the check for 300 s; then it counts again.
+                if (++d.PinFailures >= 5) { d.PinFailures = 0; d.PinLockedUntil = now.AddSeconds(300); }
+                c.Error(403, "pin_wrong");
+            }
         },
         _ => null,
     };
@@ -254,6 +268,10 @@ public sealed class Cloud
             case "POST config":        // merge into a device's config, or with "default": true into the one new devices get
                 if ((bool?)b["default"] == true || d is null) { Merge(_config, (JsonObject)b["config"]!); break; }
                 Merge(d!.Config, (JsonObject)b["config"]!);
+                reply = new JsonObject { ["version"] = ++d.Version };
+                break;
+            case "POST profiles":      // a device's capture profiles (served by api/agent/profiles; the heartbeat's version moves)
+                d!.Profiles = (JsonArray)b["profiles"]!.DeepClone();
                 reply = new JsonObject { ["version"] = ++d.Version };
                 break;
             case "POST command": d!.Commands.Add(b["command"]!.DeepClone()); break;
