@@ -48,14 +48,16 @@ public sealed class AppTests : IDisposable
         return JsonNode.Parse(web.UploadString(_server.BaseUrl + path, JsonSerializer.Serialize(body)))!;
     }
 
-    /// <summary>Evralix.exe as a user starts it (under Mono here), with this test's data folder and cloud.</summary>
-    private int Headless(params string[] args)
+    private int Headless(params string[] args) => Run(_dir, _server.BaseUrl, args);
+
+    /// <summary>Evralix.exe as a user starts it (under Mono here), with a test's data folder and cloud.</summary>
+    internal static int Run(string dir, string apiBase, params string[] args)
     {
         var exe = Path.Combine(Path.GetDirectoryName(typeof(AgentHost).Assembly.Location)!, "Evralix.exe");
         var psi = new ProcessStartInfo(Type.GetType("Mono.Runtime") is null ? exe : "mono",
             (Type.GetType("Mono.Runtime") is null ? "" : "\"" + exe + "\" ") + string.Join(" ", args)) { UseShellExecute = false };
-        psi.EnvironmentVariables["EVRALIX_DATA_DIR"] = _dir;
-        psi.EnvironmentVariables["EVRALIX_API_BASE"] = _server.BaseUrl;
+        psi.EnvironmentVariables["EVRALIX_DATA_DIR"] = dir;
+        psi.EnvironmentVariables["EVRALIX_API_BASE"] = apiBase;
         using var p = Process.Start(psi)!;
         Assert.True(p.WaitForExit(120_000));
         return p.ExitCode;
@@ -217,5 +219,40 @@ public sealed class AppPartsTests
         Assert.True(Decide(ExitRequirement.GuardianPin, false));
         Assert.False(Decide(ExitRequirement.GuardianPin, true));
         Assert.False(Decide(ExitRequirement.Blocked, false));
+    }
+}
+
+/// <summary>The agent's cloud calls from the app's side: the uninstall report and the exit records.</summary>
+public sealed class AppCloudTests
+{
+    /// <summary>A UI thread blocked on a task: what is posted to it never runs.</summary>
+    private sealed class BlockedUiThread : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
+    [Fact]
+    public void Uninstall_report_completes_while_the_ui_thread_waits_for_it()
+    {
+        using var e = new Cloud.CloudEnv();
+        e.PairAsync().GetAwaiter().GetResult();
+        var ui = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new BlockedUiThread());
+        try { Assert.True(new EventReporter(e.Api, e.Id).SendNowAsync("uninstall", "Evralix is being uninstalled", TimeSpan.FromSeconds(6)).Wait(10_000)); }
+        finally { SynchronizationContext.SetSynchronizationContext(ui); }
+        Assert.Equal("uninstall", (string)Assert.Single(e.Received("events"))!["type"]!);
+    }
+
+    [Fact]
+    public void Exit_record_of_the_last_run_is_uploaded_in_camel_case()
+    {
+        using var e = new Cloud.CloudEnv();
+        AgentInstanceFile.Write(AgentInstanceFile.Current() with { Pid = 999_999 }, e.Dir);
+        var code = (string)e.Admin("admin/code", new { mode = "guardian" })["code"]!;
+        Assert.Equal(0, AppTests.Run(e.Dir, e.Server.BaseUrl, "--headless", "--pair", code, "--run-seconds", "2"));
+        var exit = Assert.Single(e.Received("events"), x => (string)x!["type"]! == "agent_exit")!;
+        var record = JsonNode.Parse((string)exit["detail"]!)!.AsObject();
+        Assert.Equal("unknown", (string)record["class"]!);
+        Assert.True(record.ContainsKey("id") && record.ContainsKey("endedAt") && !record.ContainsKey("Id"));
     }
 }

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Evralix.Capture.Profiles;
+using Evralix.Capture.Rolling;
 using Evralix.CloudClient;
 using Evralix.Core;
 using Evralix.Pipeline;
@@ -11,9 +13,13 @@ namespace Evralix.Tests.Cloud;
 
 public class CloudClientTests
 {
-    private static HeartbeatLoop Loop(CloudEnv e, IServiceProvider sp, AlertSync? alerts = null) =>
+    private static HeartbeatLoop Loop(CloudEnv e, IServiceProvider sp, AlertSync? alerts = null, NoticeService? notice = null) =>
         new(e.Api, e.Id, e.Cfg, new ConfigSync(e.Api, e.Cfg), new CommandProcessor(sp, e.O, NullLogger<CommandProcessor>.Instance),
-            e.O, NullLogger<HeartbeatLoop>.Instance, alerts);
+            e.O, NullLogger<HeartbeatLoop>.Instance, alerts, profiles: new ProfileSync(e.Api, sp), apps: new AppsSnapshotSync(e.Api, sp), notice: notice);
+
+    private static AuthorityCoordinator Authority(CloudEnv e, PauseState pause, UploadQueue queue) =>
+        new(e.Cfg, e.Status, pause, new FrameBuffer(Path.Combine(e.Dir, "frames")), queue, new EvidenceWorker(e.Api, e.Cfg), e.O,
+            NullLogger<AuthorityCoordinator>.Instance);
 
     [Fact]
     public async Task Pairing_stores_the_identity_and_asks_for_the_self_notice_first()
@@ -290,5 +296,91 @@ public class CloudClientTests
         Assert.Empty(store.List());
         Assert.Null(rules.Load());
         Assert.False(File.Exists(Path.Combine(e.Dir, "protection.dat")));
+    }
+
+    [Fact]
+    public async Task Revoked_device_stops_capture_and_purges_the_queue_at_its_next_call()
+    {
+        using var e = new CloudEnv();
+        await e.PairAsync();
+        using var pause = new PauseState(() => e.Now);
+        var queue = new UploadQueue(e.Dir, () => e.Now);
+        await Authority(e, pause, queue).StartAsync(default);
+        queue.Enqueue(AnalyzeUploader.Kind, "w1", "{}");
+        e.Admin("admin/revoke", new { });
+        Assert.False(await Loop(e, new ServiceCollection().BuildServiceProvider()).BeatAsync(BeatReason.Start, default));
+        Assert.True(e.Status.AuthorityRevoked);
+        Assert.True(pause.IsPaused && !e.Cfg.Current.Policy.Capture.Ocr);
+        Assert.Equal(0, queue.Count);
+    }
+
+    [Fact]
+    public async Task Config_with_the_authority_active_again_resumes()
+    {
+        using var e = new CloudEnv();
+        await e.PairAsync();
+        using var pause = new PauseState(() => e.Now);
+        var authority = Authority(e, pause, new UploadQueue(e.Dir, () => e.Now));
+        await authority.StartAsync(default);
+        var loop = Loop(e, new ServiceCollection().BuildServiceProvider());
+        e.Config(new { consent = new { authority = "revoked" } });
+        await loop.BeatAsync(BeatReason.Start, default);
+        Assert.True(authority.Stopped);
+        e.Config(new { consent = new { authority = "active" } });
+        await loop.BeatAsync(BeatReason.Scheduled, default);
+        Assert.False(authority.Stopped || pause.IsPaused || e.Status.AuthorityRevoked);
+    }
+
+    [Fact]
+    public async Task Config_fetch_that_failed_is_made_up_at_the_next_beat()
+    {
+        using var e = new CloudEnv();
+        await e.PairAsync();
+        var loop = Loop(e, new ServiceCollection().BuildServiceProvider());
+        await loop.BeatAsync(BeatReason.Start, default);
+        e.Config(new { child = new { name = "Robin" } });
+        e.Admin("admin/throttle", new { path = "api/agent/config", seconds = 5 });
+        await loop.BeatAsync(BeatReason.Scheduled, default);
+        Assert.NotEqual("Robin", e.Cfg.Raw.Child.Name);
+        await loop.BeatAsync(BeatReason.Scheduled, default);
+        Assert.Equal("Robin", e.Cfg.Raw.Child.Name);
+    }
+
+    [Fact]
+    public async Task Capture_profiles_come_at_the_first_beat_and_when_the_version_moves()
+    {
+        using var e = new CloudEnv();
+        await e.PairAsync();
+        object Profile(string id) => new[] { new { id, app = "Chat", kind = "browser", match = new { process = new[] { "chat" } } } };
+        e.Admin("admin/profiles", new { profiles = Profile("cloud-1") });
+        var store = new ProfileStore();
+        var loop = Loop(e, new ServiceCollection().AddSingleton<IProfileStore>(store).BuildServiceProvider());
+        await loop.BeatAsync(BeatReason.Start, default);
+        Assert.Equal("cloud-1", Assert.Single(store.Profiles).Profile.Id);
+        e.Admin("admin/profiles", new { profiles = Profile("cloud-2") });
+        await loop.BeatAsync(BeatReason.Scheduled, default);
+        Assert.Equal("cloud-2", Assert.Single(store.Profiles).Profile.Id);
+    }
+
+    [Fact]
+    public async Task Notice_receipt_that_failed_is_sent_after_the_next_heartbeat()
+    {
+        using var e = new CloudEnv();
+        await e.PairAsync();
+        var notice = new NoticeService(e.Api, e.Cfg, e.O);
+        e.Admin("admin/throttle", new { path = "api/agent/event-results", seconds = 30 });
+        await notice.RecordShownAsync((await notice.RefreshAsync())!);
+        Assert.Equal(1, notice.UnsentReceipts);
+        await Loop(e, new ServiceCollection().BuildServiceProvider(), notice: notice).BeatAsync(BeatReason.Scheduled, default);
+        Assert.Equal(0, notice.UnsentReceipts);
+        Assert.Equal("child_notice_shown", (string)Assert.Single(e.Received("events"))!["type"]!);
+    }
+
+    [Fact]
+    public async Task Code_written_as_shown_pairs()
+    {
+        using var e = new CloudEnv();
+        var code = (string)e.Admin("admin/code", new { mode = "guardian" })["code"]!;
+        Assert.True((await e.Api.PairAsync(code.Substring(0, 4) + "-" + code.Substring(4))).Ok);
     }
 }
