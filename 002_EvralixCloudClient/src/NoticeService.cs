@@ -21,6 +21,7 @@ public sealed class NoticeService : IChildNoticeState
     private readonly ILogger<NoticeService>? _log;
     private readonly string _statePath, _noticePath;
     private readonly object _gate = new();
+    private readonly SemaphoreSlim _flush = new(1, 1);
     private Model _m = new();
     private ChildNotice? _cached;
 
@@ -68,7 +69,15 @@ public sealed class NoticeService : IChildNoticeState
 
     private void Queue(Receipt r) { _m.Unsent.Add(r); Save(); }
 
+    /// <summary>One flush at a time (a shown notice and the heartbeat both flush), so no receipt is sent twice.</summary>
     public async Task FlushReceiptsAsync(CancellationToken ct = default)
+    {
+        await _flush.WaitAsync(ct);
+        try { await FlushAsync(ct); }
+        finally { _flush.Release(); }
+    }
+
+    private async Task FlushAsync(CancellationToken ct)
     {
         List<Receipt> snapshot;
         lock (_gate) snapshot = [.._m.Unsent];
