@@ -80,35 +80,30 @@ public sealed record AlertNudge(string Title, string Body, string? AlertId);
 
 /// <summary>
 /// Reminds the child of an unread alert: while they are at the PC, at most <see cref="StoredAlert.MaxNudges"/> times per alert,
-/// each further apart, and once when they come back to the PC.
+/// each further apart, and once when they come back to the PC. The counts stay with the stored alert across restarts.
 /// </summary>
 public sealed class AlertNudger(DeviceAlertStore store, Func<AgentConfig> cfg, Func<DateTimeOffset> now, Func<bool> userActive)
 {
     public static readonly TimeSpan[] After = [TimeSpan.FromHours(1), TimeSpan.FromHours(4), TimeSpan.FromHours(24)];
-    readonly Dictionary<string, (int Count, DateTimeOffset At)> _sent = new();
 
     public AlertNudge? Tick()
     {
         if (!userActive()) return null;
         var t = now();
-        var due = Unread().FirstOrDefault(a =>
-        {
-            var (n, at) = _sent.TryGetValue(a.Alert.Id, out var s) ? s : (a.Nudges, DateTimeOffset.FromUnixTimeSeconds(a.ReceivedAt));
-            return n < StoredAlert.MaxNudges && t - at >= After[n];
-        });
-        return due is null ? null : Nudge(due, t);
+        var due = Unread().FirstOrDefault(a => t - DateTimeOffset.FromUnixTimeSeconds(a.Nudges > 0 ? a.LastNudgeAt : a.ReceivedAt) >= After[a.Nudges]);
+        return due is null ? null : Nudge(due, t, false);
     }
 
     /// <summary>The child is back at the PC: one reminder of the newest unread alert.</summary>
-    public AlertNudge? SignedIn() => Unread().FirstOrDefault() is { } a ? Nudge(a, now()) : null;
+    public AlertNudge? SignedIn() => Unread().FirstOrDefault() is { } a ? Nudge(a, now(), true) : null;
 
     IEnumerable<StoredAlert> Unread() => ProtectionPolicy.AlertsVisible(cfg())
-        ? store.List().Where(a => a.State == "new" && (_sent.TryGetValue(a.Alert.Id, out var s) ? s.Count : a.Nudges) < StoredAlert.MaxNudges)
+        ? store.List().Where(a => a.State == "new" && a.Nudges < StoredAlert.MaxNudges)
         : [];
 
-    AlertNudge Nudge(StoredAlert a, DateTimeOffset t)
+    AlertNudge Nudge(StoredAlert a, DateTimeOffset t, bool signIn)
     {
-        _sent[a.Alert.Id] = ((_sent.TryGetValue(a.Alert.Id, out var s) ? s.Count : a.Nudges) + 1, t);
+        store.MarkNudged(a.Alert.Id, t, signIn);
         return new AlertNudge("You have an alert you haven't read", "Open Evralix to read it. It is shown only to you.", a.Alert.Id);
     }
 }

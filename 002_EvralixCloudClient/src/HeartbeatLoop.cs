@@ -95,13 +95,18 @@ public sealed class HeartbeatLoop : BackgroundService
     }
 }
 
-/// <summary>Pulls the device's alerts into the local store and announces the new ones.</summary>
+/// <summary>Pulls the device's alerts into the local store and announces the new ones; a new one of this PC's own keeps the
+/// frames and lines of its window beside it where screenshots are allowed.</summary>
 public sealed class AlertSync
 {
     private readonly CloudApi _api;
     private readonly DeviceAlertStore _store;
+    private readonly ConfigProvider? _cfg;
+    private readonly IFrameStore? _frames;
+    private readonly IReadLines? _lines;
 
-    public AlertSync(CloudApi api, DeviceAlertStore store) { _api = api; _store = store; }
+    public AlertSync(CloudApi api, DeviceAlertStore store, ConfigProvider? cfg = null, IFrameStore? frames = null, IReadLines? lines = null)
+    { _api = api; _store = store; _cfg = cfg; _frames = frames; _lines = lines; }
 
     public event Action<IReadOnlyList<StoredAlert>>? AlertsArrived;
 
@@ -115,9 +120,19 @@ public sealed class AlertSync
                 _store.Delete(a.Alert.Id);
         var arrived = new List<StoredAlert>();
         foreach (var a in (res.Alerts ?? []).Select(DeviceAlertNormalizer.Normalize).Where(a => a.Id.Length > 0))
-            if (_store.Upsert(a) is { } added) arrived.Add(added);
+            if (_store.Upsert(a) is { } added) arrived.Add(Keep(added));
         if (arrived.Count > 0) AlertsArrived?.Invoke(arrived);
         return arrived.Count;
+    }
+
+    private StoredAlert Keep(StoredAlert s)
+    {
+        var a = s.Alert;
+        if (a.ReadOnly || a.WindowStartedAt <= 0 || a.WindowEndedAt <= 0 || _cfg?.Current.Policy.Capture.Screenshots != true) return s;
+        var (from, to) = (DateTimeOffset.FromUnixTimeMilliseconds(a.WindowStartedAt), DateTimeOffset.FromUnixTimeMilliseconds(a.WindowEndedAt));
+        var frames = EvidenceWorker.Take(_frames, from, to)
+            .Select(x => new LocalEvidenceFrame(x.Frame.Time.ToUnixTimeMilliseconds(), x.Frame.Width, x.Frame.Height, x.Frame.Process, x.Jpeg)).ToList();
+        return _store.KeepEvidence(a.Id, new LocalEvidence(frames, "screen", _lines?.Lines(from, to) ?? [])) ?? s;
     }
 }
 
@@ -147,6 +162,11 @@ public sealed class EvidenceWorker
 
     public void Clear() { lock (_pending) _pending.Clear(); }
 
+    /// <summary>The frames of a span that an answer takes (<see cref="EvidencePlanner"/>), with their JPEG bytes.</summary>
+    public static IEnumerable<(FrameInfo Frame, byte[] Jpeg)> Take(IFrameStore? frames, DateTimeOffset from, DateTimeOffset to) =>
+        frames is null ? [] : EvidencePlanner.Select(frames.Frames(from, to), MaxFrames, MaxFrameBytes, BudgetBytes)
+            .Select(f => (f, jpeg: frames.Read(f.Id))).Where(x => x.jpeg is not null).Select(x => (x.f, x.jpeg!));
+
     public async Task RunOnceAsync(CancellationToken ct)
     {
         List<EvidenceRequest> todo;
@@ -154,10 +174,8 @@ public sealed class EvidenceWorker
         foreach (var req in todo)
         {
             bool allowed = ProtectionPolicy.EvidenceUploadAllowed(_cfg.Raw) && _cfg.Current.Policy.Capture.Screenshots;
-            var frames = !allowed || _frames is null ? [] : EvidencePlanner.Select(_frames.Frames(DateTimeOffset.FromUnixTimeMilliseconds(req.From),
-                    DateTimeOffset.FromUnixTimeMilliseconds(req.To)), MaxFrames, MaxFrameBytes, BudgetBytes)
-                .Select(f => (f, jpeg: _frames.Read(f.Id))).Where(x => x.jpeg is not null)
-                .Select(x => new { id = x.f.Id, t = x.f.Time.ToUnixTimeMilliseconds(), width = x.f.Width, height = x.f.Height, process = x.f.Process, jpeg = Convert.ToBase64String(x.jpeg!) })
+            var frames = !allowed ? [] : Take(_frames, DateTimeOffset.FromUnixTimeMilliseconds(req.From), DateTimeOffset.FromUnixTimeMilliseconds(req.To))
+                .Select(x => new { id = x.Frame.Id, t = x.Frame.Time.ToUnixTimeMilliseconds(), width = x.Frame.Width, height = x.Frame.Height, process = x.Frame.Process, jpeg = Convert.ToBase64String(x.Jpeg) })
                 .ToArray();
             var r = await _api.PostEvidenceAsync(req.Id, new { status = !allowed ? "not_permitted" : frames.Length == 0 ? "no_frames" : "ok", frames }, ct);
             if (!r.Ok && r.Status is not (400 or 404 or 410)) break;

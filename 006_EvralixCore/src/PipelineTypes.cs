@@ -79,6 +79,12 @@ public interface IFrameStore
     byte[]? Read(long id);
 }
 
+/// <summary>The lines the monitoring loop read lately, as it sent them (names hidden), for the evidence kept with an alert.</summary>
+public interface IReadLines
+{
+    IReadOnlyList<EvidenceTextLine> Lines(DateTimeOffset from, DateTimeOffset to);
+}
+
 public interface IProcessMetadata
 {
     ProcessFacts? ForProcess(string processName);

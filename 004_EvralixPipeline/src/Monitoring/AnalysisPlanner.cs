@@ -19,7 +19,7 @@ namespace Evralix.Pipeline;
 /// uploader. Chat typing in an app nobody knows yet becomes an app sighting on the discovery queue. While paused nothing is
 /// taken in or planned.
 /// </summary>
-public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
+public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink, IReadLines
 {
     public const string AnalyzeKind = "analyze", SightingsKind = "app-sightings";
 
@@ -52,6 +52,7 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
     private readonly object _gate = new();
     private readonly Dictionary<string, Window> _windows = new();
     private readonly List<TranscriptLine> _recent = new();
+    private readonly List<EvidenceTextLine> _read = new();
     private readonly Dictionary<string, string> _titles = new();
     private readonly List<AppSighting> _sightings = new();
     private readonly HashSet<string> _sighted = new();
@@ -85,6 +86,12 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
     public (string Day, long Chats, long Scans, long Segments) Today()
     {
         lock (_gate) { Count(0, 0, 0); return _today; }
+    }
+
+    /// <summary>The lines planned from <paramref name="from"/> to <paramref name="to"/>; kept as long as the frames are.</summary>
+    public IReadOnlyList<EvidenceTextLine> Lines(DateTimeOffset from, DateTimeOffset to)
+    {
+        lock (_gate) return _read.Where(l => l.T >= from.ToUnixTimeMilliseconds() && l.T <= to.ToUnixTimeMilliseconds()).ToList();
     }
 
     public void Publish(TranscriptLine line)
@@ -238,6 +245,9 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink
         var json = Json(0);
         while (Encoding.UTF8.GetByteCount(json) > MaxPayloadBytes && dropped < lines.Length - 1) json = Json(++dropped);
         _queue.Enqueue(AnalyzeKind, p.SegmentId, json);
+        var keep = TimeSpan.FromMinutes(_config().Typing.BufferMinutes > 0 ? _config().Typing.BufferMinutes : 8);
+        _read.RemoveAll(l => (_clock() - keep).ToUnixTimeMilliseconds() > l.T);
+        _read.AddRange(lines.Select(l => new EvidenceTextLine(l.T, l.Who, l.Src, l.Text, l.Child)));
         SubmissionRate.Record(trigger, _clock());
         Count(0, 0, 1);
         _health?.SetPendingWindows(_queue.Count);

@@ -15,6 +15,7 @@ public static class MonitoringServiceCollectionExtensions
         services.AddSingleton(sp => new LocalState(Path.Combine(EvralixPaths.DataDir, "pipeline-state.json"), sp.GetService<ILogger<LocalState>>()));
         services.AddSingleton<AnalysisPlanner>();
         services.AddSingleton<ITranscriptSink>(sp => sp.GetRequiredService<AnalysisPlanner>());
+        services.AddSingleton<IReadLines>(sp => sp.GetRequiredService<AnalysisPlanner>());
         services.AddHostedService(sp => sp.GetRequiredService<AnalysisPlanner>());
         return services;
     }

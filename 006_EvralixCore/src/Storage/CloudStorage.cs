@@ -100,16 +100,18 @@ namespace Evralix.Storage
         }
     }
 
-    /// <summary>The alerts received on this PC, kept encrypted for 30 days, with the evidence kept for them.</summary>
+    /// <summary>The alerts received on this PC, kept encrypted for 30 days, with the evidence kept for them. The ids of the
+    /// alerts removed here are kept as long, so that a later pull doesn't bring them back.</summary>
     public sealed class DeviceAlertStore
     {
         public static readonly TimeSpan Keep = TimeSpan.FromDays(30);
-        private const string FileName = "alerts.dat", EvidenceDir = "alert-evidence";
+        private const string FileName = "alerts.dat", RemovedName = "alerts-removed.dat", EvidenceDir = "alert-evidence";
 
-        private readonly string _path, _evidence;
+        private readonly string _path, _removedPath, _evidence;
         private readonly Func<DateTimeOffset> _clock;
         private readonly object _gate = new();
         private List<StoredAlert> _items;
+        private readonly Dictionary<string, long> _removed;
 
         public DeviceAlertStore(string dataDir, Func<DateTimeOffset>? clock = null)
         {
@@ -118,6 +120,8 @@ namespace Evralix.Storage
             _clock = clock ?? (() => DateTimeOffset.UtcNow);
             var cutoff = (Now - Keep).ToUnixTimeSeconds();
             _items = (UploadQueue.Read<List<StoredAlert>>(_path) ?? []).Where(a => a.ReceivedAt >= cutoff).ToList();
+            _removedPath = Path.Combine(dataDir, RemovedName);
+            _removed = (UploadQueue.Read<Dictionary<string, long>>(_removedPath) ?? []).Where(r => r.Value >= cutoff).ToDictionary(r => r.Key, r => r.Value);
         }
 
         public event Action? Changed;
@@ -129,12 +133,13 @@ namespace Evralix.Storage
         public StoredAlert? Get(string id) { lock (_gate) return _items.FirstOrDefault(a => a.Alert.Id == id); }
 
         /// <summary>Stores an arriving alert; a known one takes the new content and keeps its local state.
-        /// Returns the stored copy when the alert is new, else null.</summary>
+        /// Returns the stored copy when the alert is new, else null; one removed here is not taken again.</summary>
         public StoredAlert? Upsert(DeviceAlert alert)
         {
             StoredAlert? added = null;
             lock (_gate)
             {
+                if (_removed.ContainsKey(alert.Id)) return null;
                 var ix = _items.FindIndex(a => a.Alert.Id == alert.Id);
                 if (ix >= 0) _items[ix] = _items[ix] with { Alert = alert };
                 else _items.Add(added = new StoredAlert { Alert = alert, ReceivedAt = Now.ToUnixTimeSeconds() });
@@ -152,7 +157,7 @@ namespace Evralix.Storage
         public bool Delete(string id)
         {
             bool removed;
-            lock (_gate) { removed = _items.RemoveAll(a => a.Alert.Id == id) > 0; if (removed) Save(); }
+            lock (_gate) { removed = _items.RemoveAll(a => a.Alert.Id == id) > 0; if (removed) Save(); Forget([id]); }
             try { File.Delete(EvidencePath(id)); } catch (Exception) { }
             if (removed) Changed?.Invoke();
             return removed;
@@ -161,16 +166,30 @@ namespace Evralix.Storage
         public int DeleteAll()
         {
             int n;
-            lock (_gate) { n = _items.Count; _items.Clear(); WipeFiles(Path.GetDirectoryName(_path)!); }
+            lock (_gate) { n = _items.Count; var ids = _items.Select(a => a.Alert.Id).ToList(); _items.Clear(); WipeFiles(Path.GetDirectoryName(_path)!); Forget(ids); }
             Changed?.Invoke();
             return n;
         }
 
         public LocalEvidence? LoadEvidence(string id) => UploadQueue.Read<LocalEvidence>(EvidencePath(id));
 
+        /// <summary>Keeps the frames and lines of an alert's window beside it, encrypted, and counts them in the stored alert.</summary>
+        public StoredAlert? KeepEvidence(string id, LocalEvidence evidence)
+        {
+            if (evidence.Frames.Count + evidence.TextLines.Count == 0) return Get(id);
+            Directory.CreateDirectory(_evidence);
+            UploadQueue.Write(EvidencePath(id), evidence);
+            Change(id, a => a with { Screenshots = evidence.Frames.Count, TextLines = evidence.TextLines.Count });
+            return Get(id);
+        }
+
+        /// <summary>A reminder of the alert went out (at sign-in or later).</summary>
+        public void MarkNudged(string id, DateTimeOffset at, bool signIn) =>
+            Change(id, a => a with { Nudges = a.Nudges + 1, LastNudgeAt = at.ToUnixTimeSeconds(), NudgedSignIn = a.NudgedSignIn || signIn });
+
         public static void WipeFiles(string dataDir)
         {
-            try { File.Delete(Path.Combine(dataDir, FileName)); } catch (Exception) { }
+            foreach (var f in new[] { FileName, RemovedName }) try { File.Delete(Path.Combine(dataDir, f)); } catch (Exception) { }
             try { if (Directory.Exists(Path.Combine(dataDir, EvidenceDir))) Directory.Delete(Path.Combine(dataDir, EvidenceDir), true); } catch (Exception) { }
         }
 
@@ -191,6 +210,12 @@ namespace Evralix.Storage
         }
 
         private void Save() => UploadQueue.Write(_path, _items);
+
+        private void Forget(IEnumerable<string> ids)
+        {
+            foreach (var id in ids) _removed[id] = Now.ToUnixTimeSeconds();
+            UploadQueue.Write(_removedPath, _removed);
+        }
     }
 
     /// <summary>Removes what this PC keeps locally: the alerts and their evidence, and the captured frames.</summary>
