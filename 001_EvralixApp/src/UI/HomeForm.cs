@@ -15,6 +15,8 @@ public sealed class HomeForm : Form
     private readonly System.Windows.Forms.Timer _timer;
     private readonly Widgets.WrapGroup _wrap;
     private readonly Dictionary<string, bool> _open = new(StringComparer.Ordinal);
+    // One Pause menu for the form: it stays alive while shown, through rebuilds of the footer.
+    private readonly ContextMenuStrip _pauseMenu = new() { Font = Theme.Base, ShowImageMargin = false };
     private string _sig = "";
 
     /// <summary>Set when the user opens the newest alert from the home screen, so
@@ -62,7 +64,9 @@ public sealed class HomeForm : Form
 
         _timer.Tick += (_, _) => RefreshIfChanged();
         _alerts.Changed += OnAlertsChanged;
-        FormClosed += (_, _) => { _timer.Dispose(); _alerts.Changed -= OnAlertsChanged; };
+        FormClosed += (_, _) => { _timer.Dispose(); _pauseMenu.Dispose(); _alerts.Changed -= OnAlertsChanged; };
+        _pauseMenu.Items.Add("Pause for 15 minutes", null, (_, _) => _act.Pause(TimeSpan.FromMinutes(15)));
+        _pauseMenu.Items.Add("Pause for 1 hour", null, (_, _) => _act.Pause(TimeSpan.FromHours(1)));
         Build();
         // Nothing in the stack should hold keyboard focus on launch: every Link is a
         // tab stop in .NET, and a stray focus both draws a mis-sized focus rectangle
@@ -381,13 +385,7 @@ public sealed class HomeForm : Form
         {
             var pause = Theme.Secondary("Pause  ▾", 120);
             pause.Name = "pause"; pause.AccessibleName = "Pause Evralix";
-            var menu = new ContextMenuStrip { Font = Theme.Base, ShowImageMargin = false };
-            menu.Items.Add("Pause for 15 minutes", null,
-                (_, _) => _act.Pause(TimeSpan.FromMinutes(15)));
-            menu.Items.Add("Pause for 1 hour", null,
-                (_, _) => _act.Pause(TimeSpan.FromHours(1)));
-            pause.Click += (_, _) => menu.Show(pause, new Point(0, pause.Height));
-            pause.Disposed += (_, _) => menu.Dispose();
+            pause.Click += (_, _) => _pauseMenu.Show(pause, new Point(0, pause.Height));
             _footer.Controls.Add(pause);
         }
         if (_vm.Paired)
