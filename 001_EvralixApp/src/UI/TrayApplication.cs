@@ -295,7 +295,7 @@ public sealed class TrayApplication : ApplicationContext
     async Task CheckNoticeAsync()
     {
         _lastNoticeCheck = DateTime.UtcNow;
-        if (_noticeBusy || _quitting || _args.ShowWindow is not null || !_c.Identity.IsPaired || _c.Authority.Stopped) return;
+        if (_noticeBusy || _quitting || (_args.ShowWindow ?? _args.SelfTestOut) is not null || !_c.Identity.IsPaired || _c.Authority.Stopped) return;
         try
         {
             var n = await _c.Notice.RefreshAsync();
@@ -655,7 +655,7 @@ public sealed class TrayApplication : ApplicationContext
     async Task CheckProtectionNoticesAsync()
     {
         // Only when connected.
-        if (_modalBusy || _quitting || _noticeBusy || _args.ShowWindow is not null || !_c.Identity.IsPaired) return;
+        if (_modalBusy || _quitting || _noticeBusy || (_args.ShowWindow ?? _args.SelfTestOut) is not null || !_c.Identity.IsPaired) return;
         try
         {
             var changes = _c.Protection.PendingNotices;
