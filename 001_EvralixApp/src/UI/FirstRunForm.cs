@@ -210,8 +210,7 @@ public sealed class FirstRunForm : Form
         var digits = new string(_entry.Text.Where(char.IsLetterOrDigit).ToArray());
         _primary.Enabled = connect
             ? digits.Length == 8
-            : _vm.Stage is not (FirstRunStage.Checking or FirstRunStage.Paired
-                or FirstRunStage.ConfirmTicket);
+            : _vm.Stage is not (FirstRunStage.Checking or FirstRunStage.Paired);
         if (connect && !_entry.Focused) _entry.Focus();
 
         if (_vm.Paired && !_closeTimer.Enabled) _closeTimer.Start();

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -118,6 +119,14 @@ public sealed class AppTests : IDisposable
 
         vm.StartAsync().GetAwaiter().GetResult();
         Assert.Equal(FirstRunStage.ConfirmTicket, vm.Stage);
+        // Its Continue is live (windows need an X display under Mono: a private Xvfb, ending 10 s after this process, if none).
+        if (Environment.GetEnvironmentVariable("DISPLAY") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -terminate 10")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!.StandardOutput.ReadLine());
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;   // no message loop here to run awaits on
+        using (var form = new FirstRunForm(vm, (_, _) => Task.FromResult(false)))
+            Assert.True(((System.Windows.Forms.Button)typeof(FirstRunForm).GetField("_primary", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .GetValue(form)).Enabled);
         vm.ContinueAsync().GetAwaiter().GetResult();
         Assert.Equal(FirstRunStage.Paired, vm.Stage);
         Assert.True(id.IsPaired);
