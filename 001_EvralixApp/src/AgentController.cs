@@ -132,14 +132,19 @@ public sealed class AgentController
         Raise();
     }
 
-    /// <summary>Stops the hosted services. <paramref name="report"/>: tell the cloud about an authorised quit; a
-    /// <paramref name="quitReason"/> of "update" says goodbye to the updater first.</summary>
+    /// <summary>Stops the hosted services. <paramref name="report"/>: an authorised quit, which leaves the quit token for the
+    /// watchdog, says goodbye to the updater with its marker and tells the cloud; a <paramref name="quitReason"/> of "update"
+    /// says goodbye to the updater first.</summary>
     public async Task StopMonitoringAsync(bool report, string? quitReason)
     {
         if (quitReason == "update") await Get<UpdateLink>().SayByeAsync("update").ConfigureAwait(false);
         if (report)
+        {
+            try { QuitToken.Write(Identity.DeviceSecret); } catch (Exception) { }
+            await Get<UpdateLink>().SayByeAsync(LifecycleMarkers.AuthorizedQuit).ConfigureAwait(false);
             try { await Get<EventReporter>().SendNowAsync("agent_quit", "Evralix was quit with permission", TimeSpan.FromSeconds(5)).ConfigureAwait(false); }
             catch (Exception ex) { _log.LogDebug("Quit report failed ({Type})", ex.GetType().Name); }
+        }
         if (_started)
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));

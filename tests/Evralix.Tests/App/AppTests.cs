@@ -104,6 +104,8 @@ public sealed class AppTests : IDisposable
         Assert.Equal("checkUpdates", new HomeViewModel(c).StatusRows().Single(r => r.Id == "version").Action);
         // No web UI here: the native windows are used.
         Assert.False(new WebShell(c, NullLogger.Instance, _ => new UiCallbacks()).ShowMain(UiIntent.Home, _ => { }));
+        c.StopMonitoringAsync(true, null).GetAwaiter().GetResult();          // an authorised quit: the watchdog stands down
+        Assert.True(QuitToken.IsValid(c.Identity.DeviceSecret, _dir));
     }
 
     [Fact]
