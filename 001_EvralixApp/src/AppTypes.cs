@@ -25,6 +25,7 @@ public interface IUserActivityProbe
     uint LastInputStamp();
     TimeSpan? IdleFor();
     bool InputDesktopReachable();
+    bool OtherSessionOnConsole();
 }
 
 public enum SessionEvent { Lock, Unlock, ConsoleConnect, ConsoleDisconnect, RemoteConnect, RemoteDisconnect, Logon, Logoff }

@@ -27,6 +27,9 @@ public sealed class Win32UserActivityProbe : IUserActivityProbe
     private static extern bool GetUserObjectInformationW(nint hObj, int nIndex,
         System.Text.StringBuilder pvInfo, int nLength, out int lpnLengthNeeded);
 
+    [DllImport("kernel32.dll")]
+    private static extern uint WTSGetActiveConsoleSessionId();
+
     private const uint DESKTOP_SWITCHDESKTOP = 0x0100;
     private const int UOI_NAME = 2;
 
@@ -61,5 +64,12 @@ public sealed class Win32UserActivityProbe : IUserActivityProbe
                 && sb.ToString().Equals("Default", StringComparison.OrdinalIgnoreCase);
         }
         finally { CloseDesktop(h); }
+    }
+
+    /// <summary>Another session is attached to the console (none is while the console switches).</summary>
+    public bool OtherSessionOnConsole()
+    {
+        var console = WTSGetActiveConsoleSessionId();
+        return console != 0xFFFFFFFF && console != (uint)System.Diagnostics.Process.GetCurrentProcess().SessionId;
     }
 }

@@ -37,15 +37,19 @@ public sealed class WindowsUserActivitySource : Evralix.Core.IUserActivitySource
     /// </summary>
     public ActivityState Current(DateTimeOffset now)
     {
-        bool reachable = true;
+        bool reachable = true, otherOnConsole = false;
         TimeSpan? idle = null;
         uint stamp = 0;
         try { reachable = _probe.InputDesktopReachable(); idle = _probe.IdleFor(); stamp = _probe.LastInputStamp(); }
+        catch (Exception) { }
+        try { otherOnConsole = _probe.OtherSessionOnConsole(); }
         catch (Exception) { }
         lock (_gate)
         {
             // Input after a resume ends the wait for it.
             if (_stampAtSleep is { } s && stamp != s) _stampAtSleep = null;
+            // This session has lost the console to another user's session.
+            if (_switchedAway && otherOnConsole) return ActivityState.OtherUserConsole;
             return UserActivityPolicy.Decide(new ActivityFacts(_locked, _switchedAway, !reachable, _displayOff,
                 _stampAtSleep is not null, idle));
         }

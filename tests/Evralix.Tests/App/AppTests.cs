@@ -155,10 +155,11 @@ public sealed class AppPartsTests
     private sealed class Probe : IUserActivityProbe
     {
         public uint Stamp = 5;
-        public bool Throw;
+        public bool Throw, Other;
         public uint LastInputStamp() => Stamp;
         public TimeSpan? IdleFor() => TimeSpan.FromMinutes(1);
         public bool InputDesktopReachable() => Throw ? throw new DllNotFoundException() : true;
+        public bool OtherSessionOnConsole() => Other;
     }
 
     [Fact]
@@ -197,6 +198,21 @@ public sealed class AppPartsTests
         Assert.Equal(ActivityState.Active, s.Current(now));
         probe.Throw = true;
         Assert.Equal(ActivityState.Idle, s.Current(now));     // nothing to ask: idle time unknown
+    }
+
+    [Fact]
+    public void Session_gate_pauses_while_another_user_has_the_console_and_resumes_when_it_is_back()
+    {
+        var s = new WindowsUserActivitySource(new Probe { Other = true });
+        var pause = new Evralix.Pipeline.PauseState();
+        var gate = new SessionGate(s, pause);
+        s.OnSession(SessionEvent.Lock);                 // switching user locks this session, then gives the console away
+        s.OnSession(SessionEvent.ConsoleDisconnect);
+        Assert.Equal(ActivityState.OtherUserConsole, gate.Tick());
+        Assert.True(pause.IsPaused);
+        s.OnSession(SessionEvent.ConsoleConnect);
+        Assert.Equal(ActivityState.Locked, gate.Tick());
+        Assert.False(pause.IsPaused);
     }
 
     [Fact]
