@@ -98,9 +98,10 @@ public static class AgentHost
                 s.AddHostedService<SessionGate>();
                 s.AddEvralixMonitoring().AddSingleton<IActivityStats, ActivityStats>();
 
+                // The recording these arguments ask for, before the capture module that stands it in for the screen.
+                _ = VirtualDesktopHost.Current ?? VirtualDesktopHost.TryActivate(args);
                 // Capture before audio: capture registers the virtual desktop's clock that audio replays on.
                 found.AddRange(OptionalModules.Register(s));
-                _ = VirtualDesktopHost.Current ?? VirtualDesktopHost.TryActivate(args);
                 s.TryAddSingleton<IEngagementState>(sp => sp.GetRequiredService<EngagementTracker>());
             })
             .Build();

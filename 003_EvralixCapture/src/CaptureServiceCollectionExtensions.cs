@@ -21,7 +21,7 @@ public static class CaptureServiceCollectionExtensions
     /// </summary>
     public static IServiceCollection AddEvralixCapture(this IServiceCollection services)
     {
-        var host = VirtualDesktopHost.TryActivate();
+        var host = VirtualDesktopHost.Current ?? VirtualDesktopHost.TryActivate();
         services.AddSingleton(sp =>
         {
             var store = new ProfileStore { Inclusion = sp.GetService<IAppInclusion>() };
@@ -55,7 +55,11 @@ public static class CaptureServiceCollectionExtensions
         services.AddSingleton<IForegroundTracker>(host.Tracker);
         services.AddSingleton<IEngagementState>(host.Engagement);
         services.AddSingleton<IProcessMetadata>(host.ProcessMetadata);
-        services.AddSingleton<ITypingSessionSource>(_ => new VdrTypingSessionSource(host));
+        services.AddSingleton<ITypingSessionSource>(sp =>
+        {
+            sp.GetService<IHealthMonitor>()?.SetInput(ComponentState.Running);
+            return new VdrTypingSessionSource(host);
+        });
         services.AddHostedService<VirtualMinecraftLogService>();
         return services;
     }

@@ -5,6 +5,7 @@ public interface IHealthMonitor
 {
     HealthSnapshot Snapshot();
     void SetAudio(ComponentState state, string? model);
+    void SetInput(ComponentState state);
     void SetCapture(ComponentState state, double blackFrameRatio, DateTimeOffset? lastFrameAt);
     void SetActive(string? process, string? app, AppKind? kind);
     void NoteScan(DateTimeOffset at);

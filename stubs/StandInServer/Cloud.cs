@@ -229,7 +229,18 @@ public sealed class Cloud
         _ => null,
     };
 
-    private static Action<Call, Device> Store(string kind) => (c, d) => { Keep(d.Received, kind, c.Body); c.Reply(200, new JsonObject { ["ok"] = true }); };
+    private static Action<Call, Device> Store(string kind) => (c, d) =>
+    {
+        Keep(d.Received, kind, c.Body);
+        // A self-check's event raises the test alert that names it (Ref = the test id).
+        if (kind == "events" && (string?)c.Body?["type"] == "self_test")
+            d.Alerts.Add(new JsonObject
+            {
+                ["id"] = "al-" + Code(8).ToLowerInvariant(), ["ref"] = (string?)c.Body?["detail"], ["severity"] = 1, ["title"] = "Test alert",
+                ["summary"] = "Run a test sent this alert: alerts reach this PC.", ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            });
+        c.Reply(200, new JsonObject { ["ok"] = true });
+    };
 
     private static void Keep(JsonObject into, string kind, JsonNode? item)
     {

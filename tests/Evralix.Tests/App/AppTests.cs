@@ -2,12 +2,14 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Evralix.App;
 using Evralix.App.UI;
 using Evralix.App.Web;
+using Evralix.Capture.Virtual;
 using Evralix.CloudClient;
 using Evralix.Core;
 using Evralix.StandIn;
@@ -133,6 +135,31 @@ public sealed class AppTests : IDisposable
         Assert.Equal(FirstRunStage.Paired, vm.Stage);
         Assert.True(id.IsPaired);
         Assert.Equal(1, vm.RedeemAttempts);
+    }
+
+    [Fact]
+    public async Task Self_check_passes_every_step_on_the_recorded_desktop()
+    {
+        static string Fixture([CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src)!, "..", "Capture", "vdesk-chat");
+        var env = new Dictionary<string, string?> { ["EVRALIX_TEST_MODE"] = "1", ["EVRALIX_VIRTUAL_DESKTOP"] = Fixture(),
+            ["EVRALIX_Capture__PpOcr__VerifyHashes"] = "false", ["EVRALIX_Capture__PpOcr__PolicyEngines__0"] = "ppocr-v5-en-rec" };
+        foreach (var kv in env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+        try
+        {
+            using var host = AgentHost.Build(["--headless"], out _);
+            var c = new AgentController(host, true);
+            Assert.True((await c.PairAsync((string)Admin("admin/code", new { mode = "guardian" })["code"]!, default, null)).Ok);
+            await c.StartMonitoringAsync();
+            var runner = new SelfCheckRunner();
+            var passed = await runner.RunAsync(SelfCheckSteps.For(c, SelfCheckId.New()));
+            Assert.True(passed, string.Join(", ", runner.Current.Select(s => s.Step + " " + s.Status + " " + s.Code)));
+            await c.StopMonitoringAsync(false, null);
+        }
+        finally
+        {
+            foreach (var kv in env) Environment.SetEnvironmentVariable(kv.Key, null);
+            VirtualDesktopHost.Current?.Dispose();
+        }
     }
 }
 
