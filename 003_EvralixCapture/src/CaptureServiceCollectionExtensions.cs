@@ -60,6 +60,9 @@ public static class CaptureServiceCollectionExtensions
             sp.GetService<IHealthMonitor>()?.SetInput(ComponentState.Running);
             return new VdrTypingSessionSource(host);
         });
+        // The recording's keystrokes are the user's input: the last one, as long ago on the wall clock as on the recording's.
+        services.AddSingleton<IUserActivitySource>(new VirtualUserActivitySource(() =>
+            host.Desktop.Defs.Max(d => host.Engagement.LastChildActivity(d.Process)) is { } at ? DateTimeOffset.UtcNow - (host.Clock.Now - at) : null));
         services.AddHostedService<VirtualMinecraftLogService>();
         return services;
     }

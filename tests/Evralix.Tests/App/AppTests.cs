@@ -14,6 +14,7 @@ using Evralix.CloudClient;
 using Evralix.Core;
 using Evralix.StandIn;
 using Evralix.Storage;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -138,7 +139,7 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
-    public async Task Self_check_passes_every_step_on_the_recorded_desktop()
+    public async Task Self_check_passes_every_step_and_the_user_is_active_on_the_recorded_desktop()
     {
         static string Fixture([CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src)!, "..", "Capture", "vdesk-chat");
         var env = new Dictionary<string, string?> { ["EVRALIX_TEST_MODE"] = "1", ["EVRALIX_VIRTUAL_DESKTOP"] = Fixture(),
@@ -153,6 +154,8 @@ public sealed class AppTests : IDisposable
             var runner = new SelfCheckRunner();
             var passed = await runner.RunAsync(SelfCheckSteps.For(c, SelfCheckId.New()));
             Assert.True(passed, string.Join(", ", runner.Current.Select(s => s.Step + " " + s.Status + " " + s.Code)));
+            // The recording's keys are the input the heartbeat's cadence follows.
+            Assert.Equal(ActivityState.Active, host.Services.GetRequiredService<IUserActivitySource>().Current(DateTimeOffset.UtcNow));
             await c.StopMonitoringAsync(false, null);
         }
         finally
