@@ -154,8 +154,9 @@ public sealed class AppTests : IDisposable
             var runner = new SelfCheckRunner();
             var passed = await runner.RunAsync(SelfCheckSteps.For(c, SelfCheckId.New()));
             Assert.True(passed, string.Join(", ", runner.Current.Select(s => s.Step + " " + s.Status + " " + s.Code)));
-            // The recording's keys are the input the heartbeat's cadence follows.
-            Assert.Equal(ActivityState.Active, host.Services.GetRequiredService<IUserActivitySource>().Current(DateTimeOffset.UtcNow));
+            // The recording's keys (the first at 0.5 s) are the input the heartbeat's cadence follows.
+            var activity = host.Services.GetRequiredService<IUserActivitySource>();
+            Assert.True(SpinWait.SpinUntil(() => activity.Current(DateTimeOffset.UtcNow) == ActivityState.Active, 5000));
             await c.StopMonitoringAsync(false, null);
         }
         finally
