@@ -144,6 +144,7 @@ public sealed class AppTests : IDisposable
         static string Fixture([CallerFilePath] string src = "") => Path.Combine(Path.GetDirectoryName(src)!, "..", "Capture", "vdesk-chat");
         var env = new Dictionary<string, string?> { ["EVRALIX_TEST_MODE"] = "1", ["EVRALIX_VIRTUAL_DESKTOP"] = Fixture(),
             ["EVRALIX_Capture__PpOcr__VerifyHashes"] = "false", ["EVRALIX_Capture__PpOcr__PolicyEngines__0"] = "ppocr-v5-en-rec" };
+        var was = env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
         foreach (var kv in env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
         try
         {
@@ -161,7 +162,7 @@ public sealed class AppTests : IDisposable
         }
         finally
         {
-            foreach (var kv in env) Environment.SetEnvironmentVariable(kv.Key, null);
+            foreach (var kv in was) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
             VirtualDesktopHost.Current?.Dispose();
         }
     }
