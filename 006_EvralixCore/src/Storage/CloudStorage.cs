@@ -211,8 +211,9 @@ namespace Evralix.Storage
 
         private void Save() => UploadQueue.Write(_path, _items);
 
-        private void Forget(IEnumerable<string> ids)
+        private void Forget(IReadOnlyCollection<string> ids)
         {
+            if (ids.Count == 0) return;   // nothing removed: no file written
             foreach (var id in ids) _removed[id] = Now.ToUnixTimeSeconds();
             UploadQueue.Write(_removedPath, _removed);
         }
