@@ -245,7 +245,7 @@ public sealed class AnalysisPlanner : BackgroundService, ITranscriptSink, IReadL
         var json = Json(0);
         while (Encoding.UTF8.GetByteCount(json) > MaxPayloadBytes && dropped < lines.Length - 1) json = Json(++dropped);
         _queue.Enqueue(AnalyzeKind, p.SegmentId, json);
-        var keep = TimeSpan.FromMinutes(_config().Typing.BufferMinutes > 0 ? _config().Typing.BufferMinutes : 8);
+        var keep = TimeSpan.FromMinutes(_config().Screenshots.BufferMinutes > 0 ? _config().Screenshots.BufferMinutes : 8);
         _read.RemoveAll(l => (_clock() - keep).ToUnixTimeMilliseconds() > l.T);
         _read.AddRange(lines.Select(l => new EvidenceTextLine(l.T, l.Who, l.Src, l.Text, l.Child)));
         SubmissionRate.Record(trigger, _clock());
