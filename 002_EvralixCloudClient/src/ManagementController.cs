@@ -27,4 +27,4 @@ public enum PinOutcome
     Verified = Ok
 }
 
-public enum ExitRequirement { Confirm, GuardianPin, SelfPin, Blocked, PairedDevice, Self = Confirm, Free = Confirm, Parent = GuardianPin, ParentPin = GuardianPin, Pin = SelfPin }
+public enum ExitRequirement { Confirm, GuardianPin, SelfPin, Blocked, PairedDevice, Self = Confirm, Free = Confirm, Parent = SelfPin, ParentPin = GuardianPin, Pin = GuardianPin }

@@ -54,7 +54,7 @@ public static class ExitPrompt
     };
 
     /// <summary>
-    /// The parent at the keyboard confirms with the PIN.
+    /// The person at the keyboard confirms with the PIN they set for themselves.
     /// </summary>
     private static bool ConfirmWithParentPin(IWin32Window? owner, ParentPinGate gate, ExitKind kind, string action)
     {

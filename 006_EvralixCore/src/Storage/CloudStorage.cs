@@ -119,7 +119,9 @@ namespace Evralix.Storage
             _evidence = Path.Combine(dataDir, EvidenceDir);
             _clock = clock ?? (() => DateTimeOffset.UtcNow);
             var cutoff = (Now - Keep).ToUnixTimeSeconds();
-            _items = (UploadQueue.Read<List<StoredAlert>>(_path) ?? []).Where(a => a.ReceivedAt >= cutoff).ToList();
+            var stored = UploadQueue.Read<List<StoredAlert>>(_path) ?? [];
+            _items = stored.Where(a => a.ReceivedAt >= cutoff).ToList();
+            foreach (var old in stored.Where(a => a.ReceivedAt < cutoff)) try { File.Delete(EvidencePath(old.Alert.Id)); } catch (Exception) { }
             _removedPath = Path.Combine(dataDir, RemovedName);
             _removed = (UploadQueue.Read<Dictionary<string, long>>(_removedPath) ?? []).Where(r => r.Value >= cutoff).ToDictionary(r => r.Key, r => r.Value);
         }

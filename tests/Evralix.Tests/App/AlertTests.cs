@@ -41,7 +41,7 @@ public sealed class AlertTests
     }
 
     [Fact]
-    public async Task A_new_alert_of_its_own_keeps_the_frames_and_lines_of_its_window_until_deleted()
+    public async Task A_new_alert_of_its_own_keeps_the_frames_and_lines_of_its_window_until_deleted_or_aged_out()
     {
         using var e = new CloudEnv();
         e.Config(new
@@ -74,6 +74,11 @@ public sealed class AlertTests
         Assert.Equal(0, store.List().Single(s => s.Alert.Id != id).Screenshots);   // the child's alert keeps nothing
         store.Delete(id);
         Assert.Null(store.LoadEvidence(id));
+        var aged = store.List().Single().Alert.Id;
+        store.KeepEvidence(aged, ev);
+        Assert.NotNull(store.LoadEvidence(aged));
+        _ = new DeviceAlertStore(e.Dir, () => e.Now + DeviceAlertStore.Keep + TimeSpan.FromDays(1));   // loaded once it is past 30 days
+        Assert.Null(store.LoadEvidence(aged));
     }
 
     [Fact]

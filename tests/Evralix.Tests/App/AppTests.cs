@@ -124,11 +124,8 @@ public sealed class AppTests : IDisposable
 
         vm.StartAsync().GetAwaiter().GetResult();
         Assert.Equal(FirstRunStage.ConfirmTicket, vm.Stage);
-        // Its Continue is live (windows need an X display under Mono: a private Xvfb, ending 10 s after this process, if none).
-        if (Environment.GetEnvironmentVariable("DISPLAY") is not { Length: > 0 })
-            Environment.SetEnvironmentVariable("DISPLAY", ":" + Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -terminate 10")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!.StandardOutput.ReadLine());
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;   // no message loop here to run awaits on
+        // Its Continue is live.
+        NeedDisplay();
         using (var form = new FirstRunForm(vm, (_, _) => Task.FromResult(false)))
             Assert.True(((System.Windows.Forms.Button)typeof(FirstRunForm).GetField("_primary", BindingFlags.NonPublic | BindingFlags.Instance)!
                 .GetValue(form)).Enabled);
@@ -136,6 +133,40 @@ public sealed class AppTests : IDisposable
         Assert.Equal(FirstRunStage.Paired, vm.Stage);
         Assert.True(id.IsPaired);
         Assert.Equal(1, vm.RedeemAttempts);
+    }
+
+    /// <summary>Windows need an X display under Mono: a private Xvfb, ending 10 s after this process, if none.</summary>
+    private static void NeedDisplay()
+    {
+        if (Environment.GetEnvironmentVariable("DISPLAY") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -terminate 10")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!.StandardOutput.ReadLine());
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;   // no message loop here to run awaits on
+    }
+
+    [Fact]
+    public void Quit_asks_for_the_pin_of_whoever_the_rule_names_and_is_held_when_a_required_pin_is_missing()
+    {
+        NeedDisplay();
+        (bool, string?) Quit(ExitRequirement r, bool pinSet)
+        {
+            var cfg = new ConfigProvider(new CloudOptions { DataDirectory = _dir });
+            cfg.Apply(pinSet ? new AgentConfig { ParentPinHash = "h", ParentPinSalt = "s" } : new AgentConfig());
+            string? shown = null;
+            using var close = new System.Windows.Forms.Timer { Interval = 300 };   // what opens is read, then cancelled
+            close.Tick += (_, _) =>
+            {
+                if (System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().LastOrDefault() is not { } f) return;
+                shown = f.Text;
+                f.Close();
+            };
+            close.Start();
+            return (ExitPrompt.Present(new ExitDecision(r, "test"), new ParentPinGate(cfg), ExitKind.Quit, "quit Evralix", false), shown);
+        }
+        Assert.Equal((false, "Parent PIN"), Quit(ExitRequirement.GuardianPin, true));
+        Assert.True(Quit(ExitRequirement.GuardianPin, false).Item1);          // no parent PIN yet: anyone may
+        Assert.Equal((false, "Your PIN"), Quit(ExitRequirement.SelfPin, true));
+        Assert.False(Quit(ExitRequirement.SelfPin, false).Item1);            // the cloud requires one that isn't here: held
     }
 
     [Fact]
