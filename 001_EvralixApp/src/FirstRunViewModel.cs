@@ -176,7 +176,8 @@ public sealed partial class FirstRunViewModel
             ShowConfirm();
             return;
         }
-        if (!peek.Ok && peek.Status is 400 or 404 or 410 || peek.ErrorCode == "untrusted_host")
+        if (!peek.Ok && peek.Status is 400 or 404 or 410 || peek.ErrorCode == "untrusted_host"
+            || peek is { Ok: true, Value.Valid: false })
         {
             _ticket = null;
             if (_id.IsPaired && !_api.Status.Unauthorized)
