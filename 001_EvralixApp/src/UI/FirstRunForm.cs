@@ -116,8 +116,12 @@ public sealed class FirstRunForm : Form
         {
             ComeToFront();
             Render();
-            await _vm.StartAsync(_cts.Token);
-            await AfterStepAsync();
+            try
+            {
+                await _vm.StartAsync(_cts.Token);
+                await AfterStepAsync();
+            }
+            catch (OperationCanceledException) { }
         };
 
         Render();
