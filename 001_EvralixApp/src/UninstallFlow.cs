@@ -98,7 +98,7 @@ public static class UninstallFlow
         return d.Requirement switch
         {
             ExitRequirement.Free => true,
-            ExitRequirement.ParentPin or ExitRequirement.PairedDevice => !pinIsSet,
+            ExitRequirement.ParentPin => !pinIsSet,
             _ => false,
         };
     }
