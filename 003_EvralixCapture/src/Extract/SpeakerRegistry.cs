@@ -23,7 +23,7 @@ public sealed class SpeakerRegistry
 
     // Un icono a la IZQUIERDA del nombre llega al leerlo como texto en forma de corchetes
     // desequilibrados alrededor del nombre. Los corchetes REALES no llevan letras dentro.
-    private static readonly Regex BracketNoise = new(@"^[Il|\[(]([\p{L}\p{N}_ .\-]{3,30}?)[Jj\])Il|]$", RegexOptions.Compiled);
+    private static readonly Regex BracketNoise = new(@"^(?!I\p{Ll}.*[lj]$)[Il|\[(]([\p{L}\p{N}_ .\-]{3,30}?)[Jj\])Il|]$", RegexOptions.Compiled);
 
     /// <summary>Nombre limpio para usar y mostrar. Idempotente.
     /// Exige al menos tres letras en el cuerpo: descarta signos de puntuacion.</summary>

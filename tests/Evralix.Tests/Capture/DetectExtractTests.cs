@@ -78,6 +78,8 @@ public class DetectExtractTests
         Assert.Equal(("Bob", "hello there"), (n, text));
         Assert.True(SpeakerParser.IsHeader(p, "Alice — Today at 8:05 PM", out n));
         Assert.Equal("Alice", n);
+        // An icon left of a name reads as brackets around it; "Isabel" only looks that way.
+        Assert.Equal(("Steve", "Isabel"), (SpeakerRegistry.DeBracket("[Steve|"), SpeakerRegistry.DeBracket("Isabel")));
     }
 
     [Fact]
