@@ -45,7 +45,7 @@ public static class SightingScrubber
     /// Matches a whole segment of two or three capitalised words. That covers product names like
     /// "Visual Studio Code" as well as "John Smith".
     /// </summary>
-    static readonly Regex PersonSegment = new(@"^\p{Lu}[\p{L}'.]+(?:\s+\p{Lu}[\p{L}'.]+){1,2}$", O, T);
+    static readonly Regex PersonSegment = new(@"^\p{Lu}[\p{L}'.\-]+(?:\s+\p{Lu}[\p{L}'.\-]+){1,2}$", O, T);
 
     // Public patterns for private-browsing and credential-related windows.
     public static readonly Regex PrivateWindow = new(

@@ -10,6 +10,7 @@ public class SightingScrubberTests
     [InlineData("Chatter Desktop Client build a1b2c3d4e5f6a7b8", "Chatter Desktop Client build")]
     [InlineData("Launcher (a1b2c3d4e5f6a7b8c9d0)", null)]
     [InlineData("Viewer - John Smith", null)]
+    [InlineData("Viewer - Ann-Marie Li", null)]
     [InlineData("Chat with sam@mail.com", null)]
     [InlineData("report.docx - Writer", null)]
     [InlineData("Lobby #general", null)]
