@@ -105,5 +105,5 @@ public static class ConsentPolicy
     /// cross-device effect decrypts under (BookAuthorizationPolicy: the decrypted purposes are the
     /// ONLY basis for book decisions).</summary>
     public static IReadOnlyList<string> LivePurposes(AgentConfig c) =>
-        [.. c.Consent.Purposes.Where(p => p.Value).Select(p => p.Key).OrderBy(x => x, StringComparer.Ordinal)];
+        [.. c.Consent.Purposes.Where(p => p.Value && !IsRevoked(c)).Select(p => p.Key).OrderBy(x => x, StringComparer.Ordinal)];
 }

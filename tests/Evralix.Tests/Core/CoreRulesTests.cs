@@ -36,6 +36,9 @@ public class CoreRulesTests
 
         var revoked = Config(ConsentPolicy.MonitoringCore) with { Consent = new ConsentConfig { Authority = "Revoked" } };
         Assert.False(ConsentPolicy.Effective(revoked).Policy.Capture.Ocr);
+        var granted = Config(ConsentPolicy.MonitoringCore);
+        Assert.Equal([ConsentPolicy.MonitoringCore], ConsentPolicy.LivePurposes(granted));
+        Assert.Empty(ConsentPolicy.LivePurposes(granted with { Consent = granted.Consent with { Authority = "revoked" } }));
     }
 
     [Fact]
