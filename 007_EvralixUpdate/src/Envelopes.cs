@@ -73,7 +73,7 @@ public static class Envelopes
             using var doc = JsonDocument.Parse(envelopeJson);
             var e = doc.RootElement;
             if (e.ValueKind != JsonValueKind.Object) return Verified.Fail(VerifyFailure.MalformedEnvelope);
-            if (!e.TryGetProperty("schema", out var s) || !s.TryGetInt32(out var sch) || sch != 1)
+            if (!e.TryGetProperty("schema", out var s) || s.ValueKind != JsonValueKind.Number || !s.TryGetInt32(out var sch) || sch != 1)
                 return Verified.Fail(VerifyFailure.UnsupportedSchema);
             if (Str(e, "alg") != Alg) return Verified.Fail(VerifyFailure.UnsupportedAlg);
             var p = Str(e, "payload");
@@ -163,7 +163,7 @@ public static class Envelopes
             using var doc = JsonDocument.Parse(envelopeJson);
             var r = doc.RootElement;
             if (r.ValueKind != JsonValueKind.Object) return Verified.Fail(VerifyFailure.MalformedEnvelope);
-            schema = r.TryGetProperty("schema", out var s) && s.TryGetInt32(out var v) ? v : 0;
+            schema = r.TryGetProperty("schema", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt32(out var v) ? v : 0;
             keyId = Str(r, "keyId"); alg = Str(r, "alg"); payload = Str(r, "payload"); signature = Str(r, "signature");
         }
         catch (JsonException) { return Verified.Fail(VerifyFailure.MalformedEnvelope); }

@@ -55,4 +55,14 @@ public class EnvelopeTests
         Assert.Equal(code == "ok", v.Ok);
         if (v.Ok) Assert.Equal(Fx.Id(Signer), Envelopes.ParseKeyring(v.PayloadJson!).Keys.Single().KeyId);
     }
+
+    [Fact]
+    public void Envelope_whose_schema_is_text_is_refused_as_unsupported()
+    {
+        static string TextSchema(string env) { var o = JsonNode.Parse(env)!; o["schema"] = "1"; return o.ToJsonString(); }
+        var release = TextSchema(Envelopes.SignRelease(Signer, Fx.Id(Signer), Payload));
+        Assert.Equal("unsupported_schema", Envelopes.VerifyRelease(release, Fx.Ring([Signer]), Array.Empty<string>(), Fx.Now).Code);
+        var keyring = TextSchema(Envelopes.SignKeyring([(Fx.Id(Signer), Signer)], "{}"));
+        Assert.Equal("unsupported_schema", Envelopes.VerifyKeyring(keyring, new RootConfig(1, [new RootKey(Fx.Id(Signer), Fx.Spki(Signer))])).Code);
+    }
 }
