@@ -48,7 +48,7 @@ public sealed class AppsEnvelopeVerifier : ISnapshotVerifier
             var r = doc.RootElement;
             if (r.ValueKind != JsonValueKind.Object) { reason = "malformed_envelope"; return false; }
             // A missing or non-integer schema becomes 0 and is refused as unsupported below.
-            schema = r.TryGetProperty("schema", out var s) && s.TryGetInt32(out var i) ? i : 0;
+            schema = r.TryGetProperty("schema", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt32(out var i) ? i : 0;
             keyId = Str(r, "keyId"); alg = Str(r, "alg");
             payloadB64 = Str(r, "payload"); sigB64 = Str(r, "signature");
         }

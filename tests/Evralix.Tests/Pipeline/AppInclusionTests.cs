@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Evralix.Core;
 using Evralix.Pipeline.AppInclusion;
 using Org.BouncyCastle.Asn1.X9;
@@ -96,6 +97,10 @@ public class AppInclusionTests
         Assert.Equal("bad_signature", why);
         Assert.False(v.Verify(AppsEnvelopeVerifier.Sign(Key.Private, "other", Payload(3)), out _, out why));
         Assert.Equal("unknown_key_id", why);
+        var textSchema = JsonNode.Parse(AppsEnvelopeVerifier.Sign(Key.Private, "test-1", Payload(3)))!;
+        textSchema["schema"] = "1";
+        Assert.False(v.Verify(textSchema.ToJsonString(), out _, out why));
+        Assert.Equal("unsupported_schema", why);
 
         var svc = Service(v);
         var r = svc.Update(tampered, null);
