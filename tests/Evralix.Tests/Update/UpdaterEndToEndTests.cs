@@ -182,7 +182,7 @@ public sealed class UpdaterEndToEndTests : IDisposable
     }
 
     private static string Bin(string project, [CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "..", "007_EvralixUpdate", project, "bin",
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "..", "Evralix.Update", project, "bin",
 #if DEBUG
             "Debug"));
 #else
