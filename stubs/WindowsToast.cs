@@ -1,4 +1,4 @@
-// Stand-in for the WinRT members WindowsToastService (001) calls (Windows.UI.Notifications, Windows.Data.Xml.Dom; no net48 package): a PC without toast notifications, where creating a notifier fails with REGDB_E_CLASSNOTREG.
+// Stand-in for the WinRT members WindowsToastService (Evralix.App) calls (Windows.UI.Notifications, Windows.Data.Xml.Dom; no net48 package): a PC without toast notifications, where creating a notifier fails with REGDB_E_CLASSNOTREG.
 namespace Windows.Data.Xml.Dom
 {
     public sealed class XmlDocument

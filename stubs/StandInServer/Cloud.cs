@@ -1,4 +1,4 @@
-// Stand-in for the family cloud service that the agent's CloudApi (002) calls: pairing codes, install tickets and browser
+// Stand-in for the family cloud service that the agent's CloudApi (Evralix.CloudClient) calls: pairing codes, install tickets and browser
 // sign-in, notices, per-device config with version and ETag, heartbeat commands, alerts, evidence requests, the online PIN
 // check, and everything a device uploads; each reply is computed from this state. Admin calls (admin/...) drive it.
 using System.Security.Cryptography;

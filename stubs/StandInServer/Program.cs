@@ -1,5 +1,5 @@
 // Stand-in for the cloud service and the update service (none can be had here): one small HTTP server on 127.0.0.1
-// that serves the paths the agent's CloudApi (002) and the updater's transport (007) call, with its state in memory,
+// that serves the paths the agent's CloudApi (Evralix.CloudClient) and the updater's transport (Evralix.Update) call, with its state in memory,
 // plus plain admin calls (admin/...) for tests and tries. Start: mono StandInServer.exe [port] (or EVRALIX_STANDIN_PORT).
 using System.Net;
 using System.Text;

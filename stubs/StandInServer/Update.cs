@@ -1,4 +1,4 @@
-// Stand-in for the update service that the updater's HttpTransport and QueuedEventReporter (007) call: the update check
+// Stand-in for the update service that the updater's HttpTransport and QueuedEventReporter (Evralix.Update) call: the update check
 // (api/agent/update with the device's Bearer token, api/public/update without), package downloads with Range, and the
 // agent_exit events. It signs with its own P-256 root and release keys (BouncyCastle, kept in its folder), serves the
 // keyring signed by the root, and admin calls publish a release built from a folder and read back the posted events.
