@@ -45,7 +45,7 @@ public sealed record DeviceAuthPoll(
     int? Interval = null,
     string? NoticeSha256 = null);
 
-// The child-version notice (VERSION-NOTICE-01).
+// The child-version notice.
 public sealed record ChildNotice(
     string Version,
     string Sha256,

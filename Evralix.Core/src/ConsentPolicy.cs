@@ -4,9 +4,9 @@ using System.Linq;
 
 namespace Evralix.Core;
 
-/// <summary>The authoritative consent -> capture mapping (5.2 already has every field and toggle; this
+/// <summary>The authoritative consent -> capture mapping (this
 /// is the single evaluator the agent and the companion share so the UI, the config, and what the agent
-/// actually captures cannot drift - the brief forbids a gate only the UI enforces).</summary>
+/// actually captures cannot drift - a gate only the UI enforces is forbidden).</summary>
 public static class ConsentPolicy
 {
     /// <summary>The purpose-id source of truth. The companion's lifecycle/quality checks and this
@@ -24,7 +24,7 @@ public static class ConsentPolicy
     public const string AlertNotifications = "alert-notifications";
     public const string AppDiscovery = "app-discovery";
 
-    /// <summary>A revoked grant is a STOP signal, not just absent fields (FR26: revocation quarantines
+    /// <summary>A revoked grant is a STOP signal, not just absent fields (revocation quarantines
     /// and stops collecting). The companion AND the agent both honor it because both read the same
     /// signed config (spec C), and evralix-ctl mirrors it into agent-state.json as the agent's own
     /// view - so the agent never collects between the revocation and the companion's quarantine, and
@@ -32,7 +32,7 @@ public static class ConsentPolicy
     public static bool IsRevoked(AgentConfig c) =>
         string.Equals(c.Consent.Authority, "revoked", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>The config with the consent-gated capture toggles clamped by consent and pause state (FR24).
+    /// <summary>The config with the consent-gated capture toggles clamped by consent and pause state.
     /// A missing purpose is refused (false) - a config that omits a purpose denies it. The master pause
     /// zeroes every collection toggle while keeping session/heartbeat, so a paused agent still reports
     /// "I'm here and not collecting". Applying this at the single config load site (LoadAndApply) means
@@ -53,13 +53,13 @@ public static class ConsentPolicy
         bool Off(string src) => disabledSources?.Contains(src) == true;
         // Profile aliases flow into matching inside the loops; the union here is the defensive mirror
         // so a config that somehow skips ApplyProfileGates still matches under every alias the parent
-        // set lists for the child's devices (3.3 AC3).
+        // set lists for the child's devices.
         if (c.Profiles.Length > 0)
             c = c with { Child = c.Child with { Aliases = SharedPc.AliasUnion(c) } };
         var t = c.Policy.Capture;
         // The stopped flag is treated exactly like revocation, so it zeroes every capture and also
         // turns discovery off.
-        bool revoked = stopped || IsRevoked(c); // a revoked grant stops even a stale config (FR26)
+        bool revoked = stopped || IsRevoked(c); // a revoked grant stops even a stale config
         // Every capture below requires monitoring-core. Withdrawing it turns off OCR, typed, voice
         // and screenshots even when their own purposes are still true.
         bool active = !revoked && Live(MonitoringCore);
@@ -94,8 +94,8 @@ public static class ConsentPolicy
         return c with { Policy = c.Policy with { Capture = gated }, Discovery = discoveryStopped ? c.Discovery with { Enabled = false } : c.Discovery };
     }
 
-    /// <summary>The rolling derived-context buffer (3.4) may hold screen/typed context ONLY when
-    /// monitoring.core is LIVE - not merely revoked. An enrolled grant withdrawn for the declared v1
+    /// <summary>The rolling derived-context buffer may hold screen/typed context ONLY when
+    /// monitoring.core is LIVE - not merely revoked. An enrolled grant withdrawn for the declared
     /// reason "changed-my-mind" short-circuits EVERY category default to absent, so this check demands
     /// liveness rather than a no-revocation check.</summary>
     public static bool RollingBufferAllowed(AgentConfig effective) =>
