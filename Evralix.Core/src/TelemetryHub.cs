@@ -49,7 +49,7 @@ public sealed class TelemetryHub
         {
             // Component is cut to 24 characters and level to 8. The whole line is then scrubbed
             // and capped at 200 characters.
-            var line = _scrub.Text($"{Clean(component, 24)} {Clean(level, 8)} {message}", 200);
+            var line = _scrub.Text($"{Clean(component, 24)} {Clean(level, 8)} {message}", MaxBreadcrumbChars);
             if (line.Length == 0) return;
             lock (_gate)
             {
