@@ -25,8 +25,7 @@ public sealed class HeartbeatSchedule
         if (_lastAttempt is not { } last) return (BeatReason.Start, TimeSpan.Zero);
         var elapsed = now - last;
         if (elapsed < TimeSpan.Zero) elapsed = TimeSpan.Zero;
-        var evaluatedInterval = Interval(cfg, userActive);
-        var interval = evaluatedInterval;
+        var interval = Interval(cfg, userActive);
         if (!_lastOk && interval > RetryAfterFailure) interval = RetryAfterFailure;
         var wait = interval - elapsed;
         var reason = elapsed >= interval ? (_lastOk ? BeatReason.Scheduled : BeatReason.Retry) : BeatReason.None;
