@@ -105,7 +105,7 @@ public sealed class TelemetryHub
                     Dropped++;
                 }
                 var message = ex is null ? null : _scrub.Text(ex.Message, MaxMessage);
-                var stack = ex is null ? null : _scrub.Text(string.Join("\n", frames.Select(Scrubbed)), MaxStack);
+                var stack = ex is null ? null : _scrub.Text(string.Join("\n", frames.Select(StackLine)), MaxStack);
                 List<TelemetryInner>? inner = null;
                 // At most MaxInner (3) inner exceptions are kept, outermost first. The list stays
                 // null when there are none.
@@ -162,7 +162,7 @@ public sealed class TelemetryHub
         return lines;
     }
 
-    private string Scrubbed(string frame) => "at " + frame;
+    private string StackLine(string frame) => "at " + frame;
     private static string FrameMethod(string frame)
     {
         // The check is i > 0, so a frame that starts with " in " is returned whole.
