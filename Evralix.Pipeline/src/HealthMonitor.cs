@@ -117,15 +117,15 @@ public sealed class HealthMonitor : IHealthMonitor, IDisposable
         lock (_gate)
         {
             var reading = _reading;
-            var processes = _activeProcess ?? _lastActiveProcess;
+            var process = _activeProcess ?? _lastActiveProcess;
             if (reading == "waiting")
             {
                 // A key recently went into this app outside its chat box while the
                 // agent waits, so report that as the reason instead. Both sides use
                 // the same KeyBaseline.Norm spelling.
                 var k = _typing;
-                if (k is not null && !k.Chat && processes is not null
-                    && k.Process == KeyBaseline.Norm(processes) && Clock() - k.At <= TypingNoteTtl)
+                if (k is not null && !k.Chat && process is not null
+                    && k.Process == KeyBaseline.Norm(process) && Clock() - k.At <= TypingNoteTtl)
                     reading = "typing_not_chat";
             }
             return new HealthSnapshot(_capture, _blackRatio, _lastFrameAt, _ocrErrors, _audio, _audioModel, _input,

@@ -99,13 +99,13 @@ public sealed class AppInclusionService : IAppInclusion, IAppSnapshotSink
         // skipped.
         var agent = _agentVersion();
         var kept = parsed.Entries.Where(e => e.MinAgent is null || e.MinAgent <= agent).ToArray();
-        var ided = new AppSnapshotParser.Parsed(parsed.Payload, kept, parsed.SkippedEntries);
+        var compatible = new AppSnapshotParser.Parsed(parsed.Payload, kept, parsed.SkippedEntries);
 
         // For the diagnostic "current (verified v…, kid …)" — recovered from the envelope itself.
         string kid = "";
         try { using var ed = JsonDocument.Parse(envelope); if (ed.RootElement.TryGetProperty("keyId", out var k)) kid = k.GetString() ?? ""; }
         catch { }
-        _active = new Active(ided, parsed.Payload.Version, kid);
+        _active = new Active(compatible, parsed.Payload.Version, kid);
         _etag = etag;
         lock (_gate) _cache.Clear();
         if (persist) Persist(envelope, etag);
