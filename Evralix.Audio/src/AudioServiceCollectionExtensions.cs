@@ -21,8 +21,8 @@ public static class AudioServiceCollectionExtensions
         services.AddSingleton<WhisperModelManager>();
         services.AddSingleton(sp =>
         {
-            var oo = sp.GetRequiredService<VoiceOptions>();
-            return new VoiceSessionGate(oo.SessionHangover, oo.Clock is null ? null : () => oo.Clock.UtcNow);
+            var voiceOptions = sp.GetRequiredService<VoiceOptions>();
+            return new VoiceSessionGate(voiceOptions.SessionHangover, voiceOptions.Clock is null ? null : () => voiceOptions.Clock.UtcNow);
         });
         services.AddSingleton<IVoiceSessionHints>(sp => sp.GetRequiredService<VoiceSessionGate>());
         services.AddSingleton(sp => new WhisperSpeechToText(

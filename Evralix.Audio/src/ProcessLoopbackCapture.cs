@@ -122,7 +122,7 @@ namespace Evralix.Audio
                         int h = _capture!.GetNextPacketSize(out uint packets);
                         if (h < 0) throw Marshal.GetExceptionForHR(h)!;
                         if (packets == 0) break;
-                        h = _capture.GetBuffer(out IntPtr data, out uint frames, out uint flags, out ulong gpPos, out _);
+                        h = _capture.GetBuffer(out IntPtr data, out uint frames, out uint flags, out ulong devicePosition, out _);
                         if (h < 0) throw Marshal.GetExceptionForHR(h)!;
                         try
                         {
