@@ -67,8 +67,7 @@ public sealed class Redactor
             s = DiscordTag.Replace(s, _ => { pii = true; return "[HANDLE]"; });
             s = AtHandle.Replace(s, m =>
             {
-                var v = m.Value;
-                return IsPseudonym(v[1..]) ? m.Value : Flag(ref pii, "[HANDLE]");
+                return IsPseudonym(m.Value[1..]) ? m.Value : Flag(ref pii, "[HANDLE]");
             });
 
             s = NamePhrase.Replace(s, m => Disclose(m, "[NAME]", 2, ref pii));
@@ -143,7 +142,7 @@ public sealed class Redactor
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (childNames is not null) foreach (var name in childNames) { var h = NormalizeHandle(name); if (h.Length >= 3) map[h] = "CHILD"; }
-        if (handles is not null) foreach (var (k, v) in handles) { var h = k; if (h.Length >= 3) map[h] = v; }
+        if (handles is not null) foreach (var (k, v) in handles) { if (k.Length >= 3) map[k] = v; }
         if (map.Count == 0) return s;
         var keys = map.Keys.OrderByDescending(k => k.Length).ThenBy(k => k, StringComparer.Ordinal).ToArray();
         var sig = string.Join('\x01', keys);
