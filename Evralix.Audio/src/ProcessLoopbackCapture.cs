@@ -63,7 +63,7 @@ namespace Evralix.Audio
             {
                 Marshal.WriteInt16(fmt, 0, 1); Marshal.WriteInt16(fmt, 2, CaptureChannels);
                 Marshal.WriteInt32(fmt, 4, CaptureRate); Marshal.WriteInt32(fmt, 8, CaptureRate * CaptureChannels * 2);
-                Marshal.WriteInt16(fmt, 12, (short)(CaptureChannels * 2)); Marshal.WriteInt16(fmt, 14, 16); Marshal.WriteInt16(fmt, 16, 0);
+                Marshal.WriteInt16(fmt, 12, CaptureChannels * 2); Marshal.WriteInt16(fmt, 14, 16); Marshal.WriteInt16(fmt, 16, 0);
                 Marshal.ThrowExceptionForHR(_client.Initialize(0, AUDCLNT_STREAMFLAGS_LOOPBACK | AUDCLNT_STREAMFLAGS_EVENTCALLBACK, 2_000_000L, 0, fmt, IntPtr.Zero));
             }
             finally { Marshal.FreeHGlobal(fmt); }
