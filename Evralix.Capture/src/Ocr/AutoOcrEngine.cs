@@ -35,7 +35,7 @@ public sealed class AutoOcrEngine : IProfileAwareOcr, IOcrEngine, IOcrPolicyInfo
     public bool WinRtAvailable => _winrt.IsAvailable;
     public bool RapidAvailable => _rapid is not null;
     public string WinRtLanguage => _winrt.LanguageTag;
-    // Safety net (A+B+D): the default policy must never lose a capture when the PP-OCR model is missing
+    // Safety net: the default policy must never lose a capture when the PP-OCR model is missing
     // or broken (an unsupported row reader, for example).
     private string? _policyId;
     internal IPpRowReader? ReaderOverride { get; set; }
@@ -141,7 +141,7 @@ public sealed class AutoOcrEngine : IProfileAwareOcr, IOcrEngine, IOcrPolicyInfo
     /// <summary>Per-version counters of the default engine — (rows read, cache hits, snapped rows) — ring-trigger evidence.</summary>
     public (long Rows, long Hits, long Snapped)? PolicyEngineCounters =>
         _pp.Get(PolicyEngineId) is { } e ? (e.RowsRead, e.CacheHits, e.SnappedRows) : null;
-    /// <summary>Safety-net counters (A+B+D): ring-trigger evidence and the failure ledger.</summary>
+    /// <summary>Safety-net counters: ring-trigger evidence and the failure ledger.</summary>
     public SafetyNetStats Safety { get; } = new();
     // Timeout strikes and the bypass window of the escape hatch.
     private int _strikes;

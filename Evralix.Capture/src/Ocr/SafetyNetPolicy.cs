@@ -3,7 +3,7 @@ using Evralix.Core;
 namespace Evralix.Capture.Ocr;
 
 /// <summary>
-/// The default-policy safety net (A+B+D). A PP-OCR row read that lost its ink — e.g. <c>"⿺灬"</c> — gets the
+/// The default-policy safety net. A PP-OCR row read that lost its ink — e.g. <c>"⿺灬"</c> — gets the
 /// Windows.Media.Ocr whole-screen lines that fall into its band; a picture without one usable row uses the
 /// whole-screen result.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Evralix.Capture.Ocr;
 
 /// <summary>
-/// Counters of the default-policy safety net (A+B+D). Everything stays grep-able evidence for the ring trigger.
+/// Counters of the default-policy safety net. Everything stays grep-able evidence for the ring trigger.
 /// </summary>
 public sealed class SafetyNetStats
 {
