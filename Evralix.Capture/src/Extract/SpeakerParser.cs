@@ -24,7 +24,7 @@ public static class SpeakerParser
     // "at": "Today at20:32" / "Yesterday at8:16".
     public static readonly Regex HeaderStampOnly = new(@"^(?:(?:Today|Yesterday|[IlT1]o[dc]ay|Yesterd[a-z]y)\s*a[tl]\s*(?:\d{1,2}[:;.][\dIlZOo]{2}(?:\s*[AaPp][A-Za-z]?)?|[AaPp][Mm])|\d{1,2}[/.]\d{1,2}[/.]\d{2,4}(?:,?\s+(?:at\s+)?\d{1,2}:\d{2}(?:\s*[AaPp][A-Za-z]?)?)?)$", O, T);
     public static readonly Regex Timestamp = new(@"^\d{1,2}[:.]\d{2}(?::\d{2})?\s*(?:[AaPp]\.?[Mm]\.?)?$", O, T);
-    static readonly Regex BotBadge = new(@"\s+(?:APP|BOT)$", O, TimeSpan.FromMilliseconds(100));
+    static readonly Regex BotBadge = new(@"\s+(?:APP|BOT)$", O, T);
 
     /// <summary>
     /// Tries to read “Name: message” from one line.
