@@ -198,7 +198,7 @@ public static class BubbleDetector
             }
 
             int bodyLeft = minx, bodyRight = maxx;
-            int bodyTop = miny + top, bodyTopStrict = miny + bodyBottom;
+            int bodyTop = miny + top, bodyBottomY = miny + bodyBottom;
 
             // rim corners — a corner counts when the pixels next to it along both edges lie outside the component
             var r = 1;
@@ -209,16 +209,16 @@ public static class BubbleDetector
             if (!inComp[bodyTop * sw + Math.Max(0, bodyRight - r)]
                 && !inComp[Math.Min(sh - 1, bodyTop + r) * sw + bodyRight])
                 borders++;
-            if (!inComp[bodyTopStrict * sw + Math.Min(sw - 1, bodyLeft + r)]
-                && !inComp[Math.Max(0, bodyTopStrict - r) * sw + bodyLeft])
+            if (!inComp[bodyBottomY * sw + Math.Min(sw - 1, bodyLeft + r)]
+                && !inComp[Math.Max(0, bodyBottomY - r) * sw + bodyLeft])
                 borders++;
-            if (!inComp[bodyTopStrict * sw + Math.Max(0, bodyRight - r)]
-                && !inComp[Math.Max(0, bodyTopStrict - r) * sw + bodyRight])
+            if (!inComp[bodyBottomY * sw + Math.Max(0, bodyRight - r)]
+                && !inComp[Math.Max(0, bodyBottomY - r) * sw + bodyRight])
                 borders++;
             if (!hasTail && borders < 2)
                 return null;
 
-            int fill = 0, holes = 0, minDarked = 0, cnt = 0;
+            int fill = 0, holes = 0, contrasting = 0, cnt = 0;
             long sumLum = 0;
             foreach (var index in comp)
             {
@@ -236,7 +236,7 @@ public static class BubbleDetector
                         continue;
                     holes++;
                     if (Math.Abs(lum[cy * sw + cx] - meanLum) >= 45)
-                        minDarked++;
+                        contrasting++;
                 }
             }
             if (fill == 0)
@@ -244,11 +244,11 @@ public static class BubbleDetector
             var holeFraction = (double)holes / fill;
             if (holeFraction < 0.035 || holeFraction > 0.55)
                 return null;
-            if (minDarked < 0.6 * holes)
+            if (contrasting < 0.6 * holes)
                 return null; // holes must mostly contrast with the panel
 
             // text rows — interior rows holding at least two non-panel pixels
-            var rays = 0;
+            var textRows = 0;
             for (var ry = top + 1; ry < bodyBottom; ry++)
             {
                 var cy = miny + ry;
@@ -257,9 +257,9 @@ public static class BubbleDetector
                     if (!inComp[cy * sw + cx] && ++gaps >= 2)
                         break;
                 if (gaps >= 2)
-                    rays++;
+                    textRows++;
             }
-            if (rays < Math.Max(3, (bodyBottom - top + 1) / 4))
+            if (textRows < Math.Max(3, (bodyBottom - top + 1) / 4))
                 return null;
 
             // tail box below the body
@@ -301,7 +301,7 @@ public static class BubbleDetector
             if (split < 0) // no split
             {
                 res.Add(new BubbleCandidate(
-                    new Rectangle(bodyLeft * f, bodyTop * f, (bodyRight - bodyLeft + 1) * f, (bodyTopStrict - bodyTop + 1) * f),
+                    new Rectangle(bodyLeft * f, bodyTop * f, (bodyRight - bodyLeft + 1) * f, (bodyBottomY - bodyTop + 1) * f),
                     tailBox,
                     meanLum < 110,
                     holeFraction,
