@@ -109,12 +109,12 @@ public sealed class BubblePipeline
             }
             var text = t?.Text ?? "";
             var conf = t?.Conf ?? 0f;
-            var rescued = false;
+            var freshRead = false;
             if (needRead && sw.Elapsed.TotalMilliseconds < budgetMs)
             {
                 var (txt, cf) = await ReadAsync(bgra, w, h, c, ct).ConfigureAwait(false);
                 OcrCrops++;
-                rescued = true;
+                freshRead = true;
                 if (txt.Length > 0)
                 {
                     text = txt;
@@ -129,7 +129,7 @@ public sealed class BubblePipeline
             var key = TextSim.Canon(text);
             // Identity guard: an emitted track whose fresh read is neither similar to nor a
             // prefix of its text (either way) is a different bubble on the same spot.
-            if (t != null && t.Emitted && rescued && key.Length > 0 && TextSim.CanonSimilarity(key, t.Key) < 0.55
+            if (t != null && t.Emitted && freshRead && key.Length > 0 && TextSim.CanonSimilarity(key, t.Key) < 0.55
                 && !key.StartsWith(t.Key, StringComparison.Ordinal) && !t.Key.StartsWith(key, StringComparison.Ordinal))
             {
                 matchedTracks.Add(t);
