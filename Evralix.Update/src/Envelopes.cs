@@ -34,11 +34,11 @@ public static class Envelopes
     {
         try
         {
-            var key = SignerUtilities.GetSigner(SignerAlg);
-            key.Init(false, PublicKeyFactory.CreateKey(spki));
+            var signer = SignerUtilities.GetSigner(SignerAlg);
+            signer.Init(false, PublicKeyFactory.CreateKey(spki));
             var m = Message(domain, payload);
-            key.BlockUpdate(m, 0, m.Length);
-            return key.VerifySignature(sig);
+            signer.BlockUpdate(m, 0, m.Length);
+            return signer.VerifySignature(sig);
         }
         catch (Exception) { return false; }
     }

@@ -214,7 +214,7 @@ public static class ManifestReader
             Component? updater = o.Has("updater", out var u) ? ReadComponent(u) : null;
 
             var supersedes = o.Vers("supersedes", 20);
-            var revokedBelow = o.Vers("revokedVersions", 50);
+            var revokedVersions = o.Vers("revokedVersions", 50);
             var minGood = o.OptVer("minGoodVersion");
             string? noteId = o.OptStr("noteId", Id);
             o.NoUnknown();
@@ -228,11 +228,11 @@ public static class ManifestReader
 
             // Naming your own version as revoked would strand the agent
             // waiting to retreat from what it is running.
-            if (revokedBelow.Contains(version)) throw Obj.Bad("a release cannot revoke itself");
+            if (revokedVersions.Contains(version)) throw Obj.Bad("a release cannot revoke itself");
             if (minGood is { } mg && version < mg) throw Obj.Bad("version is below its own minGoodVersion");
 
             return new Manifest(manifestKind, releaseId, version, channel, arch, sequence, generatedAt, notBefore, expires,
-                minSupported, urgent, ceiling, requires, pkg, files, updater, supersedes, revokedBelow, minGood, noteId);
+                minSupported, urgent, ceiling, requires, pkg, files, updater, supersedes, revokedVersions, minGood, noteId);
         }
     }
 

@@ -20,7 +20,7 @@ public static class PackageInstaller
         {
             var expected = files.ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase);
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            long at = 0, on = 0;
+            long totalSize = 0, totalCompressed = 0;
             foreach (var e in za.Entries)
             {
                 var full = e.FullName;
@@ -36,12 +36,12 @@ public static class PackageInstaller
                 var attrs = (e.ExternalAttributes >> 16) & unchecked((int)0xF000);
                 if (attrs == 0xA000 || (e.ExternalAttributes & 0x400) != 0) throw new UpdateException("zip_symlink");
                 if (e.Length != fe.Size) throw new UpdateException("zip_size_mismatch");
-                at += e.Length; on += e.CompressedLength;
+                totalSize += e.Length; totalCompressed += e.CompressedLength;
             }
             foreach (var f in files)
                 if (!seen.Contains(f.Path)) throw new UpdateException("zip_missing_file");
-            if (at != pkg.InstallSize) throw new UpdateException("zip_size_mismatch");
-            if (on > 0 && at / Math.Max(1, on) > 200) throw new UpdateException("zip_bomb");
+            if (totalSize != pkg.InstallSize) throw new UpdateException("zip_size_mismatch");
+            if (totalCompressed > 0 && totalSize / Math.Max(1, totalCompressed) > 200) throw new UpdateException("zip_bomb");
         }
     }
 
