@@ -403,7 +403,7 @@ public sealed partial class UpdateEngine
         try { running = _procs.ListAgents(); }
         catch (Exception ex) when (ex is not SimulatedCrash) { return; }
 
-        var sessionsWithCore = running.Where(i => i.Version == current).Select(i => i.SessionId).ToHashSet();
+        var sessionsWithAgent = running.Where(i => i.Version == current).Select(i => i.SessionId).ToHashSet();
 
         IReadOnlyList<InteractiveSession> signedIn;
         try { signedIn = _sessions.SignedInSessions(); }
@@ -414,7 +414,7 @@ public sealed partial class UpdateEngine
         foreach (var session in signedIn)
         {
             var id = session.SessionId;
-            if (sessionsWithCore.Contains(id))
+            if (sessionsWithAgent.Contains(id))
             {
                 _sawAgent[id] = Now;
                 _lost.Remove(id);
@@ -460,9 +460,9 @@ public sealed partial class UpdateEngine
             }
         }
 
-        var onSide = signedIn.Select(s => s.SessionId).ToHashSet();
+        var signedInIds = signedIn.Select(s => s.SessionId).ToHashSet();
 
-        foreach (var stale in _sawAgent.Keys.Where(k => !onSide.Contains(k)).ToList())
+        foreach (var stale in _sawAgent.Keys.Where(k => !signedInIds.Contains(k)).ToList())
         {
             _sawAgent.Remove(stale);
             _lost.Remove(stale);
@@ -973,8 +973,8 @@ public sealed partial class UpdateEngine
         if (existing is not null && existing.ReleaseId == m.ReleaseId)
         { _s.LastResult = "pending"; return; }
 
-        var badOpeners = Supervisor.ReadBadUpdaterVersions(_l);
-        var m2 = m.Updater is { } uu && badOpeners.Contains(uu.Version.ToString())
+        var badUpdaters = Supervisor.ReadBadUpdaterVersions(_l);
+        var m2 = m.Updater is { } uu && badUpdaters.Contains(uu.Version.ToString())
             ? m with { Updater = null } : m;
 
         var ctx = new PolicyContext(
@@ -1493,10 +1493,10 @@ public sealed partial class UpdateEngine
             string zip = _l.CachedPackage(pkg.Sha256);
             if (!File.Exists(zip)) throw new UpdateException("package_missing", null, true, null);
             string partial = dir + ".partial";
-            string expected = J.O(("version", ver.ToString()), ("releaseId", m.ReleaseId),
+            string markerJson = J.O(("version", ver.ToString()), ("releaseId", m.ReleaseId),
                 ("sequence", m.Sequence), ("component", name));
             PackageInstaller.Extract(zip, pkg, files, partial,
-                expected, _plat, _faults, ct);
+                markerJson, _plat, _faults, ct);
             _faults.At("extract.before-rename:" + name);
             if (Directory.Exists(dir)) PackageInstaller.SafeDeleteDirectory(dir);
             Directory.Move(partial, dir);
