@@ -33,7 +33,7 @@ public static class PackageInstaller
                 if (!seen.Add(full)) throw new UpdateException("zip_duplicate_entry");
                 if (!expected.TryGetValue(full, out var fe)) throw new UpdateException("zip_extra_file");
                 if (!string.Equals(full, fe.Path, StringComparison.Ordinal)) throw new UpdateException("zip_case_mismatch");
-                var attrs = (e.ExternalAttributes >> 16) & unchecked((int)0xF000);
+                var attrs = (e.ExternalAttributes >> 16) & 0xF000;
                 if (attrs == 0xA000 || (e.ExternalAttributes & 0x400) != 0) throw new UpdateException("zip_symlink");
                 if (e.Length != fe.Size) throw new UpdateException("zip_size_mismatch");
                 totalSize += e.Length; totalCompressed += e.CompressedLength;

@@ -986,7 +986,7 @@ public sealed partial class UpdateEngine
             _s.RevokedVersions.Select(SemVer.Parse).ToList(),
             SemVer.TryParse(_s.MinGoodVersion, out var min) ? min : null,
             v => _s.IsBlacklisted(v.ToString()),
-            _s.InstallId, (long)_plat.OsBuild, 600_000);
+            _s.InstallId, _plat.OsBuild, 600_000);
 
         var d = ManifestPolicy.Evaluate(m2, ctx);
         _s.LastResult = d.Code;
