@@ -433,7 +433,6 @@ public sealed partial class UpdateEngine
 
             var sawBefore = _sawAgent.ContainsKey(id);
             var supervising = haveSecret && _superviseBySession.GetValueOrDefault(id, true);
-            var mayStart = haveSecret;
 
             if (sawBefore && supervising && _lost.TryGetValue(id, out var lost)
                 && lost.TamperClass is { } exitClass && _reportedExits.Add(lost.RecordId))
@@ -444,7 +443,7 @@ public sealed partial class UpdateEngine
                 _log.Warn($"service: agent {current} is gone from session {id} ({exitClass}); reported {lost.RecordId}");
             }
 
-            if (mayStart && Now >= _nextStart.GetValueOrDefault(id, 0))
+            if (haveSecret && Now >= _nextStart.GetValueOrDefault(id, 0))
             {
                 bool started = false;
                 try { started = _procs.StartAgentInSession(id, _l.LauncherExe); }
@@ -1032,9 +1031,8 @@ public sealed partial class UpdateEngine
         if (cur is null || !VersionRevoked(cur)) return;
         _log.Warn("installed version " + cur + " was revoked by the owner");
         Blacklist(cur, "revoked");
-        var next = ChooseRecoveryTarget(cur);
-        next ??= await RestoreFromCacheAsync(cur, ct);
-        var target = next;
+        var target = ChooseRecoveryTarget(cur);
+        target ??= await RestoreFromCacheAsync(cur, ct);
         SetError("version_revoked", cur);
         EnterDegraded(target is null ? "revoked_no_target" : "revoked", cur);
         _s.DegradedAbove = cur;
