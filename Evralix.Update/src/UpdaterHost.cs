@@ -98,13 +98,13 @@ public static class UpdaterHost
             {
                 log.Info("restarting into the new updater");
                 ownReporter?.Dispose();
-                return 77;
+                return UpdateEngine.ExitCodes.RestartForUpdate;
             }
             try { await Task.Delay(o.TickInterval, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
         }
         ownReporter?.Dispose();
-        return 0;
+        return UpdateEngine.ExitCodes.Stopped;
     }
 }
 

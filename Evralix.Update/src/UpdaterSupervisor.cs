@@ -144,12 +144,12 @@ public sealed class UpdaterSupervisor
             finally { stableCts.Cancel(); }
             var lived = _clock.UtcNow - started;
             if (ct.IsCancellationRequested) break;
-            if (code == 0)
+            if (code == UpdateEngine.ExitCodes.Stopped)
             {
                 _log.Info("updater exited normally");
                 return 0;
             }
-            if (code == 77)
+            if (code == UpdateEngine.ExitCodes.RestartForUpdate)
             {
                 // Self-update: relaunch the (now switched) pointer immediately — not a crash.
                 _log.Info("updater asked for a restart (self-update)");
