@@ -5,12 +5,12 @@ using Evralix.Storage;
 
 namespace Evralix.App;
 
-/// <summary>What to surface for freshly-arrived alerts: a toast line and whether to bring the window up (SHA-39).</summary>
+/// <summary>What to surface for freshly-arrived alerts: a toast line and whether to bring the window up.</summary>
 public sealed record AlertPresentation(string ToastTitle, string ToastBody, bool OpenWindow,
     string? AlertId = null, bool ShowToast = true, bool ChildCopy = false);
 
 /// <summary>
-/// Decides how to tell the child about alerts that just arrived (SHA-39): what
+/// Decides how to tell the child about alerts that just arrived: what
 /// to say in the toast, whether the top one is prominent enough to bring the
 /// window up, and which alert the window opens on. Each alert is announced once.
 /// </summary>
@@ -19,7 +19,7 @@ public static class AlertPresenter
     /// <summary>
     /// What to say about what just arrived and which window to bring up, or
     /// null where there is nothing to show. The text stays generic where it
-    /// could carry identifying detail (SHA-9): the toast is an OS surface, not
+    /// could carry identifying detail: the toast is an OS surface, not
     /// the product's protected one.
     /// </summary>
     public static AlertPresentation? Plan(IEnumerable<StoredAlert> arrived, DeviceAlertStore store, AgentConfig? cfg = null,
@@ -27,17 +27,17 @@ public static class AlertPresenter
     {
         var fresh = arrived
             // Against the store's own copy, never the payload it was handed: a
-            // parent's review outranks a newer arriving copy (SHA-68). The
+            // parent's review outranks a newer arriving copy. The
             // payload still stands where the store no longer holds the alert.
             .Select(a => store.Get(a.Alert.Id) ?? a)
-            .Where(a => !a.ToastShown && a.State != "dismissed") // Each alert announces once (HSM-15).
+            .Where(a => !a.ToastShown && a.State != "dismissed") // Each alert announces once.
             .ToList();
         if (fresh.Count == 0) return null;
 
-        // Where every arrival is the child's read-only copy, its own rules apply (SHA-44).
+        // Where every arrival is the child's read-only copy, its own rules apply.
         if (fresh.All(a => a.Alert.ReadOnly)) return PlanChildCopies(fresh, store, cfg, now);
 
-        // Toasts speak of the agreement's alerts only (SHA-44).
+        // Toasts speak of the agreement's alerts only.
         fresh = fresh.Where(a => !a.Alert.ReadOnly).ToList();
 
         var notable = fresh.Where(a => a.Alert.Severity >= 2).ToList();
@@ -61,7 +61,7 @@ public static class AlertPresenter
     /// <summary>
     /// A child's Supervised copy toasts only where the settings allow it and
     /// only for a recent alert. Where the setting is off, or nothing is recent,
-    /// the copy still lands in the inbox (SHA-30, SHA-44).
+    /// the copy still lands in the inbox.
     /// </summary>
     private static AlertPresentation? PlanChildCopies(
         List<StoredAlert> fresh, DeviceAlertStore store, AgentConfig? cfg,

@@ -5,14 +5,14 @@ namespace Evralix.App;
 
 /// <summary>
 /// What the alert's conversation shows, built from the evidence the device
-/// kept (SPEC §10.1.1; SHA-44). An alert about a 30-message stretch must not
+/// kept (SPEC §10.1.1). An alert about a 30-message stretch must not
 /// read as if the disclosure were one message: the stretch is laid down whole,
 /// in order, with the flagged part said as such and the lines the rule read
 /// but did not flag shown quietly as context.
 /// </summary>
 public static class AlertTimeline
 {
-    /// <summary>Stretches longer than this are folded down to the lines near the concern (SHA-46).</summary>
+    /// <summary>Stretches longer than this are folded down to the lines near the concern.</summary>
     public const int FoldAbove = 14;
 
     /// <summary>Context lines kept before the first flagged line once a long stretch is folded.</summary>
@@ -31,7 +31,7 @@ public static class AlertTimeline
         if (lines.Count == 0) return entries;
 
         // The lines the rule read but did not flag are context; the concern
-        // starts at the first flagged line (SHA-44).
+        // starts at the first flagged line.
         var firstFlagged = lines.FindIndex(l => !l.IsContext);
         var earlierHidden = 0;
         if (!expanded && lines.Count > FoldAbove && firstFlagged > ContextKept)

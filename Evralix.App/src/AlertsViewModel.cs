@@ -7,7 +7,7 @@ namespace Evralix.App;
 
 /// <summary>
 /// A device alert about one of the child's own chats, for the alert window
-/// (SPEC §9.11). Child-safe by construction (SHA-8): it is built from the
+/// (SPEC §9.11). Child-safe by construction: it is built from the
 /// alert's own fields, which the agent has already made child-safe, and carries
 /// no account, machine, or household identifier. The inbox is display-only and
 /// most recent first; dismissing is the one local action. Everything here is a
@@ -37,7 +37,7 @@ public sealed class AlertsViewModel
     /// <summary>Whether an alert exists in this mode.</summary>
     public bool Visible => Evralix.Core.ProtectionPolicy.AlertsVisible(_cfg());
 
-    /// <summary>Whether the child may only read (Supervised, SPEC §8.1b.1, SHA-44).</summary>
+    /// <summary>Whether the child may only read (Supervised, SPEC §8.1b.1).</summary>
     public bool ReadOnly => Evralix.Core.ProtectionPolicy.AlertsReadOnly(_cfg());
 
     /// <summary>Show dismissed alerts too.</summary>
@@ -50,14 +50,14 @@ public sealed class AlertsViewModel
 
     /// <summary>
     /// The grey note under the mode line in self-viewing: what happens to the
-    /// alerts and the evidence (SPEC §8.1b; SHA-40). Null in any other mode.
+    /// alerts and the evidence (SPEC §8.1b). Null in any other mode.
     /// </summary>
     public string? ModeMore => Mode == "self"
         ? "Alerts, and the screenshots you allowed Evralix to keep, are kept on this PC, encrypted, for 30 days unless you delete them sooner. Evralix does not offer any setting that sends them to anyone."
         : null;
 
     /// <summary>
-    /// The number on the tile badge: the unseen alerts (SHA-39; SHA-44). Zero in
+    /// The number on the tile badge: the unseen alerts. Zero in
     /// a device that does not keep alerts at all.
     /// </summary>
     public int UnreadCount => Visible ? _store.UnreadCount : 0;
@@ -68,7 +68,7 @@ public sealed class AlertsViewModel
 
     public bool IsEmpty => Items().Count == 0;
 
-    /// <summary>What to say when there is nothing to show (SHA-44).</summary>
+    /// <summary>What to say when there is nothing to show.</summary>
     public string EmptyText => ReadOnly
         ? "No alerts right now. When Evralix raises an alert about one of your chats, your parent sees it and you can read it here too. Evralix can miss things, so trust your own judgement too."
         : ShowDismissed || DismissedCount <= 0
@@ -78,7 +78,7 @@ public sealed class AlertsViewModel
     /// <summary>
     /// The inbox rows, newest first. Dismissed rows are hidden unless the child
     /// asked to see them. Empty where the agreement keeps no alerts, whatever
-    /// the file still holds (SHA-30).
+    /// the file still holds.
     /// </summary>
     public IReadOnlyList<AlertVm> Items()
     {
@@ -92,7 +92,7 @@ public sealed class AlertsViewModel
     }
 
     /// <summary>
-    /// One alert by id, for the alert window's own screen (SHA-44). Null where
+    /// One alert by id, for the alert window's own screen. Null where
     /// the store holds no such alert.
     /// </summary>
     public AlertVm? Find(string id)
@@ -102,7 +102,7 @@ public sealed class AlertsViewModel
     }
 
     /// <summary>
-    /// The agreed resource picker for this entry (SHA-81): what an alert chose for
+    /// The agreed resource picker for this entry: what an alert chose for
     /// itself when it chose some, otherwise what the Settings configured. The two
     /// never mix.
     /// </summary>
@@ -130,7 +130,7 @@ public sealed class AlertsViewModel
     }
 
     /// <summary>
-    /// The alert the window opens on (SHA-68). Dismissed alerts never decide
+    /// The alert the window opens on. Dismissed alerts never decide
     /// which one the child lands on.
     /// </summary>
     public AlertVm? Newest()
@@ -138,7 +138,7 @@ public sealed class AlertsViewModel
         if (!Visible) return null;
         var shown = _store.List().Where(a => a.State != "dismissed")
             .OrderByDescending(a => a.Alert.CreatedAt).ToList();
-        // Where the child only reads (SHA-44), the newest one not yet seen comes
+        // Where the child only reads, the newest one not yet seen comes
         // first, else the newest open one.
         var pick = ReadOnly
             ? shown.FirstOrDefault(a => a.State == "new") ?? shown.FirstOrDefault()
@@ -146,7 +146,7 @@ public sealed class AlertsViewModel
         return pick is null ? null : ToVm(pick, _cfg());
     }
 
-    /// <summary>The alert window's own list: the open alerts, newest first, dismissed ones removed regardless of the toggle (SHA-68).</summary>
+    /// <summary>The alert window's own list: the open alerts, newest first, dismissed ones removed regardless of the toggle.</summary>
     public IReadOnlyList<AlertVm> Open()
     {
         if (!Visible) return new List<AlertVm>();
@@ -157,22 +157,22 @@ public sealed class AlertsViewModel
             .ToList();
     }
 
-    /// <summary>How many alerts are still open (SHA-68).</summary>
+    /// <summary>How many alerts are still open.</summary>
     public int OpenCount => Visible
         ? _store.List().Count(a => a.State != "dismissed")
         : 0;
 
-    /// <summary>The inbox was opened (SHA-39).</summary>
+    /// <summary>The inbox was opened.</summary>
     public void MarkSeen(string id) => _store.MarkSeen(id);
 
     /// <summary>
-    /// Remove one alert and every screenshot of it (SPEC §9.11.1; SHA-44). Only
+    /// Remove one alert and every screenshot of it (SPEC §9.11.1). Only
     /// where this is the device's own copy: a parent's review is theirs to keep.
     /// </summary>
     public bool Delete(string id) => !ReadOnly && _store.Delete(id);
 
     /// <summary>
-    /// Remove everything the device has kept, with the same limit (SHA-66).
+    /// Remove everything the device has kept, with the same limit.
     /// </summary>
     public int DeleteAll() => !ReadOnly ? _store.DeleteAll() : 0;
 
@@ -180,7 +180,7 @@ public sealed class AlertsViewModel
 
     /// <summary>
     /// What the device kept as evidence for one alert, for the window's own
-    /// "View the screenshots" (SPEC §10.1.1; SHA-44). Null where there is no
+    /// "View the screenshots" (SPEC §10.1.1). Null where there is no
     /// trace to show.
     /// </summary>
     public Evralix.Core.LocalEvidence? Screenshots(string id)

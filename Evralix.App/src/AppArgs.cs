@@ -14,40 +14,40 @@ public sealed class AppArgs
     /// <summary>Run the watchdog check (spec §17).</summary>
     public bool Watchdog { get; private set; }
 
-    /// <summary>Started by Windows in the background (SHA-34).</summary>
+    /// <summary>Started by Windows in the background.</summary>
     public bool Autostart { get; private set; }
 
-    /// <summary>Remove Evralix from this PC (SHA-39).</summary>
+    /// <summary>Remove Evralix from this PC.</summary>
     public bool Uninstall { get; private set; }
 
-    /// <summary>Check whether anything of Evralix is still on this PC (SHA-39).</summary>
+    /// <summary>Check whether anything of Evralix is still on this PC.</summary>
     public bool VerifyUninstall { get; private set; }
 
     /// <summary>Clean up what the uninstall leaves behind.</summary>
     public bool UninstallCleanup { get; private set; }
 
-    /// <summary>Go away cleanly so an update may take the files (SHA-39; SHA-86).</summary>
+    /// <summary>Go away cleanly so an update may take the files.</summary>
     public bool StopForUpdate { get; private set; }
 
-    /// <summary>With uninstall, also remove the device's record (SHA-39).</summary>
+    /// <summary>With uninstall, also remove the device's record.</summary>
     public bool Purge { get; private set; }
 
-    /// <summary>First run since the install (SHA-57).</summary>
+    /// <summary>First run since the install.</summary>
     public bool FirstRun { get; private set; }
 
     /// <summary>Where the installer can be found.</summary>
     public string? InstallerPath { get; private set; }
 
-    /// <summary>Build tooling: write the icon to this path (SHA-44).</summary>
+    /// <summary>Build tooling: write the icon to this path.</summary>
     public string? GenIconPath { get; private set; }
 
-    /// <summary>Acceptance testing: stop the agent after this many seconds (SHA-49).</summary>
+    /// <summary>Acceptance testing: stop the agent after this many seconds.</summary>
     public int? RunSeconds { get; private set; }
 
-    /// <summary>Tooling and testing: open the named window (SHA-51).</summary>
+    /// <summary>Tooling and testing: open the named window.</summary>
     public string? ShowWindow { get; private set; }
 
-    /// <summary>Tooling and testing: write a self-test to this path (SHA-51).</summary>
+    /// <summary>Tooling and testing: write a self-test to this path.</summary>
     public string? SelfTestOut { get; private set; }
 
     public static AppArgs Parse(string[] args)
