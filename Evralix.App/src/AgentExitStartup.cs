@@ -21,8 +21,8 @@ public static class AgentExitStartup
         string? reason = ExitMarker.Read(prev.Pid, dataDir);
         long up = now.ToUnixTimeMilliseconds();
         var facts = new ExitFacts(now, src.ExitCode(prev), now - DateTimeOffset.FromUnixTimeMilliseconds(prev.StartedAt),
-            reason, Math.Abs(machine.Item1 - prev.BootAt) > 120000,
-            machine.Item2 != prev.SessionId);
+            reason, Math.Abs(machine.BootAt - prev.BootAt) > 120000,
+            machine.Session != prev.SessionId);
         var classCode = ExitClassifier.Classify(facts);
         ProcessSnapshot? snapshot = null;
         if (ExitClasses.IsTamperConcern(classCode) && processes != null)

@@ -84,13 +84,13 @@ public sealed class AutostartManager
 
     private void CreateTask()
     {
-        var sid = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+        var user = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
         var xml = $$"""
         <?xml version="1.0" encoding="UTF-16"?>
         <Task version="1.4" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
           <RegistrationInfo><Description>Starts the visible Evralix child-safety agent when you sign in, and restarts it if it stops unexpectedly.</Description><Author>Evralix</Author></RegistrationInfo>
-          <Triggers><LogonTrigger><Enabled>true</Enabled><UserId>{{System.Security.SecurityElement.Escape(sid)}}</UserId></LogonTrigger></Triggers>
-          <Principals><Principal id="Author"><UserId>{{System.Security.SecurityElement.Escape(sid)}}</UserId><LogonType>InteractiveToken</LogonType><RunLevel>LeastPrivilege</RunLevel></Principal></Principals>
+          <Triggers><LogonTrigger><Enabled>true</Enabled><UserId>{{System.Security.SecurityElement.Escape(user)}}</UserId></LogonTrigger></Triggers>
+          <Principals><Principal id="Author"><UserId>{{System.Security.SecurityElement.Escape(user)}}</UserId><LogonType>InteractiveToken</LogonType><RunLevel>LeastPrivilege</RunLevel></Principal></Principals>
           <Settings>
             <MultipleInstancesPolicy>IgnoreNew</MultipleInstancesPolicy>
             <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>

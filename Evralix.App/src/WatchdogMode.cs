@@ -86,16 +86,16 @@ public static class WatchdogMode
                     ct.WaitHandle.WaitOne(TimeSpan.FromSeconds(3));
                     if (!IsAgentRunning())
                     {
-                        var quitting = !QuitToken.IsValid(deviceSecret);
-                        var outcome = exitMonitor.OnAgentGone(quitting);
+                        var restartAllowed = !QuitToken.IsValid(deviceSecret);
+                        var outcome = exitMonitor.OnAgentGone(restartAllowed);
 
-                        if (outcome is { Restart: true } hurried)
+                        if (outcome is { Restart: true } restarting)
                         {
                             // The exit monitor asks for a restart, possibly after a delay.
-                            var wait = hurried.RestartDelay - TimeSpan.FromSeconds(3);
+                            var wait = restarting.RestartDelay - TimeSpan.FromSeconds(3);
                             if (wait > TimeSpan.Zero)
                             {
-                                log.LogWarning("Agent keeps stopping ({Class}); restarting in {Sec} s", ExitClasses.Code(hurried.Class), (int)hurried.RestartDelay.TotalSeconds);
+                                log.LogWarning("Agent keeps stopping ({Class}); restarting in {Sec} s", ExitClasses.Code(restarting.Class), (int)restarting.RestartDelay.TotalSeconds);
                                 ct.WaitHandle.WaitOne(wait);
                             }
 
@@ -103,15 +103,15 @@ public static class WatchdogMode
                             // own, or a quit token may have appeared meanwhile.
                             if (!IsAgentRunning() && !QuitToken.IsValid(deviceSecret))
                             {
-                                log.LogWarning("Agent is not running ({Class}); restarting it", ExitClasses.Code(hurried.Class));
+                                log.LogWarning("Agent is not running ({Class}); restarting it", ExitClasses.Code(restarting.Class));
                                 var psi = new ProcessStartInfo(InstallPaths.LauncherOrSelf, "--autostart") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
                                 Process.Start(psi)?.Dispose();
                                 // Only the monitor-directed path reports the restart back with its
                                 // record.
-                                exitMonitor.OnRestarted(hurried.Record);
+                                exitMonitor.OnRestarted(restarting.Record);
                             }
                         }
-                        else if (outcome is null && quitting)
+                        else if (outcome is null && restartAllowed)
                         {
                             log.LogWarning("Agent is not running; restarting it");
                             var psi = new ProcessStartInfo(InstallPaths.LauncherOrSelf, "--autostart") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };

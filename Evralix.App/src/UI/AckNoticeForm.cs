@@ -18,19 +18,19 @@ public sealed class AckNoticeForm : Form
         AccessibleName = windowTitle;
         AccessibleDescription = heading;
 
-        var actions = new FlowLayoutPanel
+        var content = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false,
             AutoScroll = true, Padding = new Padding(28, 20, 28, 8), BackColor = Theme.Bg
         };
         foreach (var line in body.Split('\n'))
         {
-            actions.Controls.Add(line.Length > 0
+            content.Controls.Add(line.Length > 0
                 ? Theme.Label(line, Theme.Big, Theme.Text, 490)
                 : new Label { Height = 6, Width = 10 });
         }
         if (!string.IsNullOrWhiteSpace(note))
-            actions.Controls.Add(Theme.Label(note, Theme.Small, Theme.Muted, 490));
+            content.Controls.Add(Theme.Label(note, Theme.Small, Theme.Muted, 490));
 
         var bar = new Panel { Dock = DockStyle.Bottom, Height = 70, BackColor = Theme.Bg, Padding = new Padding(28, 12, 28, 12) };
         var ok = Theme.Primary(buttonText, 260);
@@ -40,7 +40,7 @@ public sealed class AckNoticeForm : Form
         bar.Controls.Add(ok);
         AcceptButton = ok;
 
-        Controls.Add(actions);
+        Controls.Add(content);
         Controls.Add(bar);
         Controls.Add(Theme.Header(heading, "", 76));
         Shown += (_, _) => ok.Focus();

@@ -28,7 +28,7 @@ public sealed class GraduationForm : Form
 
         var cfg = _c.Config.Raw.Protection.Graduation;
 
-        var rule = 18;
+        var adultAge = 18;
 
         // The main part: the link, the code and the steps to continue, and what happens if
         // the user does nothing.
@@ -36,7 +36,7 @@ public sealed class GraduationForm : Form
         scroll.AutoScroll = true;
         scroll.Padding = new Padding(26, 18, 26, 8);
         scroll.BackColor = Theme.Bg;
-        scroll.Controls.Add(Theme.Label(Strings.GraduatedBody(rule), Theme.Big, Theme.Text, 520));
+        scroll.Controls.Add(Theme.Label(Strings.GraduatedBody(adultAge), Theme.Big, Theme.Text, 520));
 
         var stays = new Theme.CardPanel("If you want to continue", null);
         stays.Controls.Add(Theme.Label("1.  Open this page on any device:", Theme.Base, Theme.Text, 480));

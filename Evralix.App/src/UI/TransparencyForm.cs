@@ -201,13 +201,13 @@ public sealed class TransparencyForm : Form
 
         // Who can actually see your alerts right now.
         var who = new Theme.CardPanel("Who can see your alerts");
-        bool altView = ProtectionPolicy.ChildAlertsView(raw);
+        bool childView = ProtectionPolicy.ChildAlertsView(raw);
         if (mode == "guardian")
         {
             if (!string.IsNullOrWhiteSpace(notice?.Text?.WhoSeesWhat))
-                who.Controls.Add(Theme.Label(notice!.Text!.WhoSeesWhat + (altView ? " You can read these alerts here too." : ""), Theme.Base, Theme.Text, textW));
+                who.Controls.Add(Theme.Label(notice!.Text!.WhoSeesWhat + (childView ? " You can read these alerts here too." : ""), Theme.Base, Theme.Text, textW));
             else
-                who.Controls.Add(Theme.Label(altView
+                who.Controls.Add(Theme.Label(childView
                     ? "Your parent sees Evralix's alerts. You can read the same alerts here too."
                     : "Your parent (the person who set Evralix up) sees alerts. Evralix does not offer any setting that shows them to anyone else, and Evralix staff do not read your chats as part of running the service.",
                     Theme.Base, Theme.Text, textW));

@@ -759,8 +759,8 @@ public sealed class TrayApplication : ApplicationContext
         _open.Text = unread > 0 ? Strings.MenuOpenNew(unread) : "Open Evralix";
         _alertsItem.Visible = childAlerts;
 
-        var view = Evralix.Core.ProtectionPolicy.AlertsReadOnly(_c.Config.Raw);
-        _alertsItem.Text = view
+        var readOnly = Evralix.Core.ProtectionPolicy.AlertsReadOnly(_c.Config.Raw);
+        _alertsItem.Text = readOnly
             ? unread > 0 ? Strings.MenuChildAlertsNew(unread) : "Alerts"
             : unread > 0 ? Strings.MenuAlertsNew(unread) : "Your alerts";
     }
