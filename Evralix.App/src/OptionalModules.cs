@@ -34,7 +34,7 @@ public static class OptionalModules
                 var ext = FindExtension(loaded, method);
                 if (ext is null) { status.Add($"{assembly}: no {method}() yet (inactive)"); continue; }
 
-                var args = ext.GetParameters().Select((p, i) => i == 0 ? (object?)services
+                var args = ext.GetParameters().Select((p, i) => i == 0 ? services
                     : p.HasDefaultValue ? p.DefaultValue
                     : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
                 ext.Invoke(null, args);

@@ -363,7 +363,7 @@ public sealed class TrayApplication : ApplicationContext
     {
         var kind = _balloonKind; _balloonKind = null;
         if (kind == "connect" && !_c.Identity.IsPaired) { _ = ConnectFlowAsync(); return; }
-        if (kind is not null && kind.StartsWith("alert:", StringComparison.Ordinal)) { var id = kind.Length > 6 ? kind[6..] : (string?)null; ShowAlerts(id); return; }
+        if (kind is not null && kind.StartsWith("alert:", StringComparison.Ordinal)) { var id = kind.Length > 6 ? kind[6..] : null; ShowAlerts(id); return; }
         ShowHome();
     }
 
@@ -386,8 +386,7 @@ public sealed class TrayApplication : ApplicationContext
                     _firstRun, null)).NeedsFallback
                 && !_c.Identity.IsPaired)
                 using (var form = new FirstRunForm(_firstRun, (n, owner) => AcceptSelfNotice(n, owner))) form.ShowDialog();
-            var usedSelfNotice = _firstRun.UsedSelfNotice;
-            await AfterConnectAsync(usedSelfNotice);
+            await AfterConnectAsync(_firstRun.UsedSelfNotice);
         }
         catch (Exception ex)
         {
@@ -774,8 +773,7 @@ public sealed class TrayApplication : ApplicationContext
         try
         {
             if (_c.Services.GetService(typeof(ExitRecordStore)) is not ExitRecordStore store) return;
-            var unanswered = store.All();
-            var mark = unanswered.Where(x => ExitClasses.IsTamperConcern(x.ClassValue) && x.ChildToldAt is null
+            var mark = store.All().Where(x => ExitClasses.IsTamperConcern(x.ClassValue) && x.ChildToldAt is null
                 && DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeMilliseconds(x.EndedAt) < TimeSpan.FromDays(1))
                 .OrderByDescending(x => x.EndedAt).FirstOrDefault();
             if (mark is null) return;
