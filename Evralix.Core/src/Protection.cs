@@ -26,7 +26,7 @@ public sealed record ProtectionConfig
 /// </summary>
 public sealed record UninstallConfig
 {
-    /// A working uninstall always exists (spec §10.9, constitution #5) and
+    /// A working uninstall always exists (spec §10.9) and
     /// always asks for the Evralix PIN. A locked-down version of the program
     /// is refused outright — protection must never outlive informed consent.
     public bool PinRequired { get; init; } = true;
