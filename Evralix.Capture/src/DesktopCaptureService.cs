@@ -312,7 +312,7 @@ public sealed class DesktopCaptureService : BackgroundService
     }
 
     /// <summary>
-    /// The region read with the profile's options, then the first commit's passes: low-confidence lines re-read
+    /// The region read with the profile's options, then the passes: low-confidence lines re-read
     /// (<see cref="SecondPass"/>), rows that did not parse as a speaker line re-read for the name (<see cref="NameRescue"/>),
     /// gaps of two to four line pitches re-read (<see cref="HoleFiller"/>); for a profile that reads normalized pixels, the
     /// plain reading is merged in (<see cref="DualPass"/>).

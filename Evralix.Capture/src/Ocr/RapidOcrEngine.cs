@@ -17,17 +17,17 @@ public sealed class RapidOcrEngine : IOcrEngine, IDisposable
     public string Name => "rapid";
 
     /// <summary>Detection-preprocessing resize cap (longest edge). Raising this
-    /// re-trades speed for accuracy on small text. A7.</summary>
+    /// re-trades speed for accuracy on small text.</summary>
     public int MaxSide { get; set; } = 960;
 
     /// <summary>Detection probability threshold (binarize map). Higher =
-    /// cleaner, fewer low-contrast UI hairlines. A7.</summary>
+    /// cleaner, fewer low-contrast UI hairlines.</summary>
     public float DetThresh { get; set; } = 0.3f;
 
-    /// <summary>Minimum mean probability for a detected box to be kept. A7.</summary>
+    /// <summary>Minimum mean probability for a detected box to be kept.</summary>
     public float BoxThresh { get; set; } = 0.5f;
 
-    /// <summary>Unclip/dilation ratio for box growth before rec. A7.</summary>
+    /// <summary>Unclip/dilation ratio for box growth before rec.</summary>
     public float UnclipRatio { get; set; } = 1.6f; // unclip ratio
 
     private readonly object _lock = new();
@@ -109,7 +109,7 @@ public sealed class RapidOcrEngine : IOcrEngine, IDisposable
                 if (text.Length == 0) continue;
                 lines.Add(new OcrLine(text, conf, b.X, b.Y, b.W, b.H));
             }
-            // A7: det returns one box per contour; a wide value splits into
+            // det returns one box per contour; a wide value splits into
             // fragments on the same baseline. Re-join them before anything reads
             // the lines.
             return OcrLayout.MergeSameBaseline(lines);
