@@ -22,11 +22,11 @@ public sealed class VirtualWindowFactsSource(VirtualDesktopHost host) : IWindowF
 
         var mode = w.Presentation;
         var exclusive = w.Fullscreen || mode is "exclusive" or "flip" or "borderless";
-        var styles = exclusive ? 0x80000000L : 0x00C40000L;
+        var styles = exclusive ? WindowFacts.WS_POPUP : WindowFacts.WS_CAPTION | WindowFacts.WS_THICKFRAME;
         var quns = mode == "exclusive" ? UserNotificationState.RunningD3DFullScreen : mode == "flip" ? UserNotificationState.Busy : UserNotificationState.AcceptsNotifications;
         var rect = w.Minimized ? Rectangle.Empty : w.Rect;
         var maxRect = (mode == "exclusive" || mode == "flip") && !rect.IsEmpty ? rect : (mon?.Bounds ?? Rectangle.Empty);
-        return new WindowFacts(w.Process, window.ClassName, styles, w.Topmost ? 0x8L : 0L,
+        return new WindowFacts(w.Process, window.ClassName, styles, w.Topmost ? WindowFacts.WS_EX_TOPMOST : 0L,
             rect, rect, maxRect, w.Minimized, false, w.Affinity, quns, mode == "exclusive", w.Topmost);
     }
 
