@@ -49,7 +49,7 @@ public sealed class VirtualEngagement : IEngagementState
         List<string>? engage = null;
         lock (_gate)
         {
-            var now = _host.Clock.Now; var ms = _host.Clock.ElapsedMs;
+            var ms = _host.Clock.ElapsedMs;
             while (_next < _events.Count && _events[_next].Ms <= ms)
             {
                 var (em, proc) = _events[_next++];
