@@ -135,7 +135,7 @@ public sealed partial class VirtualDesktopHost : IDisposable
     }
 
     /// <summary>ProfileStore's browser-host lookups, answered from the timeline</summary>
-    public void ConfigureProfiles(Evralix.Capture.Profiles.ProfileStore profiles) => profiles.HostLookup = (process, myHost) => SiteResolver.Peek(process, myHost);
+    public void ConfigureProfiles(Evralix.Capture.Profiles.ProfileStore profiles) => profiles.HostLookup = (process, title) => SiteResolver.Peek(process, title);
 
     public void Dispose()
     {
