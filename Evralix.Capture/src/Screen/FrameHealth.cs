@@ -30,9 +30,9 @@ public static class FrameClassifier
         // Sample, never scan every pixel — this runs on live frames.
         var step = Math.Max(1, (int)Math.Sqrt((double)w * h / 90_000));
         var hist = new int[256];
-        var rowMax = new byte[BlockRows * BlockCols];
-        var rowMin = new byte[BlockRows * BlockCols];
-        for (int i = 0; i < rowMin.Length; i++) rowMin[i] = 255;
+        var cellMax = new byte[BlockRows * BlockCols];
+        var cellMin = new byte[BlockRows * BlockCols];
+        for (int i = 0; i < cellMin.Length; i++) cellMin[i] = 255;
         double sum = 0, sum2 = 0; long n = 0, diffPairs = 0, diffN = 0;
         for (int y = 0; y < h; y += step)
         {
@@ -47,8 +47,8 @@ public static class FrameClassifier
                 hist[lum]++;
                 sum += lum; sum2 += (double)lum * lum; n++;
                 int cell = by * BlockCols + Math.Min(BlockCols - 1, x * BlockCols / w);
-                if (lum > rowMax[cell]) rowMax[cell] = (byte)lum;
-                if (lum < rowMin[cell]) rowMin[cell] = (byte)lum;
+                if (lum > cellMax[cell]) cellMax[cell] = (byte)lum;
+                if (lum < cellMin[cell]) cellMin[cell] = (byte)lum;
                 if (prev >= 0) { diffPairs += Math.Abs(lum - prev); diffN++; }
                 prev = lum;
             }
@@ -69,17 +69,17 @@ public static class FrameClassifier
 
         // Structure fraction: how many blocks hold real contrast at all.
         int nonUniform = 0; int bright = 0;
-        for (int i = 0; i < rowMax.Length; i++)
+        for (int i = 0; i < cellMax.Length; i++)
         {
-            if (rowMax[i] - rowMin[i] >= 24) nonUniform++;
-            if (rowMax[i] > 40) bright++;
+            if (cellMax[i] - cellMin[i] >= 24) nonUniform++;
+            if (cellMax[i] > 40) bright++;
         }
-        double structure = (double)nonUniform / rowMax.Length;
+        double structure = (double)nonUniform / cellMax.Length;
         double neighbour = diffN == 0 ? 0 : (double)diffPairs / diffN;
         int dominant = Dominant(hist, n);
 
         FrameKind kind;
-        if (Enumerable.Max(rowMax) <= 14 && std < 2.5) kind = FrameKind.Black;
+        if (Enumerable.Max(cellMax) <= 14 && std < 2.5) kind = FrameKind.Black;
         else if (entropy >= 7.4 && neighbour >= 45 && structure >= 0.6) kind = FrameKind.Garbage;
         // A ring-limited capture of a 4K / HDR desktop grades to a near-white,
         // low-deviation, highlight-clipped surface. It must be tested BEFORE Blank or a
