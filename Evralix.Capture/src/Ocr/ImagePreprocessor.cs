@@ -122,30 +122,30 @@ public static class ImagePreprocessor
         int radius = 14, double gain = 5.0)
     {
         int n = w * h;
-        var chST = new float[n];
+        var distance = new float[n];
         var sB = new float[n];
         var sG = new float[n];
         var sR = new float[n];
         // weights start at 1: every pixel counts as a background sample
-        var ones = new float[n];
-        for (int i = 0; i < n; i++) ones[i] = 1f;
+        var weights = new float[n];
+        for (int i = 0; i < n; i++) weights[i] = 1f;
 
         for (int pass = 0; pass < 2; pass++)
         {
-            BoxMeans(bgra, ones, w, h, radius, sB, sG, sR);
+            BoxMeans(bgra, weights, w, h, radius, sB, sG, sR);
             for (int t = 0; t < n; t++)
             {
                 float db = bgra[t * 4] - sB[t], dg = bgra[t * 4 + 1] - sG[t], dr = bgra[t * 4 + 2] - sR[t];
                 float d = (float)Math.Sqrt(db * db + dg * dg + dr * dr);
-                chST[t] = d;
-                ones[t] = d > 28f ? 0.02f : 1f; // hard pixels → diluted background sample
+                distance[t] = d;
+                weights[t] = d > 28f ? 0.02f : 1f; // hard pixels → diluted background sample
             }
         }
 
         byte[] outBuf = new byte[bgra.Length];
         for (int t = 0; t < n; t++)
         { 
-            byte v = (byte)Math.Clamp(255 - (int)(Math.Max(0f, chST[t] - 6f) * gain), 0, 255);
+            byte v = (byte)Math.Clamp(255 - (int)(Math.Max(0f, distance[t] - 6f) * gain), 0, 255);
             outBuf[t * 4] = outBuf[t * 4 + 1] = outBuf[t * 4 + 2] = v;
             outBuf[t * 4 + 3] = 255;
         }
@@ -237,13 +237,13 @@ public static class ImagePreprocessor
         // background ends up white.
         int darkCount = 0;
         for (int i = 0; i <= thr; i++) darkCount += hist[i];
-        bool darkIsText = darkCount > n / 2;
+        bool darkIsBackground = darkCount > n / 2;
 
         for (int i = 0; i < px.Length; i += 4)
         {
             int l = Luma(px[i], px[i + 1], px[i + 2]);
             bool isDark = l <= thr;
-            bool white = darkIsText ? isDark : !isDark;
+            bool white = darkIsBackground ? isDark : !isDark;
             if (invert) white = !white;
             byte v = white ? (byte)255 : (byte)0;
             px[i] = px[i + 1] = px[i + 2] = v;
