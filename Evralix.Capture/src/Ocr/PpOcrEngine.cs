@@ -312,9 +312,9 @@ public sealed class PpOcrEngine : IOcrEngine, IPpRowReader, IDisposable
     {
         if (a.W != b.W || a.H != b.H || a.Snap != b.Snap) return false;
         // full-threshold ink counts within 1.2% of the larger one.
-        int cnt = (int)(0.012 * Math.Max(a.Count, b.Count));
-        if (cnt < 2) cnt = 2;
-        if (Math.Abs(a.Count - b.Count) > cnt) return false;
+        int slack = (int)(0.012 * Math.Max(a.Count, b.Count));
+        if (slack < 2) slack = 2;
+        if (Math.Abs(a.Count - b.Count) > slack) return false;
         int n = a.Bits.Length;
         int segs = Math.Min(8, n);
         int total = 0;
@@ -326,7 +326,7 @@ public sealed class PpOcrEngine : IOcrEngine, IPpRowReader, IDisposable
             for (int i = lo; i < hi; i++) { sym += Pop(a.Bits[i] ^ b.Bits[i]); uni += Pop(a.Bits[i] | b.Bits[i]); }
             if (sym > Math.Max(2, (int)(0.04 * uni))) return false;
             total += sym;
-            if (total > cnt) return false;
+            if (total > slack) return false;
             // weak-ink core: at most 12% of the band's union core
             var ssym = 0; var suni = 0;
             for (int i = lo; i < hi; i++) { ssym += Pop(a.Weak[i] ^ b.Weak[i]); suni += Pop(a.Weak[i] | b.Weak[i]); }
@@ -413,8 +413,8 @@ public sealed class PpOcrEngine : IOcrEngine, IPpRowReader, IDisposable
             int k = PixelSnap.DetectScale(bgra, w, rects[i], out int ox, out int oy);
             if (k > 1)
             {
-                var (dh, dw, dhh) = PixelSnap.Downscale(bgra, w, rects[i], k, ox, oy);
-                srcs[i] = (dh, dw, new Rectangle(0, 0, dw, dhh));
+                var (pixels, dw, dh) = PixelSnap.Downscale(bgra, w, rects[i], k, ox, oy);
+                srcs[i] = (pixels, dw, new Rectangle(0, 0, dw, dh));
                 SnappedRows++;
             }
         }
@@ -648,7 +648,7 @@ public sealed class PpOcrEngine : IOcrEngine, IPpRowReader, IDisposable
     {
         int n = rw * rh;
         var seen = new bool[n];
-        var letters = new List<Rectangle>();
+        var boxes = new List<Rectangle>();
         var stack = new Stack<int>();
         double sx = w / (double)rw, sy = h / (double)rh;
 
@@ -680,10 +680,10 @@ public sealed class PpOcrEngine : IOcrEngine, IPpRowReader, IDisposable
             int R = (int)Math.Min(w, Math.Ceiling(ax1 * sx));
             int B = (int)Math.Min(h, Math.Ceiling(ay1 * sy));
             if (R - L < 4 || B - T < 4) continue;
-            letters.Add(new Rectangle(L, T, R - L, B - T));
+            boxes.Add(new Rectangle(L, T, R - L, B - T));
         }
         // reading order
-        return letters.OrderBy(b => b.Y + b.Height / 2).ThenBy(b => b.X).ToList();
+        return boxes.OrderBy(b => b.Y + b.Height / 2).ThenBy(b => b.X).ToList();
     }
 
     public void Dispose()
