@@ -155,17 +155,17 @@ public sealed class RapidOcrEngine : IOcrEngine, IDisposable
         // 4-connected components → bounding boxes, scored by mean prob.
         var visited = new bool[plane];
         var boxes = new List<Box>();
-        var queue = new Stack<int>();
+        var stack = new Stack<int>();
         double sx_ = (double)w / dw, sy_ = (double)h / dh;
         for (int start = 0; start < plane; start++)
         {
             if (!mask[start] || visited[start]) continue;
             int minX = int.MaxValue, minY = int.MaxValue, maxX = 0, maxY = 0, count = 0;
             double sum = 0;
-            queue.Push(start); visited[start] = true;
-            while (queue.Count > 0)
+            stack.Push(start); visited[start] = true;
+            while (stack.Count > 0)
             {
-                int i = queue.Pop();
+                int i = stack.Pop();
                 int px = i % dw, py = i / dw;
                 count++; sum += prob[i];
                 if (px < minX) minX = px;
@@ -173,10 +173,10 @@ public sealed class RapidOcrEngine : IOcrEngine, IDisposable
                 if (py < minY) minY = py;
                 if (py > maxY) maxY = py;
                 // neighbors
-                if (px > 0 && mask[i - 1] && !visited[i - 1]) { visited[i - 1] = true; queue.Push(i - 1); }
-                if (px < dw - 1 && mask[i + 1] && !visited[i + 1]) { visited[i + 1] = true; queue.Push(i + 1); }
-                if (py > 0 && mask[i - dw] && !visited[i - dw]) { visited[i - dw] = true; queue.Push(i - dw); }
-                if (py < dh - 1 && mask[i + dw] && !visited[i + dw]) { visited[i + dw] = true; queue.Push(i + dw); }
+                if (px > 0 && mask[i - 1] && !visited[i - 1]) { visited[i - 1] = true; stack.Push(i - 1); }
+                if (px < dw - 1 && mask[i + 1] && !visited[i + 1]) { visited[i + 1] = true; stack.Push(i + 1); }
+                if (py > 0 && mask[i - dw] && !visited[i - dw]) { visited[i - dw] = true; stack.Push(i - dw); }
+                if (py < dh - 1 && mask[i + dw] && !visited[i + dw]) { visited[i + dw] = true; stack.Push(i + dw); }
             }
             if (count < 12 || sum / count < BoxThresh) continue;
             int bw = maxX - minX + 1, bh = maxY - minY + 1;

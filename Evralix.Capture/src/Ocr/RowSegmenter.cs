@@ -124,7 +124,7 @@ public static class RowSegmenter
 
         var rowEdge = new double[h];
         // per-row count of vertical edges to the row below — used to extend band boundaries
-        var rowNonLocal = new int[h];
+        var edgesBelow = new int[h];
         var thr = o.EdgeThreshold;
         for (var y = 0; y < h; y++)
         {
@@ -132,13 +132,13 @@ public static class RowSegmenter
             var cnt = 0;
             if (y + 1 < h)
             {
-                var outside = 0;
+                var below = 0;
                 for (var x = 0; x < w; x++)
                 {
                     var d = l[row + w + x] - l[row + x];
-                    if (d > thr || d < -thr) outside++;
+                    if (d > thr || d < -thr) below++;
                 }
-                rowNonLocal[y] = outside;
+                edgesBelow[y] = below;
             }
             for (var x = 1; x < w; x++)
             {
@@ -189,7 +189,7 @@ public static class RowSegmenter
         foreach (var bnd in rawBands)
             SplitBand(sm, bnd.Y0, bnd.Y1, typical, outBands, 0);
 
-        var i0 = Math.Max(3, (int)(0.01 * w));
+        var minEdges = Math.Max(3, (int)(0.01 * w));
         int lastBandEnd = -1;
         for (var bnd = 0; bnd < outBands.Count; bnd++)
         {
@@ -199,17 +199,17 @@ public static class RowSegmenter
             // extend a weak band boundary into the quiet gap ONLY while the band still
             // carries text edges — never back over the previous band's rows
             var y0 = raw0;
-            for (var up = 0; up < 3 && y0 - 2 >= 0 && y0 - 1 > lastBandEnd && rowNonLocal[y0 - 2] >= i0; up++, y0--) { }
+            for (var up = 0; up < 3 && y0 - 2 >= 0 && y0 - 1 > lastBandEnd && edgesBelow[y0 - 2] >= minEdges; up++, y0--) { }
             var y1 = raw1;
-            for (var dn = 0; dn < 3 && y1 + 2 < h && rowNonLocal[y1 + 1] >= i0; dn++, y1++) { }
+            for (var dn = 0; dn < 3 && y1 + 2 < h && edgesBelow[y1 + 1] >= minEdges; dn++, y1++) { }
             // underscore row: a dim `_` under a line sits just past the band's weak boundary.
             // Claim it when more edges follow within three rows — but never up to the next band.
             for (var u = 1; s < 2 && u <= 3 && y1 + u + 1 < h; u++)
             {
-                if (rowNonLocal[y1 + u] < i0) continue;
+                if (edgesBelow[y1 + u] < minEdges) continue;
                 var step = -1;
                 for (var v = u + 1; v <= u + 3 && y1 + v + 1 < h; v++)
-                    if (rowNonLocal[y1 + v] >= i0) { step = v; break; }
+                    if (edgesBelow[y1 + v] >= minEdges) { step = v; break; }
                 if (step <= 0 || y1 + step >= nbY0 - 1) break; // no follow-up or it reaches the next band: stop for this band
                 y1 += step; break; // claim the underscore row, nothing more
             }
