@@ -24,22 +24,14 @@ public static class UninstallFlow
         var gate = sp.GetRequiredService<ParentPinGate>();
         var reporter = sp.GetRequiredService<EventReporter>();
 
-        // The updater's stop request: record the authorisation and stop the other instances,
-        // without removing anything or changing the autostart registration.
-        if (a.StopForUpdate)
-        {
-            QuitToken.Write(sp.GetRequiredService<DeviceIdentity>().DeviceSecret);
-            StopOtherInstances(log);
-            return 0;
-        }
-
-        if (a.VerifyUninstall || a.Uninstall)
+        if (a.VerifyUninstall || a.Uninstall || a.StopForUpdate)
         {
             var decision = sp.GetRequiredService<ExitAuthorizer>().DecideAsync(
                 true, TimeSpan.FromSeconds(6)).GetAwaiter().GetResult();
             log.LogInformation("Uninstall rule: {Requirement}", decision.Requirement);
             var authorised = Authorize(decision, a.Headless, gate.IsPinSet,
-                d => ExitPrompt.Present(d, gate, ExitKind.Uninstall, "uninstall Evralix",
+                d => ExitPrompt.Present(d, gate, a.StopForUpdate ? ExitKind.Quit : ExitKind.Uninstall,
+                    a.StopForUpdate ? "stop Evralix for an update" : "uninstall Evralix",
                     ProtectionPolicy.IsGraduated(sp.GetRequiredService<ConfigProvider>().Raw)));
             if (!authorised)
             {
@@ -48,6 +40,15 @@ public static class UninstallFlow
             }
             log.LogInformation("Uninstall authorised");
             if (a.VerifyUninstall) return 0; // did its job: proved it, and stop
+        }
+
+        // The updater's stop request, once the rule above allowed it: record the authorisation and stop
+        // the other instances, without removing anything or changing the autostart registration.
+        if (a.StopForUpdate)
+        {
+            QuitToken.Write(sp.GetRequiredService<DeviceIdentity>().DeviceSecret);
+            StopOtherInstances(log);
+            return 0;
         }
 
         try { reporter.SendNowAsync("uninstall", "Evralix is being uninstalled", TimeSpan.FromSeconds(6)).GetAwaiter().GetResult(); } catch { }

@@ -88,6 +88,9 @@ public sealed class AppTests : IDisposable
         var code = (string)Admin("admin/code", new { mode = "guardian" })["code"]!;
         Assert.Equal(0, Headless("--headless", "--pair", code, "--run-seconds", "1"));
         Assert.Equal(0, Headless("--headless", "--run-seconds", "1"));   // paired now: no code needed
+        Admin("admin/config", new { config = new { parentPinHash = "pbkdf2$1000$ab", parentPinSalt = "00" } });
+        Assert.Equal(1, Headless("--headless", "--stop-for-update"));       // a guardian PIN is set: no stop without it
+        Assert.False(File.Exists(Path.Combine(_dir, "quit.token")));
     }
 
     [Fact]
